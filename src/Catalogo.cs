@@ -8,6 +8,12 @@
  * rebuild sorted copies and swap them into the static fields. Lookups fall back from files to a
  * targeted rescan, then to config.xml, then to the game's own virtual kits.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 
 namespace FMKitSwitcher;
