@@ -206,10 +206,10 @@ internal static class Arbitros
             Directory.CreateDirectory(Pasta);
 
             var leia = Path.Combine(Pasta, "HOW-TO-ADD.txt");
-            // Rewritten whenever its text differs from Textos.ArbitroLeiame, so a user edit is
+            // Rewritten whenever its text differs from Textos.ArbitrosLeiaMe, so a user edit is
             // replaced on the next read.
-            if (!File.Exists(leia) || File.ReadAllText(leia) != Textos.ArbitroLeiame)   // garante o que falta
-                File.WriteAllText(leia, Textos.ArbitroLeiame);
+            if (!File.Exists(leia) || File.ReadAllText(leia) != Textos.ArbitrosLeiaMe)   // garante o que falta
+                File.WriteAllText(leia, Textos.ArbitrosLeiaMe);
 
             // Runs on every call, so edits to map.txt take effect the next time Ler runs.
             LerMapa();
@@ -513,7 +513,7 @@ internal static class Arbitros
     internal static Png.Imagem LerFrente(string arquivo)
     {
         // Decoding is left to Png.Ler; a null result from it gives null here instead of a crop.
-        var img = Png.Ler(File.ReadAllBytes(arquivo), preenchido: true);
+        var img = Png.Ler(File.ReadAllBytes(arquivo), opaca: true, mips: false);
         return img == null ? null : Recortar(img.Dados, img.Largura, img.Altura);
     }
 
@@ -565,7 +565,7 @@ internal static class Arbitros
             var d = new byte[w * h * 4];
             for (int i = 0; i < p.Length; i++)
             { d[i * 4] = p[i].r; d[i * 4 + 1] = p[i].g; d[i * 4 + 2] = p[i].b; d[i * 4 + 3] = p[i].a; }
-            return Png.Textura(Recortar(d, w, h), "FMKitSwitcher arbitro frente");
+            return Png.Textura(Recortar(d, w, h), "FMKitSwitcher arbitro frente", false);
         }
         catch (Exception e)
         { Plugin.Escrever($"arbitros: frente da camisa de '{k.Arquivo}' falhou ({e.Message})"); return null; }

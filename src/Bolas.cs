@@ -690,7 +690,7 @@ internal static class Bolas
     /// </summary>
     private static Carregada? Carregar(Bola b, bool esperar)
     {
-        if (atual is not null && atual.B.Pasta == b.Pasta && atual.Malha != null && atual.Cor != null) return atual;
+        if (atual is not null && atual.B.Pasta == b.Pasta && atual.Malha != null && atual.Cor != null) { Abandonar(); return atual; }
         if (falhou is not null && falhou.Pasta == b.Pasta) return null;
         if (pedido is null || pedido.B.Pasta != b.Pasta)
         {

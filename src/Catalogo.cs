@@ -493,15 +493,15 @@ internal static class Catalogo
         return sb.ToString();
     }
 
-    // Pasta Kits: config.txt (uma linha) ao lado da pasta do plugin tem prioridade; depois a pasta registrada pelo jogo;
+    // Pasta Kits: a linha de config.txt que nao e idioma= ao lado da pasta do plugin tem prioridade; depois a pasta registrada pelo jogo;
     // senao a pasta padrao em Documentos (Application Support no macOS).
     static string AcharRaiz()
     {
         try
         {
             var cfg = Path.Combine(Path.GetDirectoryName(Plugin.Pasta) ?? "", "config.txt");
-            // A file that is empty or only whitespace is treated as absent.
-            if (File.Exists(cfg)) { var c = File.ReadAllText(cfg).Trim(); if (c.Length > 0) return c; }
+            // The first non-blank line that is not Textos' idioma= line is the folder; without one the file is treated as absent.
+            if (File.Exists(cfg)) { var c = File.ReadAllLines(cfg).Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0 && !l.StartsWith("idioma=", StringComparison.OrdinalIgnoreCase)); if (c != null) return c; }
         }
         catch { }
         if (pastaDoJogo != null) return pastaDoJogo;

@@ -413,7 +413,7 @@ static class Memoria
             // A read that throws counts as a failure, and the synchronous path below takes over.
             try { img = leitura.Result; } catch { }
             var tex = img != null
-                ? Png.Textura(img, "FMKitSwitcher " + Path.GetFileName(caminho), linear: false, alfaBinario: true)
+                ? Png.Textura(img, "FMKitSwitcher " + Path.GetFileName(caminho), linear: false)
                 : null;
             if (tex != null) { carregadas[caminho] = tex; return tex; }
         }

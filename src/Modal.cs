@@ -519,7 +519,7 @@ namespace FMKitSwitcher
             // left.
             kits.style.height = 300; kits.style.flexShrink = 0;
             kits.style.backgroundColor = new Color(Pele.Ferramenta.r, Pele.Ferramenta.g, Pele.Ferramenta.b, 0.72f);
-            Pele.Borda(kits, Pele.Alfa(0.12f), superior: 1f);
+            Pele.Borda(kits, Pele.Alfa(0.12f), 1f, 0f, 0f, 0f);
             kits.Add(PainelTime(lados[0]));
             kits.Add(Pele.Divisor(true));
             kits.Add(PainelTime(lados[1]));
@@ -687,7 +687,7 @@ namespace FMKitSwitcher
             topo.style.flexShrink = 0;
             topo.style.alignItems = Align.Center;
             topo.style.paddingLeft = topo.style.paddingRight = 20;
-            Pele.Borda(topo, Pele.Alfa(0.12f), inferior: 1f);
+            Pele.Borda(topo, Pele.Alfa(0.12f), 0f, 1f, 0f, 0f);
 
             var marca = Pele.Linha();
             marca.style.flexGrow = 1; marca.style.flexBasis = 0; marca.style.alignItems = Align.Center;
@@ -2016,7 +2016,7 @@ namespace FMKitSwitcher
             rodape.style.alignItems = Align.Center;
             rodape.style.paddingLeft = rodape.style.paddingRight = 20;
             rodape.style.backgroundColor = new Color(Pele.Ferramenta.r, Pele.Ferramenta.g, Pele.Ferramenta.b, 0.92f);
-            Pele.Borda(rodape, Pele.Alfa(0.12f), superior: 1f);
+            Pele.Borda(rodape, Pele.Alfa(0.12f), 1f, 0f, 0f, 0f);
             rodape.Add(Pele.Link("by: exampleuser", 12, "https://x.com/exampleuser", Pele.Texto3, Icones.LogoX));
 
             var divisor = Pele.Divisor(true);

@@ -9,6 +9,7 @@
  */
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace FMKitSwitcher;

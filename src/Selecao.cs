@@ -39,7 +39,7 @@ internal static class Selecao
     /// May hold entries with every slot null, created by De. Tem and Salvar treat those as having
     /// no choice.
     /// </summary>
-    private static readonly Dictionary<long, Escolha> porClube = new Dictionary<long, Escolha>();
+    private static readonly Dictionary<long, Escolha> porClube = Ler();
     private static string Arquivo => Path.Combine(Plugin.Pasta, "selection.txt");
 
     /// <summary>Devolve a escolha do time, criando uma vazia se ele ainda não tiver nenhuma.</summary>

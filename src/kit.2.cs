@@ -633,6 +633,29 @@ internal static unsafe partial class ChamadaNativa
     }
 
     /// <summary>
+    /// Calls the native Set with the path as a character span and the value, with no node or set
+    /// flags, as Bind does.
+    /// </summary>
+    public static ulong Set(Bindings dados, string caminho, TypedValue valor)
+    {
+        var nome = Marshal.StringToHGlobalUni(caminho);
+        try
+        {
+            var span = stackalloc byte[16];
+            *(nint*)span = nome;
+            *(int*)(span + 8) = caminho.Length;
+            int nodeFlags = 0, setFlags = 0;
+            var argumentos = stackalloc void*[4];
+            argumentos[0] = span;
+            argumentos[1] = (void*)IL2CPP.Il2CppObjectBaseToPtrNotNull(valor);
+            argumentos[2] = &nodeFlags;
+            argumentos[3] = &setFlags;
+            return Chamar(MetodoSet, dados, argumentos);
+        }
+        finally { Marshal.FreeHGlobal(nome); }
+    }
+
+    /// <summary>
     /// Invokes a native Bindings method on the dados instance, using the method-info pointer found
     /// by field name.
     /// </summary>
