@@ -72,8 +72,8 @@ namespace UnityEngine.InputSystem
             {
                 int i = (int)k;
                 if (i <= 0 || i > KeyCount || teclas[i] != null) continue;
-                var nomeDaTecla = k.ToString();
-                teclas[i] = new KeyControl { keyCode = k, device = this, name = char.ToLowerInvariant(nomeDaTecla[0]) + nomeDaTecla.Substring(1), displayName = nomeDaTecla };
+                var nomeDaTecla = NomeDe(i);
+                teclas[i] = new KeyControl { keyCode = (Key)i, device = this, name = nomeDaTecla, displayName = nomeDaTecla.Length == 1 ? nomeDaTecla.ToUpperInvariant() : nomeDaTecla };
                 lista.Add(teclas[i]);
             }
             todas = lista.ToArray();
@@ -81,6 +81,21 @@ namespace UnityEngine.InputSystem
             shiftKey = new Combinada(this[Key.LeftShift], this[Key.RightShift]) { device = this, name = "shift", displayName = "Shift" };
             ctrlKey = new Combinada(this[Key.LeftCtrl], this[Key.RightCtrl]) { device = this, name = "ctrl", displayName = "Control" };
             altKey = new Combinada(this[Key.LeftAlt], this[Key.RightAlt]) { device = this, name = "alt", displayName = "Alt" };
+        }
+
+        /// <summary>The control's name in paths such as "&lt;Keyboard&gt;/a": digits are "1".."0".</summary>
+        private static string NomeDe(int i)
+        {
+            if (i >= (int)Key.Digit1 && i <= (int)Key.Digit0) return i == (int)Key.Digit0 ? "0" : (i - (int)Key.Digit1 + 1).ToString();
+            if (i >= (int)Key.OEM1 && i <= (int)Key.OEM5) return "OEM" + (i - (int)Key.OEM1 + 1);
+            switch ((Key)i)
+            {
+                case Key.RightAlt: return "rightAlt";
+                case Key.LeftMeta: return "leftMeta";
+                case Key.RightMeta: return "rightMeta";
+            }
+            var n = ((Key)i).ToString();
+            return char.ToLowerInvariant(n[0]) + n.Substring(1);
         }
 
         public KeyControl this[Key key]

@@ -119,24 +119,35 @@ namespace Hospedeiro
         /// <summary>The live UIDocuments, in creation order.</summary>
         public static List<UIDocument> Documentos() => UnityEngine.Object.FindObjectsOfType<UIDocument>().ToList();
 
-        /// <summary>The first visible element (display not None up the chain) with that name, depth first.</summary>
+        private static readonly System.Text.RegularExpressions.Regex Marcas = new System.Text.RegularExpressions.Regex("<[^>]*>");
+
+        /// <summary>
+        /// The first visible element (display not None up the chain), depth first, whose name is
+        /// <paramref name="nome"/>; when none has that name, the first visible text element whose
+        /// text (rich-text tags stripped) is <paramref name="nome"/>.
+        /// </summary>
         public static VisualElement Achar(string nome)
+            => Achar(e => e.name == nome)
+            ?? Achar(e => e is TextElement t && !string.IsNullOrEmpty(nome) && Marcas.Replace(t.text, "").Trim() == nome);
+
+        /// <summary>The first visible element, depth first over every document's panel, that passes the test.</summary>
+        public static VisualElement Achar(Func<VisualElement, bool> criterio)
         {
             foreach (var d in Documentos())
             {
-                var achado = Achar(d.ArvoreDoPainel, nome);
+                var achado = Achar(d.ArvoreDoPainel, criterio);
                 if (achado != null) return achado;
             }
             return null;
         }
 
-        private static VisualElement Achar(VisualElement e, string nome)
+        private static VisualElement Achar(VisualElement e, Func<VisualElement, bool> criterio)
         {
             if (e == null || e.resolvedStyle.display == DisplayStyle.None) return null;
-            if (e.name == nome) return e;
+            if (criterio(e)) return e;
             for (int i = 0; i < e.hierarchy.childCount; i++)
             {
-                var a = Achar(e.hierarchy[i], nome);
+                var a = Achar(e.hierarchy[i], criterio);
                 if (a != null) return a;
             }
             return null;
@@ -147,7 +158,7 @@ namespace Hospedeiro
         /// centre, bubbling), then ClickEvent, and clicked for a Button. As with a real pointer, the
         /// events go to the element or, when its pickingMode is Ignore, to the nearest ancestor that
         /// can be picked. Focus moves to the nearest focusable element up the chain, or is cleared.
-        /// False when no visible element has that name.
+        /// The element is found by Achar (name, else text). False when there is none.
         /// </summary>
         public static bool Clicar(string nome)
         {
@@ -192,12 +203,12 @@ namespace Hospedeiro
         /// Focuses the TextField with that name and types the text into it, one character a frame:
         /// in each frame the character's key reads as pressed and the character is appended to the
         /// field's value (with its ChangeEvent). Runs one Motor frame per character, plus one first
-        /// for the focus when the field did not have it. False when no visible TextField has that
-        /// name.
+        /// for the focus when the field did not have it. An empty name means the first visible
+        /// TextField. False when there is no such field.
         /// </summary>
         public static bool Digitar(string nome, string texto)
         {
-            var campo = Achar(nome) as TextField;
+            var campo = (string.IsNullOrEmpty(nome) ? Achar(e => e is TextField) : Achar(e => e.name == nome && e is TextField)) as TextField;
             if (campo == null) return false;
             if (!campo.Focado)
             {

@@ -105,10 +105,10 @@ namespace SI.Bindable
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetElementBorderColor32(Color32 color) => Borda(color);
 
-        private void Fundo(Color c) { }
-        private void Frente(Color c) { }
-        private void Tinta(Color c) { }
-        private void Borda(Color c) { }
+        private void Fundo(Color c) => style.backgroundColor = c;
+        private void Frente(Color c) => style.color = c;
+        private void Tinta(Color c) => style.unityBackgroundImageTintColor = c;
+        private void Borda(Color c) => style.borderTopColor = style.borderRightColor = style.borderBottomColor = style.borderLeftColor = c;
 
         /// <summary>
         /// Stand-in: what the game does when the bound data arrives: the primary link's colour
@@ -139,7 +139,7 @@ namespace SI.Bindable
     /// <summary>The game's text element.</summary>
     public class SIText : TextElement
     {
-        public void SetTextColour(Color colour) { }
+        public void SetTextColour(Color colour) => style.color = colour;
     }
 }
 
