@@ -17,6 +17,8 @@ internal static class PatchesKit2D
     internal static void Aplicar(Harmony h)
     {
         var anos = new HarmonyMethod(typeof(PatchesKit2D), nameof(Depois));
+        // Harmony refuses __result on constructors and void methods: those get the postfix without it.
+        var semResultado = new HarmonyMethod(typeof(PatchesKit2D), nameof(DepoisSemResultado));
         IEnumerator<MethodBase> metodos;
         try { metodos = TargetMethods().GetEnumerator(); }
         catch (System.Exception e) { Plugin.Registro.LogWarning($"[FMKitSwitcher] kit2d nao aplicado: {e.Message}"); return; }
@@ -31,7 +33,7 @@ internal static class PatchesKit2D
                 m = metodos.Current;
             }
             catch (System.Exception e) { Plugin.Registro.LogWarning($"[FMKitSwitcher] kit2d: {e.Message}"); break; }
-            try { h.Patch(m, postfix: anos); }
+            try { h.Patch(m, postfix: m is MethodInfo mi && mi.ReturnType != typeof(void) ? anos : semResultado); }
             catch (System.Exception e) { Plugin.Registro.LogWarning($"[FMKitSwitcher] kit2d: {m.DeclaringType?.Name}.{m.Name} nao vigiado ({e.Message})"); }
         }
     }
@@ -67,6 +69,8 @@ internal static class PatchesKit2D
     }
 
     private static readonly HashSet<string> vistos = [];
+
+    private static void DepoisSemResultado(MethodBase __originalMethod, object[] __args) => Depois(__originalMethod, __args, null);
 
     [HarmonyPostfix]
     private static void Depois(MethodBase __originalMethod, object[] __args, object __result)

@@ -1795,7 +1795,7 @@ namespace FMKitSwitcher
             if (zona && !noPlacar) RegistrarSolta(e, caminho, true);
             else if (!noPlacar && EZona(e, caminho)) zona = true;
             if (RegistrarEstilo(e, caminho)) coberto = true;
-            if (!coberto && e.TryCast<FMTacticsShirt>() != null) coberto = true;
+            if (RegistrarCamisa(e, caminho)) coberto = true;
             // Headers: the scoreboard, elements with the fm-scoreboard class, and a NonPhone
             // element whose path ends in ContinuePanel/BindingRoot/-.
             if (nome == "NonPhone" && caminho.EndsWith("/ContinuePanel/BindingRoot/-", StringComparison.Ordinal) || nome == "ScoreBug" || e.ClassListContains("fm-scoreboard"))
