@@ -18,11 +18,13 @@ namespace HarmonyLib
     {
         public static void PatchAll(this Harmony h, Type t) => h.CreateClassProcessor(t).Patch();
 
+#pragma warning disable CA2255 // a library initializer on purpose: it must run before any patch
         [ModuleInitializer]
         internal static void SemBinaryFormatter()
         {
             const string chave = "System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization";
             if (!AppContext.TryGetSwitch(chave, out _)) AppContext.SetSwitch(chave, false);
         }
+#pragma warning restore CA2255
     }
 }

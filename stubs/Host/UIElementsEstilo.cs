@@ -370,7 +370,9 @@ namespace UnityEngine.UIElements
 
         private void Gravar<T>(T v, [CallerMemberName] string n = null) where T : struct, IValorDeEstilo
         {
-            if (v.keyword == StyleKeyword.Null) valores.Remove(n); else valores[n] = v;
+            if (v.keyword == StyleKeyword.Null) { if (!valores.Remove(n)) return; }
+            else if (valores.TryGetValue(n, out var antes) && antes.Equals(v)) return;
+            else valores[n] = v;
             VisualElement.Mudou();
         }
 

@@ -278,7 +278,17 @@ namespace UnityEngine.UIElements
         /// <summary>The stand-in's flex layout, run over a whole tree when anything changed.</summary>
         private static class Layout
         {
+            /// <summary>Max-content sizes measured during the current pass, by element and given width.</summary>
+            private static readonly Dictionary<(VisualElement, float), Vector2> medidas = new Dictionary<(VisualElement, float), Vector2>();
+
             internal static void Arranjar(VisualElement raiz)
+            {
+                medidas.Clear();
+                try { ArranjarTudo(raiz); }
+                finally { medidas.Clear(); }
+            }
+
+            private static void ArranjarTudo(VisualElement raiz)
             {
                 int versao = Versao;
                 float w = raiz.TemEstilo<StyleLength>("width", out var lw) && lw.value.unit == LengthUnit.Pixel ? lw.value.value : Medir(raiz, float.NaN).x;
@@ -306,6 +316,14 @@ namespace UnityEngine.UIElements
 
             /// <summary>Max-content size; <paramref name="largura"/> is the width when known (NaN otherwise).</summary>
             internal static Vector2 Medir(VisualElement e, float largura)
+            {
+                if (medidas.TryGetValue((e, largura), out var feita)) return feita;
+                var m = MedirSemCache(e, largura);
+                medidas[(e, largura)] = m;
+                return m;
+            }
+
+            private static Vector2 MedirSemCache(VisualElement e, float largura)
             {
                 if (Oculto(e)) return new Vector2(0f, 0f);
                 float w = e.TemEstilo<StyleLength>("width", out var lw) && lw.value.unit == LengthUnit.Pixel ? lw.value.value : float.NaN;
