@@ -212,6 +212,8 @@ internal static class Partida
     internal static void Consultar(long teamID)
     {
         if (!consultados.Contains(teamID)) consultados.Add(teamID);
+        // o clube entra em campo: os arquivos escolhidos ja comecam a ser lidos
+        Antecipar(teamID);
     }
 
     /// <summary>Teams in the order the game first looked them up; a new list.</summary>
@@ -334,6 +336,7 @@ internal static class Partida
             v.Aplicada = null;
             v.Pendente = true;
             v.Quando = Time.unscaledTime + Assentar;
+            Antecipar(time);
         }
         return v;
     }
@@ -410,7 +413,13 @@ internal static class Partida
     {
         if (clube <= 0) return;
         if (preparados.Add(clube)) ConsultarLicencas(clube);
-        if (!Selecao.Tem(clube)) return;
+        Antecipar(clube);
+    }
+
+    // poe na fila de leitura em segundo plano os arquivos escolhidos para o clube
+    private static void Antecipar(long clube)
+    {
+        if (clube <= 0 || !Selecao.Tem(clube)) return;
         var e = Selecao.De(clube);
         foreach (var k in new[] { e.Camisa, e.Calcao, e.Meiao, e.Goleiro })
             if (k != null) Memoria.Antecipar(k.Caminho);
@@ -788,8 +797,8 @@ internal static class Partida
     internal static (List<Color32> sugestoes, IReadOnlyList<(Color, float)> costas) Sugestoes(long clube, bool gk, Texture2D tex) =>
         (new List<Color32>(), Array.Empty<(Color, float)>());
 
-    /// <summary>The crest the game shows, applied to the game's kits; nothing yet.</summary>
-    internal static void AplicarEscudoAutomatico() { }
+    /// <summary>The crest the Team News screen shows: stored once per club and its generated kits redone (InfoPartida).</summary>
+    internal static void AplicarEscudoAutomatico() => InfoPartida.AplicarEscudo();
 
     internal static void DiagnosticoCompleto()
     {
