@@ -88,6 +88,12 @@ namespace UnityEngine.UIElements
         /// </summary>
         private InlineStyleAccess folha;
         internal IStyle Folha => folha ??= new InlineStyleAccess();
+        /// <summary>
+        /// Stand-in: the style sheet level (what the game's USS classes give the element, e.g. a
+        /// club colour class); the inline style wins over it and clearing the inline value shows it
+        /// again. For the game stand-in program.
+        /// </summary>
+        public IStyle estiloDaFolha => Folha;
         internal bool TemEstilo<T>(string n, out T v) where T : struct, IValorDeEstilo
             => estilo.Tem(n, out v) || (folha != null && folha.Tem(n, out v));
         internal bool Definido(string n) => estilo.Tem<StyleLength>(n, out _) || (folha != null && folha.Tem<StyleLength>(n, out _));
