@@ -9,12 +9,18 @@
  * cleared, and then the recorded sleeve patches are painted again. Slots the factory did not
  * describe get their club and goalkeeper flag deduced from the kit colours. The match is active
  * while any registered texture array is alive, so Monitor sees it end when the game destroys them.
- * The back-number members are placeholders that keep the game's number for now.
+ * The back number: NumeroParaCamisa redraws the game's number in the colour and outline in force
+ * (Numeros' choices, else the game's colours checked against the back of the shirt), the preview
+ * gets the same number, and a number choice alone repaints the club's slots with the game's kit.
+ * F9 (DiagnosticoCompleto) writes what the match holds to kits/diagnostics and the shirt styles,
+ * painted by the game's own generic writer, to kits/style_dump.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using FM.Graphics.CharacterBuilder.AssetRegistry;
 using SI.Match;
@@ -83,6 +89,11 @@ internal static class Partida
         /// The texture last painted by Processar. Memoria owns it, so it may already be destroyed.
         /// </summary>
         public Texture2D Textura;
+        /// <summary>
+        /// The plug-in's number texture last given for the slot by NumeroParaCamisa; null while the
+        /// slot carries the game's number.
+        /// </summary>
+        public Texture2D NumeroProprio;
     }
 
     // um kit gerado que o jogo pintou (com ou sem numero): fonte das cores geradas
@@ -525,7 +536,8 @@ internal static class Partida
         var chave = Desejada(v);
         if (chave == null)
         {
-            if (v.Aplicada == null) return true; // ja esta com o kit do jogo
+            // ja esta com o kit do jogo; forcada, repinta se o numero e (ou era) do plug-in
+            if (v.Aplicada == null && !(v.Forcar && (Numeros.TemEscolha(v.Time, v.Goleiro) || v.NumeroProprio != null))) return true;
             Devolver(v);
             feitas++;
             return true;
@@ -662,7 +674,10 @@ internal static class Partida
     }
 
     // ---- fim da partida -----------------------------------------------------
-    /// <summary>Forgets slots, patches, generic setups, the game's textures and the last call.</summary>
+    /// <summary>
+    /// Forgets slots, patches, generic setups, the game's textures and the last call; destroys the
+    /// plug-in's number textures.
+    /// </summary>
     internal static void Esquecer()
     {
         vagas.Clear();
@@ -672,6 +687,9 @@ internal static class Partida
         tiposDoJogo.Clear();
         fila.Clear();
         UltimaChamada = null;
+        foreach (var t in numeros.Values) if (t != null) Object.Destroy(t);
+        numeros.Clear();
+        emVigor.Clear();
         primeira = null;
         repondo = null;
         limparIndice = -1;
@@ -775,33 +793,538 @@ internal static class Partida
         catch { return 1; }
     }
 
-    // ---- para trabalhos seguintes (numero, escudo, diagnostico) ------------------
+    // ---- numero nas costas --------------------------------------------------
     /// <summary>
-    /// Number texture to paint with this shirt; null keeps the game's number.
+    /// Where the back number sits in a 1024 kit layout, { x, y, width, height } top-down. The game
+    /// places its number with a projection mesh the plug-in cannot read; the back colours are
+    /// measured here and the preview gets its number here.
     /// </summary>
-    internal static Texture2D NumeroParaCamisa(Vaga v, long time, bool gk, Texture2D camisa, IReadOnlyList<(Color, float)> costas = null, bool gerado = false) => null;
+    private static readonly int[] RegiaoNumero = { 600, 110, 240, 220 };
+    /// <summary>Below this contrast ratio (Numeros.ContrasteNasCostas) a number reads poorly.</summary>
+    private const double Legivel = 2.5;
+    /// <summary>Side of the small copy of a kit texture its colours are measured on.</summary>
+    private const int LadoMedida = 256;
+    /// <summary>Suggestions Sugestoes offers at most (the window's outline row takes up to 5).</summary>
+    private const int MaxSugestoes = 5;
+    // numeros redesenhados pelo plug-in, pela chave "numero do jogo|cor|borda"; destruidos em Esquecer
+    private static readonly Dictionary<string, Texture2D> numeros = new();
+    // a ultima cor e borda em vigor calculadas por (clube, goleiro), para o botao da janela
+    private static readonly Dictionary<(long, bool), (Color32 Cor, Color32? Borda)> emVigor = new();
 
-    /// <summary>The preview with the back number drawn on it; null when there is none.</summary>
-    internal static Texture PreviaComNumero(int lado, long clube, bool gk, Texture2D tex) => null;
+    /// <summary>
+    /// The number texture to paint with this shirt, or null to keep the game's. A texture of the
+    /// plug-in's own is made when the club has a number choice on that tab (Numeros.TemEscolha) or
+    /// when the slot wears a chosen kit (not for the game's generated shirt, gerado): the game's
+    /// number (v.Numero) redrawn in the colour in force with the outline in force. Colour: the
+    /// manual one; else the club's game number colour for the kit type worn (CoresMemoria.Numero),
+    /// else dark or light for the chosen kit (Memoria.NumeroEscuro), else the colour of the game's
+    /// number; an automatic colour that reads poorly on the back becomes black or white. The back
+    /// colours are costas when given, else measured from camisa, else the generic slot's colour.
+    /// Outline: none or the colour chosen; automatic, only when the number reads poorly, in black
+    /// or white. Textures live until the match ends (Esquecer).
+    /// </summary>
+    internal static Texture2D NumeroParaCamisa(Vaga v, long time, bool gk, Texture2D camisa, IReadOnlyList<(Color, float)> costas = null, bool gerado = false)
+    {
+        var num = Numero(v, time, gk, camisa, costas, gerado);
+        if (v != null) v.NumeroProprio = num;
+        return num;
+    }
 
-    /// <summary>The club's slot with a number texture for the preview; null hides the colour button.</summary>
-    internal static Vaga VagaDaPrevia(long clube, bool gk) => null;
+    // o numero sem anotar na vaga (a previa usa a vaga so como molde)
+    private static Texture2D Numero(Vaga v, long time, bool gk, Texture2D camisa, IReadOnlyList<(Color, float)> costas, bool gerado)
+    {
+        try
+        {
+            var jogo = v?.Numero;
+            if (jogo == null || time <= 0) return null;
+            costas ??= camisa != null ? MedirCostas(camisa) : v.Generico ? new[] { (v.Cor, 1f) } : null;
+            var r = EmVigor(time, gk, costas, gerado, jogo);
+            if (r == null)
+            {
+                if (CorDoJogo(jogo) is Color32 dele) emVigor[(time, gk)] = (dele, null);
+                return null;
+            }
+            emVigor[(time, gk)] = r.Value;
+            return Redesenhar(jogo, r.Value.Cor, r.Value.Borda, time, gk);
+        }
+        catch (Exception e)
+        {
+            Plugin.Escrever($"partida: ERRO no numero do clube {time}: {e.Message}");
+            return null;
+        }
+    }
 
-    internal static string NomeDaPrevia(long clube, bool gk) => "";
+    // a cor e a borda em vigor; null quando nada do plug-in toca o numero (fica o do jogo)
+    private static (Color32 Cor, Color32? Borda)? EmVigor(long time, bool gk, IReadOnlyList<(Color, float)> costas, bool gerado, Texture2D jogo)
+    {
+        var manual = Numeros.Manual(time, gk);
+        var escolha = Numeros.Borda(time, gk);
+        bool kitProprio = !gerado && KitEscolhido(time, gk);
+        if (manual == null && escolha == null && !kitProprio) return null;
+        Color32 cor;
+        if (manual != null) cor = manual.Value;
+        else
+        {
+            var tipo = Memoria.TipoEscolhido(time, gk);
+            if (tipo is not ("home" or "away" or "third")) tipo = TipoUsado(time);
+            var doJogo = tipo != null ? CoresMemoria.Numero(time, tipo, gk) : null;
+            bool escuro = false, tem = false;
+            if (doJogo == null && kitProprio) escuro = Memoria.NumeroEscuro(time, gk, out tem);
+            if (doJogo != null) cor = doJogo.Numero;
+            else if (tem) cor = escuro ? Numeros.Paleta[1].Cor : Numeros.Paleta[0].Cor;
+            else cor = CorDoJogo(jogo) ?? MaisLegivel(costas);
+            cor.a = 255;
+            // conferida contra as costas: ilegivel vira preto ou branco
+            if (Numeros.ContrasteNasCostas(cor, costas) < Legivel) cor = MaisLegivel(costas);
+        }
+        Color32? borda = null;
+        if (escolha != null) borda = escolha.Value.Sem ? null : escolha.Value.Cor;
+        else if (Numeros.ContrasteNasCostas(cor, costas) < Legivel)
+        {
+            // borda automatica: so quando o numero nao se destaca, na cor que mais se destaca nas costas
+            var b = MaisLegivel(costas);
+            borda = MesmaCor(b, cor) ? (MesmaCor(b, Numeros.Paleta[0].Cor) ? Numeros.Paleta[1].Cor : Numeros.Paleta[0].Cor) : b;
+        }
+        return (cor, borda);
+    }
 
-    internal static Color32? CorDoNumero(long clube, bool gk) => null;
+    // o clube veste um kit escolhido nesse papel (camisa para a linha, goleiro para o goleiro)
+    private static bool KitEscolhido(long clube, bool gk)
+    {
+        if (!Selecao.Tem(clube)) return false;
+        var e = Selecao.De(clube);
+        return (gk ? e.Goleiro : e.Camisa) != null;
+    }
 
-    internal static Color32? BordaDoNumero(long clube, bool gk) => null;
+    // branco ou preto, o que tiver mais contraste com as costas (empate: branco)
+    private static Color32 MaisLegivel(IReadOnlyList<(Color, float)> costas)
+    {
+        var branco = Numeros.Paleta[0].Cor;
+        var preto = Numeros.Paleta[1].Cor;
+        return Numeros.ContrasteNasCostas(preto, costas) > Numeros.ContrasteNasCostas(branco, costas) ? preto : branco;
+    }
 
-    /// <summary>Kit colours offered for the number, and the back colours measured from tex.</summary>
-    internal static (List<Color32> sugestoes, IReadOnlyList<(Color, float)> costas) Sugestoes(long clube, bool gk, Texture2D tex) =>
-        (new List<Color32>(), Array.Empty<(Color, float)>());
+    private static bool MesmaCor(Color32 a, Color32 b) => a.r == b.r && a.g == b.g && a.b == b.b;
+
+    /// <summary>
+    /// The game's number redrawn: its alpha is the shape, filled with cor; with an outline, the
+    /// shape grown by about a fortieth of the texture's side is filled with borda underneath.
+    /// Made once per game number, colour and outline.
+    /// </summary>
+    private static Texture2D Redesenhar(Texture2D jogo, Color32 cor, Color32? borda, long time, bool gk)
+    {
+        var chave = $"{jogo.Pointer}|{Numeros.Hex(cor)}|{(borda != null ? Numeros.Hex(borda.Value) : "-")}";
+        if (numeros.TryGetValue(chave, out var feito) && feito != null) return feito;
+        int w = Math.Max(1, jogo.width), h = Math.Max(1, jogo.height);
+        var px = Ler(jogo, w, h);
+        if (px == null) return null;
+        var forma = new byte[w * h];
+        for (int i = 0; i < forma.Length; i++) forma[i] = px[i].a;
+        var fora = borda != null ? Dilatar(forma, w, h, Math.Max(1, Math.Min(w, h) / 40)) : forma;
+        var b = borda ?? cor;
+        for (int i = 0; i < px.Length; i++)
+        {
+            int a = forma[i], o = Math.Max(a, (int)fora[i]);
+            // o numero por cima da borda: a cor visivel mistura as duas pela cobertura de cada uma
+            px[i] = o == 0 ? new Color32(cor.r, cor.g, cor.b, 0) : new Color32(
+                (byte)((cor.r * a + b.r * (o - a)) / o), (byte)((cor.g * a + b.g * (o - a)) / o), (byte)((cor.b * a + b.b * (o - a)) / o), (byte)o);
+        }
+        var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = $"FMKitSwitcher {jogo.name} {Numeros.Hex(cor)}" };
+        t.SetPixels32(px);
+        t.Apply(false);
+        numeros[chave] = t;
+        Plugin.Escrever($"partida: numero {jogo.name} do clube {time} {(gk ? "gk" : "linha")} em {Numeros.Hex(cor)}, borda {(borda != null ? Numeros.Hex(borda.Value) : "nenhuma")}");
+        return t;
+    }
+
+    // a forma crescida r pixels (maximo numa janela quadrada, em duas passadas)
+    private static byte[] Dilatar(byte[] a, int w, int h, int r)
+    {
+        var meio = new byte[a.Length];
+        var fim = new byte[a.Length];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+            {
+                byte m = 0;
+                for (int i = Math.Max(0, x - r); i <= Math.Min(w - 1, x + r); i++) m = Math.Max(m, a[y * w + i]);
+                meio[y * w + x] = m;
+            }
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+            {
+                byte m = 0;
+                for (int j = Math.Max(0, y - r); j <= Math.Min(h - 1, y + r); j++) m = Math.Max(m, meio[j * w + x]);
+                fim[y * w + x] = m;
+            }
+        return fim;
+    }
+
+    // a cor do numero do jogo: a media dos pixels quase opacos; null quando nao da para ler
+    private static Color32? CorDoJogo(Texture2D jogo)
+    {
+        var px = Ler(jogo, Math.Min(64, Math.Max(1, jogo.width)), Math.Min(64, Math.Max(1, jogo.height)));
+        if (px == null) return null;
+        long r = 0, g = 0, b = 0, n = 0;
+        foreach (var p in px)
+            if (p.a >= 200) { r += p.r; g += p.g; b += p.b; n++; }
+        return n == 0 ? null : new Color32((byte)(r / n), (byte)(g / n), (byte)(b / n), 255);
+    }
+
+    // as cores das costas onde fica o numero, com a parte de cada uma
+    private static List<(Color, float)> MedirCostas(Texture tex)
+    {
+        var px = Ler(tex, LadoMedida, LadoMedida);
+        return px == null ? new List<(Color, float)>() : Familias(px, LadoMedida, LadoMedida, (x, y) => Dentro(RegiaoNumero, x, y));
+    }
+
+    private static bool Dentro(int[] r, int x, int y) => x >= r[0] && x < r[0] + r[2] && y >= r[1] && y < r[1] + r[3];
+
+    /// <summary>
+    /// Colour families of the opaque pixels where conta(x, y) holds (x, y in the 1024 layout,
+    /// top-down): 16 tones a channel, each family's average colour and its share, largest first,
+    /// families under 4% left out, at most 6.
+    /// </summary>
+    private static List<(Color, float)> Familias(Color32[] px, int w, int h, Func<int, int, bool> conta)
+    {
+        var d = new Dictionary<int, (long R, long G, long B, int N)>();
+        int total = 0;
+        for (int y = 0; y < h; y++)
+        {
+            int yc = (h - 1 - y) * 1024 / h;
+            for (int x = 0; x < w; x++)
+            {
+                var p = px[y * w + x];
+                if (p.a < 128 || !conta(x * 1024 / w, yc)) continue;
+                int f = (p.r >> 4) << 8 | (p.g >> 4) << 4 | p.b >> 4;
+                d.TryGetValue(f, out var s);
+                d[f] = (s.R + p.r, s.G + p.g, s.B + p.b, s.N + 1);
+                total++;
+            }
+        }
+        if (total == 0) return new List<(Color, float)>();
+        return d.Values.OrderByDescending(s => s.N).Where(s => s.N >= total * 0.04f).Take(6)
+            .Select(s => ((Color)new Color32((byte)(s.R / s.N), (byte)(s.G / s.N), (byte)(s.B / s.N), 255), s.N / (float)total)).ToList();
+    }
+
+    // os pixels de qualquer textura (ou de uma fatia de array) em w x h, lidos de volta pela GPU
+    private static Color32[] Ler(Texture src, int w, int h, int fatia = -1)
+    {
+        RenderTexture rt = null;
+        Texture2D t = null;
+        var anterior = RenderTexture.active;
+        try
+        {
+            rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
+            if (fatia >= 0) Graphics.Blit(src, rt, fatia, 0);
+            else Graphics.Blit(src, rt);
+            RenderTexture.active = rt;
+            t = new Texture2D(w, h, TextureFormat.RGBA32, false);
+            t.ReadPixels(new Rect(0, 0, w, h), 0, 0, false);
+            return t.GetPixels32();
+        }
+        catch (Exception e)
+        {
+            Plugin.Escrever($"partida: nao consegui ler {src?.name}: {e.Message}");
+            return null;
+        }
+        finally
+        {
+            RenderTexture.active = anterior;
+            if (rt != null) RenderTexture.ReleaseTemporary(rt);
+            if (t != null) Object.Destroy(t);
+        }
+    }
+
+    /// <summary>
+    /// The preview texture with the back number of the club's preview slot drawn in RegiaoNumero:
+    /// the plug-in's number when NumeroParaCamisa makes one for this texture, else the game's. One
+    /// texture per side, reused while the size holds; LiberarPrevia destroys them. Null when the
+    /// club has no slot with a number (the window then shows the plain texture).
+    /// </summary>
+    internal static Texture PreviaComNumero(int lado, long clube, bool gk, Texture2D tex)
+    {
+        if (lado < 0 || lado >= previas.Length || tex == null) return null;
+        var v = VagaDaPrevia(clube, gk);
+        if (v == null) return null;
+        try
+        {
+            var num = Numero(v, clube, gk, tex, null, false) ?? v.Numero;
+            int w = Math.Max(1, tex.width), h = Math.Max(1, tex.height);
+            var px = Ler(tex, w, h);
+            int x0 = RegiaoNumero[0] * w / 1024, rw = Math.Max(1, RegiaoNumero[2] * w / 1024);
+            int rh = Math.Max(1, RegiaoNumero[3] * h / 1024), y0 = h - RegiaoNumero[1] * h / 1024 - rh;
+            var n = Ler(num, rw, rh);
+            if (px == null || n == null) return null;
+            for (int j = 0; j < rh; j++)
+                for (int i = 0; i < rw; i++)
+                {
+                    int x = x0 + i, y = y0 + j;
+                    if (x < 0 || x >= w || y < 0 || y >= h) continue;
+                    var s = n[j * rw + i];
+                    ref var d = ref px[y * w + x];
+                    int a = s.a, na = 255 - a;
+                    d = new Color32((byte)((s.r * a + d.r * na) / 255), (byte)((s.g * a + d.g * na) / 255), (byte)((s.b * a + d.b * na) / 255), Math.Max(s.a, d.a));
+                }
+            var p = previas[lado] as Texture2D;
+            if (p == null || p.width != w || p.height != h)
+            {
+                if (previas[lado] != null) Object.Destroy(previas[lado]);
+                previas[lado] = p = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = $"FMKitSwitcher previa com numero {lado}" };
+            }
+            p.SetPixels32(px);
+            p.Apply(true);
+            return p;
+        }
+        catch (Exception e)
+        {
+            Plugin.Escrever($"partida: ERRO na previa com numero do clube {clube}: {e.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The club's slot with a game number for the preview on that tab: an exact one first, then
+    /// the lowest index; null when there is none, which hides the window's colour button.
+    /// </summary>
+    internal static Vaga VagaDaPrevia(long clube, bool gk)
+    {
+        Vaga achada = null;
+        foreach (var v in vagas.Values)
+        {
+            if (v.Time != clube || v.Goleiro != gk || v.Arr == null || v.Numero == null) continue;
+            if (achada == null || (v.Exato && !achada.Exato) || (v.Exato == achada.Exato && v.Indice < achada.Indice)) achada = v;
+        }
+        return achada;
+    }
+
+    /// <summary>The number colour and outline in force, named for the window's tip; "" without a slot.</summary>
+    internal static string NomeDaPrevia(long clube, bool gk)
+    {
+        if (VagaDaPrevia(clube, gk) == null || CorDoNumero(clube, gk) is not Color32 cor) return "";
+        static string Nome(Color32 c)
+        {
+            foreach (var (nome, p) in Numeros.Paleta)
+                if (MesmaCor(p, c)) return Textos.NomeCor(nome) + " " + Numeros.Hex(c);
+            return Numeros.Hex(c);
+        }
+        var b = BordaDoNumero(clube, gk);
+        return Nome(cor) + (b != null ? " · " + Textos.Borda + " " + Nome(b.Value) : "");
+    }
+
+    /// <summary>
+    /// The number colour in force: the manual one, else the last one worked out for the club's
+    /// number or preview, else the colour of the game's number on the preview slot.
+    /// </summary>
+    internal static Color32? CorDoNumero(long clube, bool gk)
+    {
+        if (Numeros.Manual(clube, gk) is Color32 m) return m;
+        if (emVigor.TryGetValue((clube, gk), out var ev)) return ev.Cor;
+        var v = VagaDaPrevia(clube, gk);
+        return v != null ? CorDoJogo(v.Numero) : null;
+    }
+
+    /// <summary>The outline in force: the chosen colour, none, or the last automatic one; null for none.</summary>
+    internal static Color32? BordaDoNumero(long clube, bool gk)
+    {
+        if (Numeros.Borda(clube, gk) is { } b) return b.Sem ? null : b.Cor;
+        return emVigor.TryGetValue((clube, gk), out var ev) ? ev.Borda : null;
+    }
+
+    /// <summary>
+    /// Colours offered for the number: the club's game number colour and outline for the type
+    /// worn, then the kit's colours (measured on the shirt of tex, else the preview slot's generic
+    /// setup, else the colours worn), each snapped to a palette colour it nearly matches, without
+    /// repeats, at most MaxSugestoes. Also the back colours measured from tex (from the generic
+    /// slot's colour when tex is null), for the window's contrast warning.
+    /// </summary>
+    internal static (List<Color32> sugestoes, IReadOnlyList<(Color, float)> costas) Sugestoes(long clube, bool gk, Texture2D tex)
+    {
+        var r = new List<Color32>();
+        IReadOnlyList<(Color, float)> costas = Array.Empty<(Color, float)>();
+        static bool Perto(Color32 a, Color32 b) => Math.Abs(a.r - b.r) + Math.Abs(a.g - b.g) + Math.Abs(a.b - b.b) <= 24;
+        void Por(Color32 c)
+        {
+            c.a = 255;
+            foreach (var (_, p) in Numeros.Paleta)
+                if (Perto(p, c)) { c = p; break; }
+            if (r.Count < MaxSugestoes && !r.Any(o => Perto(o, c))) r.Add(c);
+        }
+        try
+        {
+            var tipo = Memoria.TipoEscolhido(clube, gk);
+            if (tipo is not ("home" or "away" or "third")) tipo = TipoUsado(clube);
+            var doJogo = tipo != null ? CoresMemoria.Numero(clube, tipo, gk) : null;
+            if (doJogo != null) { Por(doJogo.Numero); Por(doJogo.Contorno); }
+            var px = tex != null ? Ler(tex, LadoMedida, LadoMedida) : null;
+            if (px != null)
+            {
+                costas = Familias(px, LadoMedida, LadoMedida, (x, y) => Dentro(RegiaoNumero, x, y));
+                // a camisa: tudo menos calcao e meiao
+                foreach (var (c, _) in Familias(px, LadoMedida, LadoMedida, (x, y) => !Memoria.RegiaoCalcao.Concat(Memoria.RegiaoMeiao).Any(q => Dentro(q, x, y))))
+                    Por(c);
+            }
+            else
+            {
+                var v = VagaDaPrevia(clube, gk);
+                if (v != null && v.Generico && (object)v.Setup != null)
+                {
+                    costas = new[] { (v.Cor, 1f) };
+                    Por(v.Setup.shirtBackgroundColor);
+                    Por(v.Setup.shirtForegroundColor);
+                    Por(v.Setup.shirtOutlineColor);
+                }
+                else if (!gk && CorVestida(clube, out var p, out var s)) { Por(p); Por(s); }
+            }
+        }
+        catch (Exception e) { Plugin.Escrever($"partida: ERRO nas sugestoes de cor do clube {clube}: {e.Message}"); }
+        return (r, costas);
+    }
 
     /// <summary>The crest the Team News screen shows: stored once per club and its generated kits redone (InfoPartida).</summary>
     internal static void AplicarEscudoAutomatico() => InfoPartida.AplicarEscudo();
 
+    // ---- diagnostico (F9) ---------------------------------------------------
+    /// <summary>Shirt styles the style dump paints: style_01..style_58, the masks patterns/ reads.</summary>
+    private const int Estilos = 58;
+
+    /// <summary>
+    /// F9: writes what the match holds (lookups, factory summary, clubs with their kit types,
+    /// choices, number colours and the game's kit data, slots with their setups, generated kits,
+    /// patches, known colours, the last generic call) to kits/diagnostics/match_*.txt, the raw kit
+    /// data to kits/kit_data.txt (DadosKits.SalvarBrutos) and, through the game's generic writer
+    /// driven from UltimaChamada, every shirt style to kits/style_dump/style_NN.png.
+    /// </summary>
     internal static void DiagnosticoCompleto()
     {
-        Plugin.Escrever($"diagnostico completo ainda nao disponivel ({vagas.Count} vaga(s), times: {string.Join(", ", Times())})");
+        var pasta = Path.Combine(Plugin.Pasta, "diagnostics");
+        Directory.CreateDirectory(pasta);
+        var arq = Path.Combine(pasta, $"match_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
+        var sb = new StringBuilder();
+        string H(Color c) => Numeros.Hex(c);
+        void Secao(string titulo, Action a)
+        {
+            sb.AppendLine().AppendLine("== " + titulo);
+            try { a(); }
+            catch (Exception e) { sb.AppendLine("ERRO: " + e.Message); }
+        }
+        var times = Times();
+        sb.AppendLine($"FMKitSwitcher: diagnostico da partida {DateTime.Now:yyyy-MM-dd HH:mm:ss}; ativa={Ativa}; {vagas.Count} vaga(s); clubes: {string.Join(", ", times)}");
+        Secao("consultas", () =>
+        {
+            sb.AppendLine($"ultimo time {UltimoTime}, ultimo goleiro {UltimoGoleiro}, sem licenca {semLicenca}, ordem: {string.Join(", ", consultados)}");
+            sb.AppendLine("tipos consultados: " + string.Join(", ", TipoConsultado.Select(kv => $"{kv.Key}={kv.Value}")));
+            sb.AppendLine("kits licenciados do jogo: " + string.Join(", ", licencas.Select(k => $"{k.Item1} {k.Item3}{(k.Item2 ? " gk" : "")}")));
+            sb.AppendLine("texturas licenciadas vistas: " + string.Join(", ", licenciadas.Where(kv => kv.Value != null).Select(kv => $"{kv.Key.Item1} {kv.Key.Item3}{(kv.Key.Item2 ? " gk" : "")}='{kv.Value.name}'")));
+        });
+        Secao("fabrica", () =>
+        {
+            sb.AppendLine($"{Fabrica.Resumo}; lados: casa {Fabrica.Clube(0)}, fora {Fabrica.Clube(1)}");
+            sb.AppendLine("tipos da fabrica: " + string.Join(", ", tiposDoJogo.Select(kv => $"{kv.Key}={kv.Value}")));
+        });
+        foreach (var t in times)
+            Secao($"clube {t}", () =>
+            {
+                var e = Selecao.Tem(t) ? Selecao.De(t) : null;
+                sb.AppendLine($"tipo vestido: {TipoUsado(t) ?? "?"}; escolha: {(e == null ? "nenhuma" : $"camisa={e.Camisa?.Relativo ?? "-"} calcao={e.Calcao?.Relativo ?? "-"} meiao={e.Meiao?.Relativo ?? "-"} goleiro={e.Goleiro?.Relativo ?? "-"}")}");
+                if (CorVestida(t, out var p, out var s)) sb.AppendLine($"cores vestidas: {H(p)} {H(s)}");
+                foreach (var gk in new[] { false, true })
+                {
+                    var m = Numeros.Manual(t, gk);
+                    var b = Numeros.Borda(t, gk);
+                    var c = CorDoNumero(t, gk);
+                    var bv = BordaDoNumero(t, gk);
+                    sb.AppendLine($"numero {(gk ? "goleiro" : "linha")}: escolha {(m != null ? Numeros.Hex(m.Value) : "automatica")}, borda {(b == null ? "automatica" : b.Value.Sem ? "sem" : Numeros.Hex(b.Value.Cor))}; em vigor {(c != null ? Numeros.Hex(c.Value) : "?")} borda {(bv != null ? Numeros.Hex(bv.Value) : "nenhuma")}");
+                    foreach (var tipo in new[] { "home", "away", "third" })
+                        if (CoresMemoria.Numero(t, tipo, gk) is { } n)
+                            sb.AppendLine($"  numero do jogo {tipo}{(gk ? " gk" : "")}: {Numeros.Hex(n.Numero)} contorno {Numeros.Hex(n.Contorno)}{(n.TemTexto ? " texto " + Numeros.Hex(n.Texto) : "")}");
+                    foreach (var k in DadosKits.KitsDe(t, gk))
+                        sb.AppendLine($"  kit do jogo {k.Tipo}{(gk ? " gk" : "")}: estilos {k.Camisa}/{k.Calcao}/{k.Meiao} camisa {Numeros.Hex(k.CamisaFundo)}|{Numeros.Hex(k.CamisaDetalhe)}|{Numeros.Hex(k.CamisaContorno)} calcao {Numeros.Hex(k.CalcaoFundo)}|{Numeros.Hex(k.CalcaoDetalhe)} meiao {Numeros.Hex(k.MeiaoFundo)}|{Numeros.Hex(k.MeiaoDetalhe)}");
+                }
+            });
+        Secao("vagas", () =>
+        {
+            foreach (var v in vagas.Values.OrderBy(v => v.Arr != null ? v.Arr.name : "").ThenBy(v => v.Indice))
+            {
+                geradas.TryGetValue(v.Arr != null ? (v.Arr.Pointer, v.Indice) : default, out var g);
+                patches.TryGetValue(v.Arr != null ? (v.Arr.Pointer, v.Indice) : default, out var m);
+                sb.AppendLine($"vaga {v.Indice} [{(v.Arr != null ? v.Arr.name : "destruida")}] clube {v.Time} {(v.Goleiro ? "gk" : "linha")} {(v.Exato ? "exata" : "deduzida")} {(v.Generico ? "gerada" : "licenciada '" + (v.Licenciada != null ? v.Licenciada.name : "?") + "'")} tipo {v.TipoKit ?? "?"} cor {H(v.Cor)} numero {v.NomeNumero ?? "-"} veste {v.Aplicada ?? "o kit do jogo"}{(v.Pendente ? " (pendente)" : "")} patches {m?.Lista.Count ?? 0}");
+                if (g != null) sb.AppendLine("  setup: " + g.Texto);
+            }
+            foreach (var kv in geradas.Where(kv => !vagas.ContainsKey(kv.Key)))
+                sb.AppendLine($"gerado sem numero {kv.Key.Item2} [{(kv.Value.Arr != null ? kv.Value.Arr.name : "destruido")}] clube {kv.Value.Time}: {kv.Value.Texto}");
+        });
+        Secao("cores conhecidas", () =>
+        {
+            foreach (var t in times)
+                foreach (var (nome, cor) in CoresMemoria.Conhecidas(t)) sb.AppendLine($"{H(cor)} {nome}");
+            foreach (var (nome, cor) in CoresGeradas()) sb.AppendLine($"{H(cor)} {nome}");
+        });
+        Secao("ultima chamada do escritor generico", () =>
+        {
+            if (UltimaChamada is not { Length: > 6 } u) { sb.AppendLine("nenhuma"); return; }
+            sb.AppendLine($"array {(u[3] is Texture2DArray a && a != null ? a.name : "?")} indice {u[4]} numero {(u[5] is Texture2D n && n != null ? n.name : "-")}");
+        });
+        File.WriteAllText(arq, sb.ToString());
+        Plugin.Escrever($"diagnostico: {vagas.Count} vaga(s) de {times.Count} clube(s) em {arq}");
+        DadosKits.SalvarBrutos();
+        DumparEstilos();
+    }
+
+    /// <summary>
+    /// Paints each shirt style with the game's generic writer, with UltimaChamada's registry and
+    /// descriptor, into a texture array of its own (the match slots are left alone), as a mask:
+    /// background black, detail green, outline blue on shirt, shorts and socks; each is saved as
+    /// kits/style_dump/style_NN.png. DumpEmCurso is set around the calls, so the hook takes no
+    /// factory record and keeps UltimaChamada; no number texture is passed, so no slot is made.
+    /// </summary>
+    private static void DumparEstilos()
+    {
+        if (UltimaChamada is not { Length: > 6 } u || u[0] is not KitBuilderRegistry reg || u[2] is not RenderTextureDescriptor desc)
+        {
+            Plugin.Escrever("diagnostico: o jogo nao pintou kit gerado nesta partida; estilos nao salvos");
+            return;
+        }
+        int w = desc.width > 0 ? desc.width : 1024, h = desc.height > 0 ? desc.height : 1024;
+        var pasta = Path.Combine(Plugin.Pasta, "style_dump");
+        Directory.CreateDirectory(pasta);
+        var cron = System.Diagnostics.Stopwatch.StartNew();
+        var arr = new Texture2DArray(w, h, 1, TextureFormat.RGBA32, false, false) { name = "FMKitSwitcher style dump" };
+        var antes = repondo;
+        repondo = new Vaga { Arr = arr, Indice = 0, Time = TimeDaVagaGerada };
+        int feitos = 0;
+        Color fundo = Color.black, detalhe = Color.green, contorno = Color.blue;
+        try
+        {
+            for (int e = 1; e <= Estilos; e++)
+            {
+                var s = new PlayerKitSetup
+                {
+                    shirtStyle = e, shirtBackgroundColor = fundo, shirtForegroundColor = detalhe, shirtOutlineColor = contorno,
+                    shortsStyle = e, shortsBackgroundColor = fundo, shortsForegroundColor = detalhe,
+                    socksStyle = e, socksBackgroundColor = fundo, socksForegroundColor = detalhe,
+                };
+                var en = KitMaterials.ApplyGenericKitToTextureArray(s, reg, desc, arr, 0, null, null);
+                for (int i = 0; i <= 1000; i++) if (en == null || !en.MoveNext()) break;
+                var px = Ler(arr, w, h, 0);
+                if (px == null) continue;
+                var t = new Texture2D(w, h, TextureFormat.RGBA32, false);
+                try
+                {
+                    t.SetPixels32(px);
+                    t.Apply(false);
+                    File.WriteAllBytes(Path.Combine(pasta, $"style_{e:00}.png"), ImageConversion.EncodeToPNG(t));
+                    feitos++;
+                }
+                finally { Object.Destroy(t); }
+            }
+        }
+        catch (Exception ex) { Plugin.Escrever("diagnostico: ERRO nos estilos: " + ex.Message); }
+        finally
+        {
+            repondo = antes;
+            geradas.Remove((arr.Pointer, 0));
+            Object.Destroy(arr);
+        }
+        Plugin.Escrever($"diagnostico: {feitos} estilo(s) de camisa em {pasta} ({cron.ElapsedMilliseconds} ms)");
     }
 }
