@@ -19,18 +19,22 @@ public static class Apoio
     }
 
     /// <summary>Starts Jogo on the folder, types the commands (then sair) and returns its output.</summary>
-    public static string Rodar(string pasta, params string[] comandos)
+    public static string Rodar(string pasta, params string[] comandos) => RodarCom(null, pasta, comandos);
+
+    /// <summary>Rodar with the update address (FMKITSWITCHER_UPDATE_BASE) in the program's environment.</summary>
+    public static string RodarCom(string enderecoAtualizacao, string pasta, params string[] comandos)
     {
         var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Jogo.dll")}\" \"{pasta}\"")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         };
+        if (enderecoAtualizacao != null) psi.Environment["FMKITSWITCHER_UPDATE_BASE"] = enderecoAtualizacao;
         using var p = Process.Start(psi);
         var erro = p.StandardError.ReadToEndAsync();
+        var saida = p.StandardOutput.ReadToEndAsync();
         foreach (var c in comandos) p.StandardInput.WriteLine(c);
         p.StandardInput.WriteLine("sair");
         p.StandardInput.Close();
-        var saida = p.StandardOutput.ReadToEndAsync();
         if (!p.WaitForExit(120_000)) { p.Kill(true); throw new TimeoutException("Jogo nao terminou"); }
         return saida.Result + erro.Result;
     }
