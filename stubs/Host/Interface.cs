@@ -124,11 +124,22 @@ namespace Hospedeiro
         /// <summary>
         /// The first visible element (display not None up the chain), depth first, whose name is
         /// <paramref name="nome"/>; when none has that name, the first visible text element whose
-        /// text (rich-text tags stripped) is <paramref name="nome"/>.
+        /// text (rich-text tags stripped) is <paramref name="nome"/>; for "#RRGGBB" or "#RRGGBB/n", the
+        /// first (or n-th) visible element with that background colour, such as a palette dot.
         /// </summary>
         public static VisualElement Achar(string nome)
-            => Achar(e => e.name == nome)
-            ?? Achar(e => e is TextElement t && !string.IsNullOrEmpty(nome) && Marcas.Replace(t.text, "").Trim() == nome);
+        {
+            var achado = Achar(e => e.name == nome)
+                ?? Achar(e => e is TextElement t && !string.IsNullOrEmpty(nome) && Marcas.Replace(t.text, "").Trim() == nome);
+            if (achado != null || nome == null || !nome.StartsWith("#")) return achado;
+            var partes = nome.Split('/');
+            int n = partes.Length > 1 ? int.Parse(partes[1]) : 1;
+            return Achar(e =>
+            {
+                UnityEngine.Color32 c = e.resolvedStyle.backgroundColor;
+                return c.a > 0 && $"#{c.r:X2}{c.g:X2}{c.b:X2}".Equals(partes[0], StringComparison.OrdinalIgnoreCase) && --n == 0;
+            });
+        }
 
         /// <summary>The first visible element, depth first over every document's panel, that passes the test.</summary>
         public static VisualElement Achar(Func<VisualElement, bool> criterio)
