@@ -238,16 +238,16 @@ internal static class Boneco3D
 
         m.Raiz = Objeto("FMKitSwitcher corpo " + System.IO.Path.GetFileName(m.Arquivo));
         m.Objetos.Add(m.Raiz);
-        var materiais = new Dictionary<Texture2D, Material>();
+        var materiais = new Dictionary<(Texture2D, bool), Material>();
         foreach (var parte in l.Partes)
         {
             Material mat;
             if (parte.Kit) mat = matKit;
-            else if (!materiais.TryGetValue(parte.Textura, out mat))
+            else if (!materiais.TryGetValue((parte.Textura, parte.Recorte), out mat))
             {
                 mat = NovoMaterial(parte.Recorte ? shaderRecorte : shaderOpaco, "FMKitSwitcher corpo " + parte.Png, parte.Recorte);
                 mat.mainTexture = parte.Textura;
-                materiais[parte.Textura] = mat;
+                materiais[(parte.Textura, parte.Recorte)] = mat;
                 m.Objetos.Add(mat);
             }
             var go = Objeto("FMKitSwitcher corpo " + parte.Nome);

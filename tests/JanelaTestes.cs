@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using FMKitSwitcher;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>The Team News screen and the kit picker window, as a player reaches them from the start command.</summary>
+public class JanelaProgramaTestes
+{
+    /// <summary>A solid square PNG at the path (folders made).</summary>
+    internal static string Png(string caminho, byte r, byte g, byte b, int lado = 16)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(caminho));
+        var px = new byte[lado * lado * 4];
+        for (int i = 0; i < px.Length; i += 4) { px[i] = r; px[i + 1] = g; px[i + 2] = b; px[i + 3] = 255; }
+        using var f = File.Create(caminho);
+        new StbImageWriteSharp.ImageWriter().WritePng(px, lado, lado, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
+        return caminho;
+    }
+
+    /// <summary>The colour most pixels of a PNG have.</summary>
+    internal static (byte, byte, byte) Cor(string png)
+    {
+        var im = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(png), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+        return Enumerable.Range(0, im.Width * im.Height).Select(i => (im.Data[i * 4], im.Data[i * 4 + 1], im.Data[i * 4 + 2]))
+            .GroupBy(c => c).OrderByDescending(g => g.Count()).First().Key;
+    }
+
+    /// <summary>A plug-in folder naming a Kits folder: Alpha (101) home red, away blue, third, alt 2, two goalkeeper kits; Beta (202) home, third.</summary>
+    internal static string PastaComKits()
+    {
+        var pasta = Apoio.PastaNova();
+        var k = Path.Combine(Apoio.PastaNova(), "Kits");
+        foreach (var (rel, r, g, b) in new[] { ("3D/England/Alpha (101)/101_home_3d", 255, 0, 0), ("3D/England/Alpha (101)/101_away_3d", 0, 0, 255),
+            ("3D/England/Alpha (101)/101_third_3d", 0, 0, 0), ("Alt/3D/101_2", 128, 128, 128), ("GK/England/Alpha (101)/101_gk_home_3d", 255, 128, 0),
+            ("GK/England/Alpha (101)/101_gk_away_3d", 0, 128, 255), ("3D/England/Beta (202)/202_home_3d", 0, 255, 0), ("3D/England/Beta (202)/202_third_3d", 255, 255, 0) })
+            Png(Path.Combine(k, rel + ".png"), (byte)r, (byte)g, (byte)b);
+        File.WriteAllText(Path.Combine(pasta, "config.txt"), k + "\n");
+        return pasta;
+    }
+
+    [Fact]
+    public void ConfirmarNaJanelaGravaASelecaoEVesteAVagaDaCasa()
+    {
+        var pasta = PastaComKits();
+        var vaga = Path.Combine(pasta, "vaga0.png");
+
+        var saida = Apoio.Rodar(pasta, "partida 101:Alpha 202:Beta 5:Premier_Cup tamanho=64", "quadros 400", "tela",
+            "clicar fmkitswitcher-menu", "tela", "tecla RightArrow", "tecla Enter", "quadros 60", "salvar vaga 0 " + vaga);
+
+        Assert.Contains("VisualElement #fmkitswitcher-menu", saida);
+        Assert.Contains("menu montado para o clube 101", saida);
+        var janela = saida[saida.IndexOf("janela aberta (Alpha x Beta)")..];
+        foreach (var texto in new[] { "\"ALPHA\"", "\"BETA\"", "\"PREMIER CUP\"" }) Assert.Contains(texto, janela);
+        Assert.Equal(4, Regex.Matches(janela[..janela.IndexOf("UIDocument MatchScreen")], "\"Alpha Ground\"|\"Matchday 1\"").Count); // screen and window
+        var fora = @"[^|]*/101_away_3d\.png";
+        Assert.Matches($@"^101\|{fora}\|{fora}\|{fora}\|\s*$", File.ReadAllText(Path.Combine(pasta, "kits", "selection.txt")));
+        Assert.Equal(((byte)0, (byte)0, (byte)255), Cor(vaga));
+        // The crest on screen is stored once a club and the game's generated kits (Beta's goalkeeper) are redone with it.
+        Assert.Single(Regex.Matches(saida, @"escudo do clube 202 \(Beta\) lido da tela"));
+        var gerados = Regex.Matches(saida, @"kit do jogo gerado .*clube=202 .*escudo=(\w+)").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal("tela", gerados.Last());
+        if (gerados[0] != "tela") Assert.Contains("kit(s) do jogo refeito(s) com o escudo (jogo://202/)", saida);
+    }
+
+    [Fact]
+    public void SetasDeCadaLadoETabPercorremAsListasDoCatalogo()
+    {
+        var pasta = PastaComKits();
+
+        var saida = Apoio.Rodar(pasta, "partida 101:Alpha 202:Beta tamanho=64", "quadros 100", "clicar fmkitswitcher-menu",
+            "tecla LeftArrow", "esperar 0.5", "tecla RightArrow", "esperar 0.5", "tecla RightArrow", "esperar 0.5",
+            "tecla D", "esperar 0.5", "tecla Tab", "tecla RightArrow", "esperar 0.5");
+
+        // Alpha starts on home: left wraps to the last (alt), right walks home, away; Beta (away side,
+        // no away kit) starts on home and D gives third; on the goalkeepers tab, the goalkeeper list.
+        var passos = Regex.Matches(saida, @"partida: vaga \d clube (\d+) (?:linha|gk) \(gerada\) <- (?:linha|gk)\|([^|\r\n]+)")
+            .Select(m => m.Groups[1].Value + " " + Path.GetFileName(m.Groups[2].Value)).ToArray();
+        Assert.Equal(new[] { "101 101_2.png", "101 101_home_3d.png", "101 101_away_3d.png", "202 202_third_3d.png", "101 101_gk_away_3d.png" }, passos);
+    }
+}
+
+[Collection("plugin")]
+public class JanelaTestes
+{
+    /// <summary>A catalogue with Alpha (101), Beta (202) and Gamma (303), home and away each; Partida and the match sides forgotten.</summary>
+    static void Catalogo3Clubes()
+    {
+        var plugin = Apoio.PastaNova();
+        var k = Path.Combine(Apoio.PastaNova(), "Kits");
+        foreach (var (id, nome) in new[] { (101, "Alpha"), (202, "Beta"), (303, "Gamma") })
+            foreach (var tipo in new[] { "home", "away" })
+                CatalogoProgramaTestes.Arquivo(k, $"3D/England/{nome} ({id})/{id}_{tipo}_3d.png");
+        File.WriteAllText(Path.Combine(plugin, "config.txt"), k);
+        Plugin.Pasta = Path.Combine(plugin, "kits");
+        Catalogo.Carregar();
+        Partida.Esquecer();
+        Partida.EsquecerConsultas();
+        Fabrica.Reiniciar();
+        DadosKits.IdCasa = DadosKits.IdFora = -1;
+    }
+
+    /// <summary>A Team News panel on a live document with the two team names and the extra elements given.</summary>
+    static VisualElement Painel(string casa, string fora, params VisualElement[] extras)
+    {
+        var painel = new VisualElement { name = "TeamNewsPanel" };
+        new GameObject("TeamNews teste").AddComponent<UIDocument>().rootVisualElement.Add(painel);
+        painel.Add(new Label(casa) { name = "HomeTeamName" });
+        painel.Add(new Label(fora) { name = "AwayTeamName" });
+        foreach (var e in extras) painel.Add(e);
+        return painel;
+    }
+
+    [Fact]
+    public void LerOPainelDaClubesNomesEDetalhesOQueFaltaFicaVazio()
+    {
+        Catalogo3Clubes();
+        var logo = new Texture2D(8, 8) { name = "logo teste" };
+        var rodada = new VisualElement { name = "RoundText" };
+        rodada.Add(new Label("Matchday 3"));                  // the text of a child counts
+        var clima = new Label("Rain") { name = "WeatherText" };
+        clima.style.display = DisplayStyle.None;               // hidden: not shown, so not read
+        var painel = Painel("Alpha", "Beta", new Label("Premier Cup") { name = "CompetitionName" }, rodada, clima,
+            new Image { name = "CompetitionLogo", image = logo });
+
+        var d = InfoPartida.Ler(painel);
+
+        Assert.Equal((101L, 202L, "Alpha", "Beta"), (d.Casa, d.Fora, d.NomeCasa, d.NomeFora));
+        Assert.Equal(("Premier Cup", "Matchday 3"), (d.Competicao, d.Rodada));
+        Assert.Equal(("", "", "", ""), (d.Estadio, d.Data, d.Hora, d.Clima));
+        Assert.Same(logo, d.Logo.Tex);
+        Assert.Null(d.IcoEstadio);
+        Assert.Null(d.IcoClima);
+        Assert.Equal("Premier Cup", InfoPartida.NomeCompeticao);
+        var tela = File.ReadAllText(Path.Combine(Plugin.Pasta, "team_news_screen.txt"));
+        Assert.StartsWith("casa=101 'Alpha'", tela);
+        Assert.Contains("Label 'CompetitionName'", tela);
+        Assert.DoesNotContain("WeatherText", tela);
+
+        // Without folders: the game's two looked-up clubs, first at home; one known: the match's other club.
+        Partida.Consultar(7);
+        Partida.Consultar(8);
+        var dois = InfoPartida.Ler(Painel("Delta", "Omega"));
+        Assert.Equal((7L, 8L), (dois.Casa, dois.Fora));
+        Partida.EsquecerConsultas();
+        Partida.Consultar(9);
+        Partida.Consultar(202);
+        var um = InfoPartida.Ler(Painel("Epsilon", "Beta"));
+        Assert.Equal((9L, 202L), (um.Casa, um.Fora));
+        Assert.Equal(-1L, InfoPartida.Ler(null).Casa);
+    }
+
+    [Fact]
+    public void TiposMarcaOsLadosDestaPartidaQueOCatalogoUsa()
+    {
+        Catalogo3Clubes();
+
+        InfoPartida.Tipos(Painel("Alpha", "Beta"));
+        Assert.Equal(new[] { (101L, "home"), (202L, "away") }, Catalogo.TipoPorClube.OrderBy(p => p.Key).Select(p => (p.Key, p.Value)));
+        Assert.Equal((101L, 202L), (DadosKits.IdCasa, DadosKits.IdFora));
+        Assert.Equal("away", Catalogo.Propria(202, false).Tipo);
+
+        InfoPartida.Tipos(Painel("Beta", "Gamma"));            // the next match: only its sides stay
+        Assert.Equal(new[] { (202L, "home"), (303L, "away") }, Catalogo.TipoPorClube.OrderBy(p => p.Key).Select(p => (p.Key, p.Value)));
+        Assert.Equal("home", Catalogo.Propria(202, false).Tipo);
+        Assert.Equal("away", Catalogo.Propria(303, false).Tipo);
+    }
+}
