@@ -50,22 +50,20 @@ internal static class Boneco3D
     private static readonly Vector3 Origem = new Vector3(0f, -5000f, 0f);
 
     /// <summary>
-    /// One body file: its reader, the objects the reader created (destroyed with the body), and
-    /// the scene objects built from its parts once the reader finished.
+    /// One body file: its reader and the scene objects built from its parts once the reader
+    /// finished. Bodies are kept for the session.
     /// </summary>
     private sealed class Modelo
     {
         public string Arquivo;
         public Corpo.Leitura Leitura;
-        public readonly List<Object> Objetos = new();
         public bool Terminado;
         public GameObject Raiz;
         /// <summary>
-        /// Foot of the body (bounds minimum y), the height used for framing, the vertical axis
-        /// the body turns around (bounds centre x/z) and the horizontal radius around that axis.
+        /// Foot of the body (bounds minimum y), the height used for framing and the horizontal
+        /// radius around the vertical axis the body turns around.
         /// </summary>
         public float Base, Altura, Raio;
-        public Vector3 Eixo;
         public int Pecas;
         public bool Valido => Terminado && Leitura.Erro == null && Pecas > 0 && Raiz != null;
     }
@@ -202,9 +200,8 @@ internal static class Boneco3D
             var arquivo = Corpo.Arquivo(v);
             arquivoDaVaga[v] = arquivo;
             if (modelos.ContainsKey(arquivo)) continue;
-            var m = new Modelo { Arquivo = arquivo };
-            m.Leitura = new Corpo.Leitura(arquivo, m.Objetos);
-            modelos[arquivo] = m;
+            // Os objetos que a leitura cria ficam a sessao inteira, como o corpo: a lista nao e guardada.
+            modelos[arquivo] = new Modelo { Arquivo = arquivo, Leitura = new Corpo.Leitura(arquivo, new List<Object>()) };
             Plugin.Escrever($"boneco: lendo o corpo '{arquivo}' (vaga {v})");
         }
     }
@@ -222,7 +219,7 @@ internal static class Boneco3D
             Plugin.Escrever($"boneco: corpo '{m.Arquivo}' ilegivel ({l.Erro.Message})");
             return;
         }
-        if (l.Partes.Count == 0 || !Rig())
+        if (l.Partes.Count == 0)
         {
             Plugin.Escrever($"boneco: corpo '{m.Arquivo}' sem partes utilizaveis");
             return;
@@ -233,11 +230,10 @@ internal static class Boneco3D
         foreach (var parte in l.Partes) caixa.Encapsulate(parte.Malha.bounds);
         m.Base = caixa.min.y;
         m.Altura = l.Altura > 0f ? l.Altura : caixa.size.y;
-        m.Eixo = new Vector3(caixa.center.x, 0f, caixa.center.z);
+        var eixo = new Vector3(caixa.center.x, 0f, caixa.center.z);
         m.Raio = Mathf.Sqrt(caixa.extents.x * caixa.extents.x + caixa.extents.z * caixa.extents.z);
 
         m.Raiz = Objeto("FMKitSwitcher corpo " + System.IO.Path.GetFileName(m.Arquivo));
-        m.Objetos.Add(m.Raiz);
         var materiais = new Dictionary<(Texture2D, bool), Material>();
         foreach (var parte in l.Partes)
         {
@@ -248,12 +244,10 @@ internal static class Boneco3D
                 mat = NovoMaterial(parte.Recorte ? shaderRecorte : shaderOpaco, "FMKitSwitcher corpo " + parte.Png, parte.Recorte);
                 mat.mainTexture = parte.Textura;
                 materiais[(parte.Textura, parte.Recorte)] = mat;
-                m.Objetos.Add(mat);
             }
             var go = Objeto("FMKitSwitcher corpo " + parte.Nome);
-            m.Objetos.Add(go);
             go.transform.SetParent(m.Raiz.transform, false);
-            go.transform.localPosition = -m.Eixo;
+            go.transform.localPosition = -eixo;
             go.AddComponent<MeshFilter>().sharedMesh = parte.Malha;
             go.AddComponent<MeshRenderer>().sharedMaterial = mat;
             go.SetActive(true);   // so a raiz liga e desliga o corpo
@@ -391,16 +385,13 @@ internal static class Boneco3D
     }
 
     /// <summary>
-    /// End of a match: drops every reference to textures and meshes the match supplied, forgets
-    /// the cached scene check, and resolves the slot files again on the next Garantir (the next
-    /// match may have another gender). The bodies, camera and targets stay.
+    /// End of a match: forgets the cached scene check and resolves the slot files again on the
+    /// next Garantir (the next match may have another gender). Every draw already lets go of the
+    /// kit, ball mesh, texture and target it was given, so nothing of the match is held. The
+    /// bodies, camera and targets stay.
     /// </summary>
     internal static void LiberarEkit()
     {
-        if (matKit != null) matKit.mainTexture = null;
-        if (matBola != null) matBola.mainTexture = null;
-        if (filtroBola != null) filtroBola.sharedMesh = null;
-        if (camera != null) camera.targetTexture = null;
         corpoDoJogoEm = -10f;
         conferirEm = 0f;
         Plugin.Escrever("boneco: liberado o que a partida deixou (corpos mantidos)");

@@ -198,7 +198,7 @@ static class Memoria
 
     //  Redimensiona uma textura por blit na GPU (bilinear). Devolve null se
     //  falhar
-    static Texture2D Redimensionar(Texture2D src, int w, int h)
+    internal static Texture2D Redimensionar(Texture2D src, int w, int h)
     {
         RenderTexture rt = null;
         // The active render target is saved and restored in finally, so rendering elsewhere is not

@@ -139,7 +139,7 @@ internal static class Partida
     // o tipo que a fabrica diz que cada time de linha veste
     private static readonly Dictionary<long, string> tiposDoJogo = new();
     // previas com numero, uma por lado (feitas pelo trabalho dos numeros)
-    private static readonly Texture[] previas = new Texture[2];
+    private static readonly Texture2D[] previas = new Texture2D[2];
     private static readonly List<Vaga> fila = new();
     private static readonly Regex TipoNoNome = new Regex("(home|away|third)", RegexOptions.IgnoreCase);
     private static readonly Regex PecaNoTexto = new Regex(@"(camisa|calcao|meiao)=[^\[]*\[([^\]]*)\]");
@@ -333,8 +333,7 @@ internal static class Partida
         v.Registro = null;
         if (licenciada != null)
         {
-            var m = TipoNoNome.Match(licenciada.name ?? "");
-            v.TipoKit = m.Success ? m.Value.ToLowerInvariant() : (!gk && TipoConsultado.TryGetValue(time, out var t) ? t : null);
+            v.TipoKit = TipoDaTextura(licenciada, time, gk);
             // o gancho troca a textura agora mesmo por Memoria.Para: a vaga ja veste a escolha
             v.Aplicada = Desejada(v);
             v.Pendente = false;
@@ -356,9 +355,14 @@ internal static class Partida
     internal static void GuardarLicenciada(long time, bool gk, Texture2D tex)
     {
         if (time == 0 || tex == null) return;
+        licenciadas[(time, gk, TipoDaTextura(tex, time, gk) ?? "home")] = tex;
+    }
+
+    // o tipo no nome da textura licenciada; sem ele, o que o jogo consultou para o time (so na linha)
+    private static string TipoDaTextura(Texture2D tex, long time, bool gk)
+    {
         var m = TipoNoNome.Match(tex.name ?? "");
-        var tipo = m.Success ? m.Value.ToLowerInvariant() : (!gk && TipoConsultado.TryGetValue(time, out var t) ? t : "home");
-        licenciadas[(time, gk, tipo)] = tex;
+        return m.Success ? m.Value.ToLowerInvariant() : (!gk && TipoConsultado.TryGetValue(time, out var t) ? t : null);
     }
 
     /// <summary>
@@ -386,34 +390,10 @@ internal static class Partida
                 Plugin.Escrever($"partida: o kit licenciado {tipo}{(gk ? " gk" : "")} do clube {clube} nao apareceu nesta partida; fica o gerado");
             return null;
         }
-        return Copiar(tex, $"FMKitSwitcher jogo {clube}/{tipo}{(gk ? "gk" : "")}");
-    }
-
-    // copia por blit na GPU e leitura de volta, para que a copia seja legivel (GetPixels)
-    private static Texture2D Copiar(Texture2D src, string nome)
-    {
-        RenderTexture rt = null;
-        var anterior = RenderTexture.active;
-        try
-        {
-            rt = RenderTexture.GetTemporary(src.width, src.height, 0, RenderTextureFormat.ARGB32);
-            Graphics.Blit(src, rt);
-            RenderTexture.active = rt;
-            var copia = new Texture2D(src.width, src.height, TextureFormat.RGBA32, true) { name = nome };
-            copia.ReadPixels(new Rect(0, 0, src.width, src.height), 0, 0);
-            copia.Apply(updateMipmaps: true);
-            return copia;
-        }
-        catch (Exception e)
-        {
-            Plugin.Escrever($"partida: nao consegui copiar {src.name}: {e.Message}");
-            return null;
-        }
-        finally
-        {
-            RenderTexture.active = anterior;
-            if (rt != null) RenderTexture.ReleaseTemporary(rt);
-        }
+        // copia por blit na GPU e leitura de volta, no mesmo tamanho, para que seja legivel (GetPixels)
+        var copia = Memoria.Redimensionar(tex, tex.width, tex.height);
+        if (copia != null) copia.name = $"FMKitSwitcher jogo {clube}/{tipo}{(gk ? "gk" : "")}";
+        return copia;
     }
 
     /// <summary>
@@ -865,9 +845,7 @@ internal static class Partida
         if (manual != null) cor = manual.Value;
         else
         {
-            var tipo = Memoria.TipoEscolhido(time, gk);
-            if (tipo is not ("home" or "away" or "third")) tipo = TipoUsado(time);
-            var doJogo = tipo != null ? CoresMemoria.Numero(time, tipo, gk) : null;
+            var doJogo = NumeroDoJogo(time, gk);
             bool escuro = false, tem = false;
             if (doJogo == null && kitProprio) escuro = Memoria.NumeroEscuro(time, gk, out tem);
             if (doJogo != null) cor = doJogo.Numero;
@@ -886,6 +864,14 @@ internal static class Partida
             borda = MesmaCor(b, cor) ? (MesmaCor(b, Numeros.Paleta[0].Cor) ? Numeros.Paleta[1].Cor : Numeros.Paleta[0].Cor) : b;
         }
         return (cor, borda);
+    }
+
+    // as cores do numero do jogo para o tipo do kit escolhido, senao para o tipo vestido; null sem elas
+    private static CoresMemoria.NumCores NumeroDoJogo(long clube, bool gk)
+    {
+        var tipo = Memoria.TipoEscolhido(clube, gk);
+        if (tipo is not ("home" or "away" or "third")) tipo = TipoUsado(clube);
+        return tipo != null ? CoresMemoria.Numero(clube, tipo, gk) : null;
     }
 
     // o clube veste um kit escolhido nesse papel (camisa para a linha, goleiro para o goleiro)
@@ -1065,7 +1051,7 @@ internal static class Partida
                     int a = s.a, na = 255 - a;
                     d = new Color32((byte)((s.r * a + d.r * na) / 255), (byte)((s.g * a + d.g * na) / 255), (byte)((s.b * a + d.b * na) / 255), Math.Max(s.a, d.a));
                 }
-            var p = previas[lado] as Texture2D;
+            var p = previas[lado];
             if (p == null || p.width != w || p.height != h)
             {
                 if (previas[lado] != null) Object.Destroy(previas[lado]);
@@ -1151,9 +1137,7 @@ internal static class Partida
         }
         try
         {
-            var tipo = Memoria.TipoEscolhido(clube, gk);
-            if (tipo is not ("home" or "away" or "third")) tipo = TipoUsado(clube);
-            var doJogo = tipo != null ? CoresMemoria.Numero(clube, tipo, gk) : null;
+            var doJogo = NumeroDoJogo(clube, gk);
             if (doJogo != null) { Por(doJogo.Numero); Por(doJogo.Contorno); }
             var px = tex != null ? Ler(tex, LadoMedida, LadoMedida) : null;
             if (px != null)
