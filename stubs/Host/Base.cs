@@ -18,7 +18,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         private IntPtr ponteiro;
         public IntPtr Pointer => ponteiro == IntPtr.Zero ? (ponteiro = new IntPtr(System.Threading.Interlocked.Add(ref proximo, 16))) : ponteiro;
         public T TryCast<T>() where T : class => this as T;
-        public T Cast<T>() where T : class => (T)(object)this;
     }
 }
 
@@ -34,7 +33,6 @@ namespace Il2CppSystem
         public readonly System.Type Gerenciado;
         public Type(System.Type t) { Gerenciado = t; }
         public string Name => Gerenciado.Name;
-        public string FullName => Gerenciado.FullName;
     }
 }
 
@@ -58,14 +56,11 @@ namespace UnityEngine
         public Object() { lock (Vivos) Vivos.Add(this); }
 
         public static void Destroy(Object o) { if (o is null || o.destruido) return; o.Destruir(); }
-        public static void Destroy(Object o, float t) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
         protected virtual void Destruir() { destruido = true; lock (Vivos) Vivos.Remove(this); }
 
         public static T[] FindObjectsOfType<T>() where T : Object { lock (Vivos) return Vivos.OfType<T>().Where(o => !o.destruido).ToArray(); }
         public static Object[] FindObjectsOfType(Il2CppSystem.Type t) { lock (Vivos) return Vivos.Where(o => !o.destruido && t.Gerenciado.IsInstanceOfType(o)).ToArray(); }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         public static bool operator ==(Object a, Object b)
         {
@@ -78,7 +73,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Object u ? this == u : (o is null && destruido);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => $"{name} ({GetType().Name})";
-        public int GetInstanceID() => GetHashCode();
     }
 
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
@@ -87,11 +81,8 @@ namespace UnityEngine
     {
         internal readonly List<Component> Componentes = new List<Component>();
         public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf;
-        public GameObject() { }
         public GameObject(string nome) { name = nome; }
         public void SetActive(bool v) => activeSelf = v;
-        public GameObject gameObject => this;
         public T AddComponent<T>() where T : Component, new()
         {
             var c = new T { gameObjectInterno = this };
@@ -100,8 +91,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() where T : class => Componentes.Where(c => c).OfType<T>().FirstOrDefault();
-        public T[] GetComponents<T>() where T : class => Componentes.Where(c => c).OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() where T : class => GetComponent<T>();
         protected override void Destruir() { foreach (var c in Componentes.ToArray()) Destroy(c); base.Destruir(); }
     }
 
@@ -110,8 +99,6 @@ namespace UnityEngine
         internal GameObject gameObjectInterno;
         public GameObject gameObject => gameObjectInterno;
         public T GetComponent<T>() where T : class => gameObjectInterno?.GetComponent<T>();
-        public T GetComponentInChildren<T>() where T : class => GetComponent<T>();
-        public T[] GetComponents<T>() where T : class => gameObjectInterno?.GetComponents<T>() ?? Array.Empty<T>();
     }
 
     public partial class Behaviour : Component { public bool enabled { get; set; } = true; }
@@ -119,16 +106,12 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         public MonoBehaviour() { }
-        public MonoBehaviour(IntPtr ptr) { }
     }
 
     public static partial class Time
     {
         public static float unscaledTime => Hospedeiro.Motor.Tempo;
-        public static float time => Hospedeiro.Motor.Tempo;
         public static float realtimeSinceStartup => (float)Hospedeiro.Motor.Relogio.Elapsed.TotalSeconds;
-        public static float deltaTime => 1f / 60f;
-        public static float unscaledDeltaTime => 1f / 60f;
         public static int frameCount => Hospedeiro.Motor.Quadro;
     }
 }

@@ -51,8 +51,6 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public ManualLogSource(string sourceName) : this(sourceName, null) { }
-
         public ManualLogSource(string sourceName, string logPath)
         {
             SourceName = sourceName;
@@ -94,12 +92,9 @@ namespace BepInEx.Logging
             _ => l.ToString(),
         };
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
         /// <summary>Closes this source's file; a later line opens it again.</summary>
         public void Dispose()
@@ -121,8 +116,6 @@ namespace BepInEx.Unity.IL2CPP
         public ManualLogSource Log { get; set; }
 
         public abstract void Load();
-
-        public virtual bool Unload() => false;
 
         /// <summary>
         /// Adds a component of type T on a new GameObject kept across scenes; its Update then runs

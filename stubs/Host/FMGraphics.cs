@@ -150,12 +150,6 @@ namespace FM.Graphics.Props
             m_aoResourceHandle = new AssetLoadHandle<Texture2D> { Key = ao?.name, Result = ao, IsCompleted = true };
         }
 
-        /// <summary>Puts the loaded textures on every ball of the scene.</summary>
-        public void ApplyToBalls()
-        {
-            foreach (var l in FindObjectsOfType<BallLocator>()) ApplyTo(l);
-        }
-
         public void ApplyTo(BallLocator locator)
         {
             if (locator == null) return;

@@ -90,8 +90,6 @@ namespace Hospedeiro
         public bool Pronta;
         /// <summary>Fim has run: the kit arrays are gone.</summary>
         public bool Terminada;
-
-        public VagaFM Vaga(int lado, bool goleiro) => Vagas.FirstOrDefault(v => !v.Oficial && v.Lado == lado && v.Goleiro == goleiro);
     }
 
     /// <summary>The game's data and its part in a match.</summary>
@@ -151,23 +149,6 @@ namespace Hospedeiro
             }
             return n;
         }
-
-        /// <summary>Forgets every licensed kit (3D and 2D); the textures are destroyed.</summary>
-        public static void LimparKitsLicenciados()
-        {
-            foreach (var t in recursos.Values.Concat(recursos2D.Values)) if (t != null) Object.Destroy(t);
-            licenciados.Clear(); recursos.Clear(); kits2D.Clear(); recursos2D.Clear();
-        }
-
-        /// <summary>The kit colours the game has for a club (generic kits, match data).</summary>
-        public static void DefinirCores(long clube, KitType tipo, PlayerKitSetup setup) { if (setup != null) cores[(clube, tipo)] = setup; }
-
-        /// <summary>A competition's sleeve patch under its resource key (KitMaterials.GetSleeveTextureResourceKey).</summary>
-        public static void RegistrarManga(string chave, Texture2D textura) { if (chave != null && textura != null) mangas[chave] = textura; }
-
-        /// <summary>A competition's ball textures (normal and occlusion optional).</summary>
-        public static void RegistrarBola(int competicao, bool inverno, Texture2D cor, Texture2D normal = null, Texture2D ao = null)
-            => bolas[(competicao, inverno)] = (cor, normal ?? Plana("ball_normal", new Color32(128, 128, 255, 255)), ao ?? Plana("ball_ao", new Color32(255, 255, 255, 255)));
 
         // ---- what the game's code asks of its data
 
@@ -280,14 +261,6 @@ namespace Hospedeiro
             var p = Nova(dados);
             var passos = Passos(p);
             while (passos.MoveNext()) Motor.Rodar();
-            return p;
-        }
-
-        /// <summary>Starts a match whose steps run one a frame from the next frame on (through Motor.Antes).</summary>
-        public static PartidaFM Iniciar(DadosPartida dados)
-        {
-            var p = Nova(dados);
-            Agendar(Passos(p));
             return p;
         }
 
@@ -528,9 +501,6 @@ namespace Hospedeiro
             agendados.Add(passos);
             if (!ligado) { Motor.Antes += Passo; ligado = true; }
         }
-
-        /// <summary>Coroutines still running.</summary>
-        public static int Agendados => agendados.Count;
 
         private static void Passo()
         {

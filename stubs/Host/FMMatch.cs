@@ -147,9 +147,5 @@ namespace FM.Match
 namespace FM.Match.Simulation
 {
     /// <summary>The match simulation's state (only its namespace is imported by the plug-in).</summary>
-    public class MatchSimulationState : Il2CppSystem.Object
-    {
-        public int Minute;
-        public int HomeGoals, AwayGoals;
-    }
+    public class MatchSimulationState : Il2CppSystem.Object { }
 }

@@ -43,12 +43,6 @@ namespace FM.UI
             Add(m_shirtNameText);
         }
 
-        public bool IsGoalkeeper
-        {
-            get => m_isGoalkeeper;
-            set { m_isGoalkeeper = value; Redraw(); }
-        }
-
         public void SetPlayer(int shirtNumber, string shirtName)
         {
             m_shirtNumberText.text = shirtNumber > 0 ? shirtNumber.ToString() : "";

@@ -1,7 +1,7 @@
 /*
  * STAND-IN, not the real host. The part of Il2CppInterop (apart from the array types) and of
  * Il2CppSystem the plug-in uses. There is no IL2CPP runtime: an object's "native pointer" is the
- * made-up Il2CppObjectBase.Pointer, and IL2CPP.Il2CppObjectBaseToPtr(NotNull) remembers which object
+ * made-up Il2CppObjectBase.Pointer, and IL2CPP.Il2CppObjectBaseToPtrNotNull remembers which object
  * it belongs to. il2cpp_runtime_invoke runs the managed method registered under a method pointer
  * with IL2CPP.RegistrarMetodo (the game's stand-in types keep such pointers in their
  * NativeMethodInfoPtr_... fields); a managed exception it throws comes back through the exc slot
@@ -28,8 +28,6 @@ namespace Il2CppInterop.Runtime
         private static long proximaExcecao = 0x7f000000;
         [ThreadStatic] private static IntPtr caixa;
 
-        public static IntPtr Il2CppObjectBaseToPtr(Il2CppObjectBase obj) => obj is null ? IntPtr.Zero : Lembrar(obj);
-
         public static IntPtr Il2CppObjectBaseToPtrNotNull(Il2CppObjectBase obj)
         {
             if (obj is null) throw new NullReferenceException("Il2CppObjectBaseToPtrNotNull: objeto nulo");
@@ -49,7 +47,7 @@ namespace Il2CppInterop.Runtime
             return p;
         }
 
-        /// <summary>The object whose pointer was handed out by Il2CppObjectBaseToPtr(NotNull), or null.</summary>
+        /// <summary>The object whose pointer was handed out by Il2CppObjectBaseToPtrNotNull, or null.</summary>
         public static Il2CppObjectBase ObjetoDe(IntPtr p)
         {
             lock (trava) return objetos.TryGetValue(p, out var w) && w.TryGetTarget(out var o) ? o : null;
@@ -119,11 +117,8 @@ namespace Il2CppInterop.Runtime
 
 namespace Il2CppInterop.Runtime.Injection
 {
-    /// <summary>Registering a managed type with IL2CPP: nothing to do without a native runtime.</summary>
-    public static class ClassInjector
-    {
-        public static void RegisterTypeInIl2Cpp<T>() where T : class { }
-    }
+    /// <summary>Only the namespace is imported by the plug-in.</summary>
+    public static class ClassInjector { }
 }
 
 namespace Il2CppSystem
@@ -145,13 +140,6 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => itens.Count;
         public T this[int index] { get => itens[index]; set => itens[index] = value; }
         public void Add(T item) => itens.Add(item);
-        public void Insert(int index, T item) => itens.Insert(index, item);
-        public bool Remove(T item) => itens.Remove(item);
-        public void RemoveAt(int index) => itens.RemoveAt(index);
-        public void Clear() => itens.Clear();
-        public bool Contains(T item) => itens.Contains(item);
-        public int IndexOf(T item) => itens.IndexOf(item);
-        public T[] ToArray() => itens.ToArray();
         public IEnumerator<T> GetEnumerator() => itens.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => itens.GetEnumerator();
     }

@@ -39,7 +39,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] arr) : base((T[])arr.Clone()) { }
         private Il2CppStructArray(T[] arr, bool semCopia) : base(arr) { }
 
@@ -51,17 +50,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] arr) : base((T[])arr.Clone()) { }
-
-        public static implicit operator Il2CppReferenceArray<T>(T[] arr) => arr is null ? null : new Il2CppReferenceArray<T>(arr);
-    }
-
-    public class Il2CppStringArray : Il2CppArrayBase<string>
-    {
-        public Il2CppStringArray(long size) : base(new string[size]) { }
-        public Il2CppStringArray(string[] arr) : base((string[])arr.Clone()) { }
-
-        public static implicit operator Il2CppStringArray(string[] arr) => arr is null ? null : new Il2CppStringArray(arr);
     }
 }

@@ -48,11 +48,7 @@ namespace UnityEngine.InputSystem
         public override string ToString() => $"{GetType().Name}:{path}";
     }
 
-    public abstract class InputDevice : InputControl
-    {
-        public int deviceId { get; internal set; } = 1;
-        public bool added => true;
-    }
+    public abstract class InputDevice : InputControl { }
 
     /// <summary>The keyboard. current is null when no keyboard is connected.</summary>
     public class Keyboard : InputDevice
@@ -114,87 +110,18 @@ namespace UnityEngine.InputSystem
         public ButtonControl ctrlKey { get; }
         public ButtonControl altKey { get; }
 
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl tabKey => this[Key.Tab];
-        public KeyControl backquoteKey => this[Key.Backquote];
-        public KeyControl quoteKey => this[Key.Quote];
-        public KeyControl semicolonKey => this[Key.Semicolon];
-        public KeyControl commaKey => this[Key.Comma];
-        public KeyControl periodKey => this[Key.Period];
-        public KeyControl slashKey => this[Key.Slash];
-        public KeyControl backslashKey => this[Key.Backslash];
-        public KeyControl leftBracketKey => this[Key.LeftBracket];
-        public KeyControl rightBracketKey => this[Key.RightBracket];
-        public KeyControl minusKey => this[Key.Minus];
-        public KeyControl equalsKey => this[Key.Equals];
         public KeyControl aKey => this[Key.A];
         public KeyControl bKey => this[Key.B];
-        public KeyControl cKey => this[Key.C];
         public KeyControl dKey => this[Key.D];
-        public KeyControl eKey => this[Key.E];
-        public KeyControl fKey => this[Key.F];
-        public KeyControl gKey => this[Key.G];
-        public KeyControl hKey => this[Key.H];
-        public KeyControl iKey => this[Key.I];
         public KeyControl jKey => this[Key.J];
         public KeyControl kKey => this[Key.K];
-        public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M];
-        public KeyControl nKey => this[Key.N];
-        public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P];
-        public KeyControl qKey => this[Key.Q];
-        public KeyControl rKey => this[Key.R];
-        public KeyControl sKey => this[Key.S];
-        public KeyControl tKey => this[Key.T];
-        public KeyControl uKey => this[Key.U];
-        public KeyControl vKey => this[Key.V];
-        public KeyControl wKey => this[Key.W];
-        public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y];
-        public KeyControl zKey => this[Key.Z];
-        public KeyControl digit1Key => this[Key.Digit1];
-        public KeyControl digit2Key => this[Key.Digit2];
-        public KeyControl digit3Key => this[Key.Digit3];
-        public KeyControl digit4Key => this[Key.Digit4];
-        public KeyControl digit5Key => this[Key.Digit5];
-        public KeyControl digit6Key => this[Key.Digit6];
-        public KeyControl digit7Key => this[Key.Digit7];
-        public KeyControl digit8Key => this[Key.Digit8];
-        public KeyControl digit9Key => this[Key.Digit9];
-        public KeyControl digit0Key => this[Key.Digit0];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
         public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl upArrowKey => this[Key.UpArrow];
-        public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl pageDownKey => this[Key.PageDown];
-        public KeyControl pageUpKey => this[Key.PageUp];
-        public KeyControl homeKey => this[Key.Home];
-        public KeyControl endKey => this[Key.End];
-        public KeyControl insertKey => this[Key.Insert];
-        public KeyControl deleteKey => this[Key.Delete];
         public KeyControl numpadEnterKey => this[Key.NumpadEnter];
-        public KeyControl f1Key => this[Key.F1];
-        public KeyControl f2Key => this[Key.F2];
-        public KeyControl f3Key => this[Key.F3];
-        public KeyControl f4Key => this[Key.F4];
-        public KeyControl f5Key => this[Key.F5];
-        public KeyControl f6Key => this[Key.F6];
-        public KeyControl f7Key => this[Key.F7];
-        public KeyControl f8Key => this[Key.F8];
         public KeyControl f9Key => this[Key.F9];
-        public KeyControl f10Key => this[Key.F10];
-        public KeyControl f11Key => this[Key.F11];
-        public KeyControl f12Key => this[Key.F12];
 
         /// <summary>Shift, Ctrl and Alt: pressed while either side is.</summary>
         private sealed class Combinada : ButtonControl
@@ -209,7 +136,6 @@ namespace UnityEngine.InputSystem
 namespace UnityEngine.InputSystem
 {
     public enum InputActionType { Value = 0, Button = 1, PassThrough = 2 }
-    public enum InputActionPhase { Disabled = 0, Waiting = 1, Started = 2, Performed = 3, Canceled = 4 }
 
     /// <summary>
     /// A game action bound to keyboard keys ("&lt;Keyboard&gt;/a"). While enabled it is performed in
@@ -232,7 +158,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public bool enabled { get; private set; }
-        public InputActionPhase phase => enabled ? InputActionPhase.Waiting : InputActionPhase.Disabled;
 
         /// <summary>The keyboard controls its bindings resolve to ("&lt;Keyboard&gt;/&lt;key name&gt;").</summary>
         public ReadOnlyArray<InputControl> controls
@@ -272,26 +197,10 @@ namespace UnityEngine.InputSystem
             lock (ligadas) ligadas.Remove(this);
         }
 
-        private int Quadro()
-        {
-            int q = -1;
-            foreach (var c in controls) if (c is ButtonControl b) q = Math.Max(q, b.QuadroApertada);
-            return q;
-        }
-
-        public bool IsPressed() => enabled && Quadro() is int q && q >= 0 && q == Hospedeiro.Motor.Quadro;
-        public bool WasPressedThisFrame() => IsPressed();
-        public bool WasPerformedThisFrame() => IsPressed();
-        public bool WasReleasedThisFrame() => enabled && Quadro() is int q && q >= 0 && q + 1 == Hospedeiro.Motor.Quadro;
-        public bool triggered => WasPerformedThisFrame();
-
         public struct CallbackContext
         {
             public InputAction action { get; internal set; }
             public InputControl control { get; internal set; }
-            public InputActionPhase phase => InputActionPhase.Performed;
-            public bool performed => true;
-            public bool ReadValueAsButton() => true;
         }
 
         /// <summary>Raised at the start of each frame in which one of its keys went down, while enabled.</summary>
@@ -355,15 +264,12 @@ namespace UnityEngine.InputSystem.Controls
             [MethodImpl(MethodImplOptions.NoInlining)]
             get { return QuadroApertada >= 0 && QuadroApertada + 1 == Hospedeiro.Motor.Quadro; }
         }
-
-        public float ReadValue() => isPressed ? 1f : 0f;
     }
 
     /// <summary>A keyboard key.</summary>
     public class KeyControl : ButtonControl
     {
         public Key keyCode { get; internal set; }
-        public int scanCode => (int)keyCode;
     }
 
     /// <summary>Pressed while any key of its keyboard is.</summary>
@@ -392,7 +298,6 @@ namespace UnityEngine.InputSystem.Utilities
         public ReadOnlyArray(TValue[] array) { itens = array ?? Array.Empty<TValue>(); }
         public int Count => itens?.Length ?? 0;
         public TValue this[int index] => itens[index];
-        public TValue[] ToArray() => (TValue[])(itens ?? Array.Empty<TValue>()).Clone();
         public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(itens ?? Array.Empty<TValue>())).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -3,7 +3,7 @@
  * value and its text), SIStyleSetter (an element coloured from a bound colour, through setters the
  * plug-in hooks), SIText, Charts.DefaultLegend, and the namespace SI.Bindable.Bindings with Key and
  * ValueChangedCallback, which are SI.Core.Bindings' nested types under the names placarcores.cs
- * imports (the callback derives from the nested one, the key converts both ways).
+ * imports (the callback derives from the nested one, SI.Core's key converts to this one).
  */
 using System;
 using System.Globalization;
@@ -25,8 +25,6 @@ namespace SI.Bindable
         public object Valor;
         /// <summary>Stand-in: when set, "path.Field" below this value resolves as Fonte + ".Field" in the store.</summary>
         public string Fonte;
-
-        public TypedValue() { }
 
         public TypedValue(string nome, string tipo, object valor)
         {
@@ -157,7 +155,6 @@ namespace SI.Bindable.Bindings
         public ulong Id;
         public Key(ulong id) { Id = id; }
         public static implicit operator Key(global::SI.Core.Bindings.Key k) => new Key(k.Id);
-        public static implicit operator global::SI.Core.Bindings.Key(Key k) => new global::SI.Core.Bindings.Key(k.Id);
         public override string ToString() => "Key#" + Id;
     }
 

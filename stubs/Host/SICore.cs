@@ -65,9 +65,6 @@ namespace SI.Core
 
         // ---- API for the game stand-in program ----
 
-        /// <summary>Places a value of the given type name ("Int32", "Color", "String"...) under the path; null infers it.</summary>
-        public void Definir(string caminho, string tipo, object valor) => Definir(caminho, new TypedValue(UltimoSegmento(caminho), tipo, valor));
-
         /// <summary>Places a TypedValue under the path and tells the bound callbacks whose value changed.</summary>
         public void Definir(string caminho, TypedValue valor)
         {
@@ -88,9 +85,6 @@ namespace SI.Core
         {
             lock (trava) return Resolver(caminho, 0);
         }
-
-        /// <summary>How many callbacks are bound.</summary>
-        public int Ligacoes { get { lock (trava) return assinaturas.Count; } }
 
         // ---- the native Set and Bind ----
 
@@ -186,12 +180,6 @@ namespace SI.Core
             return false;
         }
 
-        private static string UltimoSegmento(string caminho)
-        {
-            var i = caminho.LastIndexOf('.');
-            return i >= 0 ? caminho.Substring(i + 1) : caminho;
-        }
-
         // ---- the native entry points: args[0] is the path span (UTF-16 pointer at 0, length at 8) ----
 
         private static string Caminho(void* span)
@@ -245,13 +233,6 @@ namespace SI.Core
                 return novo;
             }
         }
-
-        /// <summary>Stand-in: installs (or, given null, removes) the subsystem of type T.</summary>
-        public static void Registrar<T>(T subsistema) where T : class
-        {
-            lock (registro)
-                if (subsistema == null) registro.Remove(typeof(T)); else registro[typeof(T)] = subsistema;
-        }
     }
 
     /// <summary>Where the game looks for loose resource files: each registered local folder.</summary>
@@ -298,13 +279,6 @@ namespace SI.Core
             m_current = m_history.Count - 1;
             return e;
         }
-
-        /// <summary>Stand-in: forgets every screen.</summary>
-        public void Limpar()
-        {
-            m_history.Clear();
-            m_current = null;
-        }
     }
 
     public class PanelHistoryEntry : Il2CppSystem.Object
@@ -318,7 +292,6 @@ namespace SI.Core
     {
         public string Name;
         public TypedValue Value;
-        public PanelArgument() { }
         public PanelArgument(string name, TypedValue value) { Name = name; Value = value; }
     }
 }

@@ -23,8 +23,6 @@ namespace SI.Match
         public Color socksForegroundColor = Color.white;
         public int backOfShirtType;
 
-        public PlayerKitSetup Clone() => (PlayerKitSetup)MemberwiseClone();
-
         public override string ToString() => $"PlayerKitSetup(shirt {shirtStyle} {(Color32)shirtBackgroundColor}/{(Color32)shirtForegroundColor}, shorts {shortsStyle} {(Color32)shortsBackgroundColor}, socks {socksStyle} {(Color32)socksBackgroundColor})";
     }
 
@@ -66,20 +64,6 @@ namespace SI.Match
             SocksForegroundColour = s.socksForegroundColor,
             TextBackgroundColour = s.shirtBackgroundColor,
             TextColour = textColour,
-        };
-
-        public PlayerKitSetup ToSetup() => new PlayerKitSetup
-        {
-            shirtStyle = KitShirtStyle,
-            shirtBackgroundColor = BackgroundColour,
-            shirtForegroundColor = ForegroundColour,
-            shirtOutlineColor = OutlineColour,
-            shortsStyle = ShortsStyle,
-            shortsBackgroundColor = ShortsBackgroundColour,
-            shortsForegroundColor = ShortsForegroundColour,
-            socksStyle = SocksStyle,
-            socksBackgroundColor = SocksBackgroundColour,
-            socksForegroundColor = SocksForegroundColour,
         };
 
         public override string ToString() => $"MatchKit({UniqueId} {Name})";

@@ -29,22 +29,14 @@ namespace UnityEngine.UIElements
 
         public string name { get => nome; set { nome = value ?? ""; Mudou(); } }
         public IStyle style => estilo;
-        internal InlineStyleAccess Estilo => estilo;
         public IResolvedStyle resolvedStyle => this;
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
         public string tooltip { get; set; } = "";
-        public object userData { get; set; }
         public bool focusable { get; set; }
         /// <summary>Focus goes to the first focusable child (TextField's inner input).</summary>
         public bool delegatesFocus { get; set; }
         public bool enabledSelf { get; private set; } = true;
         public bool enabledInHierarchy => enabledSelf && (paiHierarquia == null || paiHierarquia.enabledInHierarchy);
-        public void SetEnabled(bool value) { enabledSelf = value; EnableInClassList("unity-disabled", !value); }
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
         public void MarkDirtyRepaint() { }
 
         // ---- panel ----
@@ -66,9 +58,6 @@ namespace UnityEngine.UIElements
         public VisualElement parent => paiLogico;
         public virtual VisualElement contentContainer => this;
         public int childCount => contentContainer == this ? filhos.Count : contentContainer.childCount;
-        public VisualElement this[int key] => contentContainer == this ? filhos[key] : contentContainer[key];
-        public VisualElement ElementAt(int index) => this[index];
-        public IEnumerable<VisualElement> Children() => contentContainer == this ? filhos.ToArray() : contentContainer.Children();
         public int IndexOf(VisualElement element) => contentContainer == this ? filhos.IndexOf(element) : contentContainer.IndexOf(element);
 
         public void Add(VisualElement child)
@@ -89,14 +78,6 @@ namespace UnityEngine.UIElements
             element.paiLogico = this;
         }
 
-        public void Remove(VisualElement element)
-        {
-            var alvo = contentContainer;
-            if (alvo == this) hierarchy.Remove(element); else alvo.Remove(element);
-        }
-
-        public void RemoveAt(int index) => Remove(this[index]);
-
         public void Clear()
         {
             var alvo = contentContainer;
@@ -113,24 +94,6 @@ namespace UnityEngine.UIElements
             return false;
         }
 
-        public void BringToFront()
-        {
-            var p = paiHierarquia;
-            if (p == null) return;
-            p.filhos.Remove(this);
-            p.filhos.Add(this);
-            Mudou();
-        }
-
-        public void SendToBack()
-        {
-            var p = paiHierarquia;
-            if (p == null) return;
-            p.filhos.Remove(this);
-            p.filhos.Insert(0, this);
-            Mudou();
-        }
-
         /// <summary>Stand-in for VisualElement.Hierarchy: the physical children, ignoring contentContainer.</summary>
         public struct Hierarchy
         {
@@ -140,9 +103,6 @@ namespace UnityEngine.UIElements
             public VisualElement parent => dono.paiHierarquia;
             public int childCount => dono.filhos.Count;
             public VisualElement this[int key] => dono.filhos[key];
-            public VisualElement ElementAt(int index) => dono.filhos[index];
-            public int IndexOf(VisualElement element) => dono.filhos.IndexOf(element);
-            public IEnumerable<VisualElement> Children() => dono.filhos.ToArray();
 
             public void Add(VisualElement child) => Insert(dono.filhos.Count, child);
 
@@ -176,14 +136,10 @@ namespace UnityEngine.UIElements
                 Mudou();
             }
 
-            public void RemoveAt(int index) => Remove(dono.filhos[index]);
-
             public void Clear()
             {
                 foreach (var f in dono.filhos.ToArray()) Remove(f);
             }
-
-            public void Sort(Comparison<VisualElement> comp) { dono.filhos.Sort(comp); Mudou(); }
         }
 
         // ---- classes ----
@@ -193,15 +149,9 @@ namespace UnityEngine.UIElements
             classes.Add(className);
             Mudou();
         }
-        public void RemoveFromClassList(string className) { if (classes.Remove(className)) Mudou(); }
         public bool ClassListContains(string cls) => classes.Contains(cls);
         public void ClearClassList() { classes.Clear(); Mudou(); }
         public IEnumerable<string> GetClasses() => classes.ToArray();
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
-        public void EnableInClassList(string className, bool enable)
-        {
-            if (enable) AddToClassList(className); else RemoveFromClassList(className);
-        }
 
         // ---- focus ----
         public void Focus()
@@ -213,12 +163,6 @@ namespace UnityEngine.UIElements
                 alvo = PrimeiroFocavel(this) ?? (focusable ? this : null);
             else if (!focusable) alvo = null;
             if (alvo != null) p.focusController.Definir(alvo);
-        }
-
-        public void Blur()
-        {
-            var f = focusController;
-            if (f != null && f.focusedElement == this) f.Definir(null);
         }
 
         private static VisualElement PrimeiroFocavel(VisualElement e)
@@ -239,11 +183,7 @@ namespace UnityEngine.UIElements
     public interface IPanel
     {
         VisualElement visualTree { get; }
-        FocusController focusController { get; }
-        ContextType contextType { get; }
     }
-
-    public enum ContextType { Player = 0, Editor = 1 }
 
     /// <summary>One panel per UIDocument: its visual tree holds the document's root and whatever
     /// the code adds at the panel's root (windows, tooltips).</summary>
@@ -252,7 +192,6 @@ namespace UnityEngine.UIElements
         internal readonly UIDocument Documento;
         public VisualElement visualTree { get; }
         public FocusController focusController { get; }
-        public ContextType contextType => ContextType.Player;
         internal bool Vivo => Documento is null || (bool)Documento;
 
         internal Painel(UIDocument doc, string nome)

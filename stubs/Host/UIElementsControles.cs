@@ -18,7 +18,6 @@ namespace UnityEngine.UIElements
 
         public virtual string text { get => texto; set { texto = value ?? ""; Mudou(); } }
         public bool enableRichText { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
 
         /// <summary>0.55 em a character and 1.3 em a line; Normal white space wraps at the width.</summary>
         internal override Vector2? MedidaPropria(float larguraDisponivel)
@@ -83,8 +82,6 @@ namespace UnityEngine.UIElements
         public Texture image { get => textura; set { textura = value; if (!(value is null)) { figura = null; vetor = null; } Mudou(); } }
         public Sprite sprite { get => figura; set { figura = value; if (!(value is null)) { textura = null; vetor = null; } Mudou(); } }
         public VectorImage vectorImage { get => vetor; set { vetor = value; if (!(value is null)) { textura = null; figura = null; } Mudou(); } }
-        public Rect sourceRect { get; set; }
-        public Rect uv { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
         public Color tintColor { get; set; } = new Color(1f, 1f, 1f, 1f);
 
@@ -157,7 +154,6 @@ namespace UnityEngine.UIElements
             SendEvent(e);
         }
 
-        public string text => valor;
         public string label
         {
             get => rotulo?.text;
@@ -169,9 +165,7 @@ namespace UnityEngine.UIElements
                 if (rotulo.hierarchy.parent != this) hierarchy.Insert(0, rotulo);
             }
         }
-        public Label labelElement => rotulo ??= new Label();
         public bool isDelayed { get; set; }
-        public bool multiline { get; set; }
         public bool isReadOnly { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
@@ -200,7 +194,6 @@ namespace UnityEngine.UIElements
         private ScrollViewMode modo;
         private ScrollerVisibility visH, visV;
 
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
         public ScrollView(ScrollViewMode scrollViewMode)
         {
             AddToClassList("unity-scroll-view");
@@ -266,20 +259,11 @@ namespace UnityEngine.UIElements
                 Mudou();
             }
         }
-
-        public void ScrollTo(VisualElement child)
-        {
-            if (child == null || !conteudo.Contains(child)) return;
-            var a = child.worldBound;
-            var c = conteudo.worldBound;
-            scrollOffset = new Vector2(deslocamento.x, a.y - c.y);
-        }
     }
 
     /// <summary>A scroll bar: low and high buttons around a slider with a tracker and a dragger.</summary>
     public class Scroller : VisualElement
     {
-        public Scroller() : this(SliderDirection.Vertical) { }
         internal Scroller(SliderDirection direcao)
         {
             direction = direcao;
@@ -314,9 +298,6 @@ namespace UnityEngine.UIElements
         public SliderDirection direction { get; }
         public RepeatButton lowButton { get; }
         public RepeatButton highButton { get; }
-        public float lowValue { get; set; }
-        public float highValue { get; set; } = 100f;
-        public float value { get; set; }
     }
 
     /// <summary>The component that puts a UI tree on screen: its own panel, with the document's root in it.</summary>
@@ -346,7 +327,6 @@ namespace UnityEngine.UIElements
 
         /// <summary>The panel's visual tree (root of what the document shows), created with the root.</summary>
         internal VisualElement ArvoreDoPainel => rootVisualElement != null ? painel.visualTree : null;
-        public float sortingOrder { get; set; }
 
         protected override void Destruir()
         {

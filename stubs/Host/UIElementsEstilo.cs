@@ -36,7 +36,6 @@ namespace UnityEngine.UIElements
         public Length(float value) : this(value, LengthUnit.Pixel) { }
         public Length(float value, LengthUnit unit) { this.value = value; this.unit = unit; }
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static implicit operator Length(float value) => new Length(value);
         public bool Equals(Length o) => value.Equals(o.value) && unit == o.unit;
         public override bool Equals(object o) => o is Length l && Equals(l);
         public override int GetHashCode() => HashCode.Combine(value, unit);
@@ -51,15 +50,6 @@ namespace UnityEngine.UIElements
         public AngleUnit unit { get; set; }
         public Angle(float value) : this(value, AngleUnit.Degree) { }
         public Angle(float value, AngleUnit unit) { this.value = value; this.unit = unit; }
-        public static Angle Degrees(float value) => new Angle(value);
-        public float ToDegrees() => unit switch
-        {
-            AngleUnit.Gradian => value * 360f / 400f,
-            AngleUnit.Radian => value * 180f / (float)Math.PI,
-            AngleUnit.Turn => value * 360f,
-            _ => value,
-        };
-        public static implicit operator Angle(float value) => new Angle(value);
         public bool Equals(Angle o) => value.Equals(o.value) && unit == o.unit;
         public override bool Equals(object o) => o is Angle a && Equals(a);
         public override int GetHashCode() => HashCode.Combine(value, unit);
@@ -71,17 +61,13 @@ namespace UnityEngine.UIElements
         public Angle angle { get; set; }
         public Vector3 axis { get; set; }
         public Rotate(Angle angle) { this.angle = angle; axis = new Vector3(0f, 0f, 1f); }
-        public Rotate(Angle angle, Vector3 axis) { this.angle = angle; this.axis = axis; }
-        public static Rotate None() => new Rotate(new Angle(0f));
         public override string ToString() => angle.ToString();
     }
 
     public struct Scale
     {
         public Vector3 value { get; set; }
-        public Scale(Vector2 scale) { value = new Vector3(scale.x, scale.y, 1f); }
         public Scale(Vector3 scale) { value = scale; }
-        public static Scale None() => new Scale(new Vector3(1f, 1f, 1f));
         public override string ToString() => $"{value.x} {value.y}";
     }
 
@@ -92,7 +78,6 @@ namespace UnityEngine.UIElements
         public float z { get; set; }
         public Translate(Length x, Length y) : this(x, y, 0f) { }
         public Translate(Length x, Length y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Translate None() => new Translate(0f, 0f);
         public override string ToString() => $"{x} {y}";
     }
 
@@ -104,11 +89,6 @@ namespace UnityEngine.UIElements
         public RenderTexture renderTexture { get; set; }
         public VectorImage vectorImage { get; set; }
         public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
-        public static Background FromRenderTexture(RenderTexture rt) => new Background { renderTexture = rt };
-        public static Background FromSprite(Sprite s) => new Background { sprite = s };
-        public static Background FromVectorImage(VectorImage vi) => new Background { vectorImage = vi };
-        internal bool Vazio => texture is null && sprite is null && renderTexture is null && vectorImage is null;
-        internal string Descrever() => !(texture is null) ? texture.name : !(sprite is null) ? sprite.name : !(renderTexture is null) ? renderTexture.name : !(vectorImage is null) ? vectorImage.name : "";
         public bool Equals(Background o) => ReferenceEquals(texture, o.texture) && ReferenceEquals(sprite, o.sprite) && ReferenceEquals(renderTexture, o.renderTexture) && ReferenceEquals(vectorImage, o.vectorImage);
         public override bool Equals(object o) => o is Background b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(texture, sprite, renderTexture, vectorImage);
@@ -121,9 +101,6 @@ namespace UnityEngine.UIElements
     {
         public Font font { get; set; }
         public FontAsset fontAsset { get; set; }
-        public static FontDefinition FromFont(Font f) => new FontDefinition { font = f };
-        public static FontDefinition FromSDFFont(FontAsset f) => new FontDefinition { fontAsset = f };
-        internal bool Vazia => font is null && fontAsset is null;
         public bool Equals(FontDefinition o) => ReferenceEquals(font, o.font) && ReferenceEquals(fontAsset, o.fontAsset);
         public override bool Equals(object o) => o is FontDefinition f && Equals(f);
         public override int GetHashCode() => HashCode.Combine(font, fontAsset);
@@ -139,14 +116,11 @@ namespace UnityEngine.UIElements
         public StyleLength(Length v) : this(v, StyleKeyword.Undefined) { }
         public StyleLength(StyleKeyword keyword) : this(default, keyword) { }
         private StyleLength(Length v, StyleKeyword k) { value = v; keyword = k; }
-        public static implicit operator StyleLength(StyleKeyword keyword) => new StyleLength(keyword);
         public static implicit operator StyleLength(float v) => new StyleLength(v);
         public static implicit operator StyleLength(Length v) => new StyleLength(v);
         public bool Equals(StyleLength o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object o) => o is StyleLength s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleLength a, StyleLength b) => a.Equals(b);
-        public static bool operator !=(StyleLength a, StyleLength b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
@@ -156,13 +130,10 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleFloat(StyleKeyword keyword) { value = 0f; this.keyword = keyword; }
-        public static implicit operator StyleFloat(StyleKeyword keyword) => new StyleFloat(keyword);
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
         public bool Equals(StyleFloat o) => keyword == o.keyword && value.Equals(o.value);
         public override bool Equals(object o) => o is StyleFloat s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleFloat a, StyleFloat b) => a.Equals(b);
-        public static bool operator !=(StyleFloat a, StyleFloat b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
@@ -170,15 +141,10 @@ namespace UnityEngine.UIElements
     {
         public int value { get; set; }
         public StyleKeyword keyword { get; set; }
-        public StyleInt(int v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleInt(StyleKeyword keyword) { value = 0; this.keyword = keyword; }
-        public static implicit operator StyleInt(StyleKeyword keyword) => new StyleInt(keyword);
-        public static implicit operator StyleInt(int v) => new StyleInt(v);
         public bool Equals(StyleInt o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object o) => o is StyleInt s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleInt a, StyleInt b) => a.Equals(b);
-        public static bool operator !=(StyleInt a, StyleInt b) => !a.Equals(b);
     }
 
     public struct StyleColor : IValorDeEstilo, IEquatable<StyleColor>
@@ -187,13 +153,10 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleColor(StyleKeyword keyword) { value = new Color(0f, 0f, 0f, 0f); this.keyword = keyword; }
-        public static implicit operator StyleColor(StyleKeyword keyword) => new StyleColor(keyword);
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
         public bool Equals(StyleColor o) => keyword == o.keyword && value.r == o.value.r && value.g == o.value.g && value.b == o.value.b && value.a == o.value.a;
         public override bool Equals(object o) => o is StyleColor s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value.r, value.g, value.b, value.a, keyword);
-        public static bool operator ==(StyleColor a, StyleColor b) => a.Equals(b);
-        public static bool operator !=(StyleColor a, StyleColor b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
@@ -203,7 +166,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleEnum(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public static implicit operator StyleEnum<T>(StyleKeyword keyword) => new StyleEnum<T>(keyword);
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
         public bool Equals(StyleEnum<T> o) => keyword == o.keyword && EqualityComparer<T>.Default.Equals(value, o.value);
         public override bool Equals(object o) => o is StyleEnum<T> s && Equals(s);
@@ -219,17 +181,10 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
-        public StyleBackground(Sprite v) : this(Background.FromSprite(v)) { }
-        public StyleBackground(VectorImage v) : this(Background.FromVectorImage(v)) { }
         public StyleBackground(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public static implicit operator StyleBackground(StyleKeyword keyword) => new StyleBackground(keyword);
-        public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
         public bool Equals(StyleBackground o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object o) => o is StyleBackground s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleBackground a, StyleBackground b) => a.Equals(b);
-        public static bool operator !=(StyleBackground a, StyleBackground b) => !a.Equals(b);
     }
 
     public struct StyleFont : IValorDeEstilo, IEquatable<StyleFont>
@@ -238,13 +193,9 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleFont(Font v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleFont(StyleKeyword keyword) { value = null; this.keyword = keyword; }
-        public static implicit operator StyleFont(StyleKeyword keyword) => new StyleFont(keyword);
-        public static implicit operator StyleFont(Font v) => new StyleFont(v);
         public bool Equals(StyleFont o) => keyword == o.keyword && ReferenceEquals(value, o.value);
         public override bool Equals(object o) => o is StyleFont s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleFont a, StyleFont b) => a.Equals(b);
-        public static bool operator !=(StyleFont a, StyleFont b) => !a.Equals(b);
     }
 
     public struct StyleFontDefinition : IValorDeEstilo, IEquatable<StyleFontDefinition>
@@ -252,16 +203,10 @@ namespace UnityEngine.UIElements
         public FontDefinition value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleFontDefinition(FontDefinition v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleFontDefinition(Font v) : this(FontDefinition.FromFont(v)) { }
-        public StyleFontDefinition(FontAsset v) : this(FontDefinition.FromSDFFont(v)) { }
         public StyleFontDefinition(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public static implicit operator StyleFontDefinition(StyleKeyword keyword) => new StyleFontDefinition(keyword);
-        public static implicit operator StyleFontDefinition(FontDefinition v) => new StyleFontDefinition(v);
         public bool Equals(StyleFontDefinition o) => keyword == o.keyword && value.Equals(o.value);
         public override bool Equals(object o) => o is StyleFontDefinition s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleFontDefinition a, StyleFontDefinition b) => a.Equals(b);
-        public static bool operator !=(StyleFontDefinition a, StyleFontDefinition b) => !a.Equals(b);
     }
 
     public struct StyleRotate : IValorDeEstilo
@@ -270,8 +215,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleRotate(Rotate v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleRotate(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public static implicit operator StyleRotate(StyleKeyword keyword) => new StyleRotate(keyword);
-        public static implicit operator StyleRotate(Rotate v) => new StyleRotate(v);
     }
 
     public struct StyleScale : IValorDeEstilo
@@ -279,10 +222,7 @@ namespace UnityEngine.UIElements
         public Scale value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleScale(Scale v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleScale(Vector2 v) : this(new Scale(v)) { }
         public StyleScale(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public static implicit operator StyleScale(StyleKeyword keyword) => new StyleScale(keyword);
-        public static implicit operator StyleScale(Scale v) => new StyleScale(v);
     }
 
     public struct StyleTranslate : IValorDeEstilo
@@ -291,8 +231,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleTranslate(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public static implicit operator StyleTranslate(StyleKeyword keyword) => new StyleTranslate(keyword);
-        public static implicit operator StyleTranslate(Translate v) => new StyleTranslate(v);
     }
 
     /// <summary>Stand-in for UI Toolkit's inline style of an element.</summary>

@@ -16,10 +16,7 @@ namespace UnityEngine.UIElements
 
     public enum PropagationPhase { None = 0, TrickleDown = 1, AtTarget = 2, BubbleUp = 3, DefaultAction = 4 }
 
-    public interface IEventHandler
-    {
-        void SendEvent(EventBase e);
-    }
+    public interface IEventHandler { }
 
     public partial class VisualElement
     {
@@ -45,14 +42,6 @@ namespace UnityEngine.UIElements
             where TEventType : EventBase<TEventType>, new()
             => Registrar<TEventType>(callback, e => callback((TEventType)e), TrickleDown.NoTrickleDown);
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-            => registros?.RemoveAll(r => r.Tipo == typeof(TEventType) && r.Fase == useTrickleDown && Equals(r.Original, callback));
-
-        public void UnregisterCallback<TEventType>(Action<TEventType> callback)
-            where TEventType : EventBase<TEventType>, new()
-            => registros?.RemoveAll(r => r.Tipo == typeof(TEventType) && r.Fase == TrickleDown.NoTrickleDown && Equals(r.Original, callback));
-
         private void Registrar<T>(Delegate original, Action<EventBase> chamar, TrickleDown fase)
         {
             if (original == null) throw new ArgumentException("callback parameter is null");
@@ -61,13 +50,6 @@ namespace UnityEngine.UIElements
             foreach (var r in registros)
                 if (r.Tipo == typeof(T) && r.Fase == fase && Equals(r.Original, original)) return;
             registros.Add(new Registro { Tipo = typeof(T), Original = original, Chamar = chamar, Fase = fase });
-        }
-
-        internal bool TemCallback(Type t)
-        {
-            if (registros == null) return false;
-            foreach (var r in registros) if (r.Tipo == t) return true;
-            return false;
         }
 
         /// <summary>Sends the event through the element's tree.</summary>
@@ -123,38 +105,22 @@ namespace UnityEngine.UIElements
         public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
-        public long timestamp { get; } = (long)(Hospedeiro.Motor.Relogio.Elapsed.TotalMilliseconds);
 
-        public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public void Dispose() { }
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
     /// <summary>Fields shared by the pointer events.</summary>
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; internal set; } = PointerId.mousePointerId;
-        public string pointerType { get; internal set; } = "mouse";
-        public bool isPrimary { get; internal set; } = true;
         public int button { get; internal set; } = -1;
         public int pressedButtons { get; internal set; }
         public Vector3 position { get; internal set; }
         public Vector3 localPosition { get; internal set; }
         public Vector3 deltaPosition { get; internal set; }
         public int clickCount { get; internal set; }
-        public bool shiftKey { get; internal set; }
-        public bool ctrlKey { get; internal set; }
-        public bool altKey { get; internal set; }
     }
-
-    public static class PointerId { public const int mousePointerId = 0; }
 
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }

@@ -17,55 +17,27 @@ namespace UnityEngine.UIElements
     /// <summary>Stand-in for UI Toolkit's resolved (computed) style.</summary>
     public interface IResolvedStyle
     {
-        Align alignContent { get; }
-        Align alignItems { get; }
-        Align alignSelf { get; }
         Color backgroundColor { get; }
         Background backgroundImage { get; }
-        Color borderBottomColor { get; }
         float borderBottomLeftRadius { get; }
         float borderBottomRightRadius { get; }
         float borderBottomWidth { get; }
-        Color borderLeftColor { get; }
         float borderLeftWidth { get; }
-        Color borderRightColor { get; }
         float borderRightWidth { get; }
         Color borderTopColor { get; }
         float borderTopLeftRadius { get; }
         float borderTopRightRadius { get; }
         float borderTopWidth { get; }
-        float bottom { get; }
         Color color { get; }
         DisplayStyle display { get; }
-        StyleFloat flexBasis { get; }
-        FlexDirection flexDirection { get; }
-        float flexGrow { get; }
-        float flexShrink { get; }
-        Wrap flexWrap { get; }
         float fontSize { get; }
         float height { get; }
-        Justify justifyContent { get; }
-        float left { get; }
         float letterSpacing { get; }
-        float marginBottom { get; }
-        float marginLeft { get; }
-        float marginRight { get; }
-        float marginTop { get; }
-        StyleFloat maxHeight { get; }
-        StyleFloat maxWidth { get; }
-        StyleFloat minHeight { get; }
-        StyleFloat minWidth { get; }
         float opacity { get; }
         float paddingBottom { get; }
         float paddingLeft { get; }
         float paddingRight { get; }
         float paddingTop { get; }
-        Position position { get; }
-        float right { get; }
-        Rotate rotate { get; }
-        Scale scale { get; }
-        float top { get; }
-        Vector3 translate { get; }
         Color unityBackgroundImageTintColor { get; }
         Font unityFont { get; }
         FontDefinition unityFontDefinition { get; }
@@ -119,24 +91,17 @@ namespace UnityEngine.UIElements
             return raiz;
         }
 
-        Align IResolvedStyle.alignContent => Enum("alignContent", Align.FlexStart);
-        Align IResolvedStyle.alignItems => Enum("alignItems", Align.Stretch);
-        Align IResolvedStyle.alignSelf => Enum("alignSelf", Align.Auto);
         Color IResolvedStyle.backgroundColor => Cor("backgroundColor", Transparente);
         Background IResolvedStyle.backgroundImage => TemEstilo<StyleBackground>("backgroundImage", out var b) ? b.value : default;
-        Color IResolvedStyle.borderBottomColor => Cor("borderBottomColor", Transparente);
         float IResolvedStyle.borderBottomLeftRadius => Px("borderBottomLeftRadius");
         float IResolvedStyle.borderBottomRightRadius => Px("borderBottomRightRadius");
         float IResolvedStyle.borderBottomWidth => Float("borderBottomWidth", 0f);
-        Color IResolvedStyle.borderLeftColor => Cor("borderLeftColor", Transparente);
         float IResolvedStyle.borderLeftWidth => Float("borderLeftWidth", 0f);
-        Color IResolvedStyle.borderRightColor => Cor("borderRightColor", Transparente);
         float IResolvedStyle.borderRightWidth => Float("borderRightWidth", 0f);
         Color IResolvedStyle.borderTopColor => Cor("borderTopColor", Transparente);
         float IResolvedStyle.borderTopLeftRadius => Px("borderTopLeftRadius");
         float IResolvedStyle.borderTopRightRadius => Px("borderTopRightRadius");
         float IResolvedStyle.borderTopWidth => Float("borderTopWidth", 0f);
-        float IResolvedStyle.bottom => Comp("bottom", PaiAltura()) ?? float.NaN;
         Color IResolvedStyle.color
         {
             get
@@ -147,15 +112,8 @@ namespace UnityEngine.UIElements
             }
         }
         DisplayStyle IResolvedStyle.display => Enum("display", DisplayStyle.Flex);
-        StyleFloat IResolvedStyle.flexBasis => TemEstilo<StyleLength>("flexBasis", out var v) ? new StyleFloat(v.value.value) : new StyleFloat(StyleKeyword.Auto);
-        FlexDirection IResolvedStyle.flexDirection => Enum("flexDirection", FlexDirection.Column);
-        float IResolvedStyle.flexGrow => Float("flexGrow", 0f);
-        float IResolvedStyle.flexShrink => Float("flexShrink", 1f);
-        Wrap IResolvedStyle.flexWrap => Enum("flexWrap", Wrap.NoWrap);
         float IResolvedStyle.fontSize => TamanhoFonte();
         float IResolvedStyle.height => layout.height;
-        Justify IResolvedStyle.justifyContent => Enum("justifyContent", Justify.FlexStart);
-        float IResolvedStyle.left => Comp("left", PaiLargura()) ?? float.NaN;
         float IResolvedStyle.letterSpacing
         {
             get
@@ -165,25 +123,11 @@ namespace UnityEngine.UIElements
                 return 0f;
             }
         }
-        float IResolvedStyle.marginBottom => Comp("marginBottom", PaiLargura()) ?? 0f;
-        float IResolvedStyle.marginLeft => Comp("marginLeft", PaiLargura()) ?? 0f;
-        float IResolvedStyle.marginRight => Comp("marginRight", PaiLargura()) ?? 0f;
-        float IResolvedStyle.marginTop => Comp("marginTop", PaiLargura()) ?? 0f;
-        StyleFloat IResolvedStyle.maxHeight => Comp("maxHeight", PaiAltura()) is float f ? new StyleFloat(f) : new StyleFloat(StyleKeyword.None);
-        StyleFloat IResolvedStyle.maxWidth => Comp("maxWidth", PaiLargura()) is float f ? new StyleFloat(f) : new StyleFloat(StyleKeyword.None);
-        StyleFloat IResolvedStyle.minHeight => Comp("minHeight", PaiAltura()) is float f ? new StyleFloat(f) : new StyleFloat(StyleKeyword.Auto);
-        StyleFloat IResolvedStyle.minWidth => Comp("minWidth", PaiLargura()) is float f ? new StyleFloat(f) : new StyleFloat(StyleKeyword.Auto);
         float IResolvedStyle.opacity => Float("opacity", 1f);
         float IResolvedStyle.paddingBottom => Comp("paddingBottom", PaiLargura()) ?? 0f;
         float IResolvedStyle.paddingLeft => Comp("paddingLeft", PaiLargura()) ?? 0f;
         float IResolvedStyle.paddingRight => Comp("paddingRight", PaiLargura()) ?? 0f;
         float IResolvedStyle.paddingTop => Comp("paddingTop", PaiLargura()) ?? 0f;
-        Position IResolvedStyle.position => Enum("position", Position.Relative);
-        float IResolvedStyle.right => Comp("right", PaiLargura()) ?? float.NaN;
-        Rotate IResolvedStyle.rotate => TemEstilo<StyleRotate>("rotate", out var v) ? v.value : Rotate.None();
-        Scale IResolvedStyle.scale => TemEstilo<StyleScale>("scale", out var v) ? v.value : Scale.None();
-        float IResolvedStyle.top => Comp("top", PaiAltura()) ?? float.NaN;
-        Vector3 IResolvedStyle.translate { get { var (x, y) = Deslocamento(layout); return new Vector3(x, y, 0f); } }
         Color IResolvedStyle.unityBackgroundImageTintColor => Cor("unityBackgroundImageTintColor", Branco);
         Font IResolvedStyle.unityFont
         {
@@ -218,7 +162,6 @@ namespace UnityEngine.UIElements
         }
 
         private float PaiLargura() => paiHierarquia?.layout.width ?? 0f;
-        private float PaiAltura() => paiHierarquia?.layout.height ?? 0f;
 
         // ---- layout ----
         private Rect caixa;
@@ -252,18 +195,6 @@ namespace UnityEngine.UIElements
                     if (e.paiHierarquia is VisualElement p && p.RolagemDoFilho is Vector2 r) { x -= r.x; y -= r.y; }
                 }
                 return new Rect(x, y, l.width, l.height);
-            }
-        }
-
-        public Rect localBound => layout;
-        public Rect contentRect
-        {
-            get
-            {
-                var l = layout;
-                var s = (IResolvedStyle)this;
-                float x = s.borderLeftWidth + s.paddingLeft, y = s.borderTopWidth + s.paddingTop;
-                return new Rect(x, y, Math.Max(0f, l.width - x - s.borderRightWidth - s.paddingRight), Math.Max(0f, l.height - y - s.borderBottomWidth - s.paddingBottom));
             }
         }
 

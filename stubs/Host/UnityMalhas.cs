@@ -1,7 +1,7 @@
 /*
  * STAND-IN, not the real host. Unity's meshes, materials and the components that hold them, plus
  * Object.Instantiate. Meshes keep their vertex data and compute bounds, normals and tangents for
- * real; materials keep textures, colours and floats by property id (Shader.PropertyToID gives each
+ * real; materials keep textures and floats by property id (Shader.PropertyToID gives each
  * name a stable id). Transforms keep a parent chain (position and rotation, unit scale). Cameras
  * keep their settings, and Render draws nothing: the target texture is left as it is.
  */
@@ -66,11 +66,6 @@ namespace UnityEngine
             get => Il2CppStructArray<Vector3>.Envolver((Vector3[])normais.Clone());
             set => normais = value is null ? Array.Empty<Vector3>() : (Vector3[])value.Itens.Clone();
         }
-        public Il2CppStructArray<Vector4> tangents
-        {
-            get => Il2CppStructArray<Vector4>.Envolver((Vector4[])tangentes.Clone());
-            set => tangentes = value is null ? Array.Empty<Vector4>() : (Vector4[])value.Itens.Clone();
-        }
         public Il2CppStructArray<Vector2> uv
         {
             get => Il2CppStructArray<Vector2>.Envolver((Vector2[])uvs.Clone());
@@ -87,12 +82,6 @@ namespace UnityEngine
                     if (i < 0 || i >= posicoes.Length) throw new ArgumentException("Failed setting triangles. Some indices are referencing out of bounds vertices.");
                 indices = t;
             }
-        }
-
-        public void Clear()
-        {
-            posicoes = Array.Empty<Vector3>(); normais = Array.Empty<Vector3>(); tangentes = Array.Empty<Vector4>();
-            uvs = Array.Empty<Vector2>(); indices = Array.Empty<int>(); caixa = default;
         }
 
         public void RecalculateBounds()
@@ -186,7 +175,6 @@ namespace UnityEngine
     public partial class Material
     {
         private Dictionary<int, Texture> texturas = new Dictionary<int, Texture>();
-        private Dictionary<int, Color> cores = new Dictionary<int, Color>();
         private Dictionary<int, float> numeros = new Dictionary<int, float>();
 
         private readonly HashSet<string> palavras = new HashSet<string>();
@@ -195,32 +183,15 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
 
         public void EnableKeyword(string keyword) => palavras.Add(keyword);
-        public void DisableKeyword(string keyword) => palavras.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => palavras.Contains(keyword);
 
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            texturas = new Dictionary<int, Texture>(source.texturas);
-            cores = new Dictionary<int, Color>(source.cores);
-            numeros = new Dictionary<int, float>(source.numeros);
-            palavras = new HashSet<string>(source.palavras);
-            renderQueue = source.renderQueue;
-        }
 
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public Texture GetTexture(int nameID) => texturas.TryGetValue(nameID, out var t) && t != null ? t : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => texturas[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => cores.TryGetValue(nameID, out var c) ? c : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetColor(int nameID, Color value) => cores[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => numeros.TryGetValue(nameID, out var f) ? f : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => numeros[nameID] = value;
@@ -229,7 +200,6 @@ namespace UnityEngine
         internal override void CopiarProfundo()
         {
             texturas = new Dictionary<int, Texture>(texturas);
-            cores = new Dictionary<int, Color>(cores);
             numeros = new Dictionary<int, float>(numeros);
         }
     }
@@ -237,30 +207,11 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         private Material compartilhado;
-        private bool instanciado;
-
-        public bool enabled { get; set; } = true;
 
         public Material sharedMaterial
         {
             get => compartilhado != null ? compartilhado : null;
-            set { compartilhado = value; instanciado = false; }
-        }
-
-        /// <summary>As in Unity, reading material gives this renderer its own copy of the shared one.</summary>
-        public Material material
-        {
-            get
-            {
-                if (compartilhado == null) return null;
-                if (!instanciado)
-                {
-                    compartilhado = new Material(compartilhado) { name = compartilhado.name + " (Instance)" };
-                    instanciado = true;
-                }
-                return compartilhado;
-            }
-            set { compartilhado = value; instanciado = true; }
+            set => compartilhado = value;
         }
     }
 
@@ -270,30 +221,11 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         private Mesh compartilhada;
-        private bool instanciada;
 
         public Mesh sharedMesh
         {
             get => compartilhada != null ? compartilhada : null;
-            set { compartilhada = value; instanciada = false; }
-        }
-
-        /// <summary>As in Unity, reading mesh gives this filter its own copy of the shared one.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (compartilhada == null) return null;
-                if (!instanciada)
-                {
-                    var c = Object.Instantiate(compartilhada);
-                    c.name = compartilhada.name + " Instance";
-                    compartilhada = c;
-                    instanciada = true;
-                }
-                return compartilhada;
-            }
-            set { compartilhada = value; instanciada = true; }
+            set => compartilhada = value;
         }
     }
 
@@ -332,7 +264,6 @@ namespace UnityEngine
         public Transform parent { get => pai != null ? pai : null; set => SetParent(value, true); }
 
         public Vector3 localPosition { get => posLocal; set => posLocal = value; }
-        public Quaternion localRotation { get => rotLocal; set => rotLocal = value; }
 
         public Vector3 position
         {
@@ -345,8 +276,6 @@ namespace UnityEngine
             get => parent == null ? rotLocal : pai.rotation * rotLocal;
             set => rotLocal = parent == null ? value : Quaternion.Inverse(pai.rotation) * value;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {

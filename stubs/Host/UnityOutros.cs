@@ -1,7 +1,7 @@
 /*
  * STAND-IN, not the real host. The rest of UnityEngine's core that the plug-in touches:
- * Application, Resources, ColorUtility, Sprite, Font, the scene manager and the small enums shared
- * with UI Toolkit (ScaleMode, TextAnchor, FontStyle).
+ * Application, Resources, ColorUtility, Sprite, Font and the small enums shared with UI Toolkit
+ * (ScaleMode, TextAnchor, FontStyle). UnityEngine.SceneManagement is only imported by the plug-in.
  */
 using System;
 using System.Collections.Generic;
@@ -77,29 +77,13 @@ namespace UnityEngine
         private Rect retangulo;
 
         public Texture2D texture => textura != null ? textura : null;
-        public Rect rect => retangulo;
         public Rect textureRect => retangulo;
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => new Sprite { textura = texture, retangulo = rect, name = texture != null ? texture.name : "" };
     }
 
-    public partial class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-    }
+    public partial class Font : Object { }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-
-    public static partial class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene { name = "" };
-    }
+    public static partial class SceneManager { }
 }

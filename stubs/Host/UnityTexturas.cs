@@ -222,8 +222,6 @@ namespace UnityEngine
             Definir(textureFormat, linear);
             Alocar(width, height, 1, mipChain ? NiveisCompletos(width, height) : 1);
         }
-        public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
-            : this(width, height, format, (flags & TextureCreationFlags.MipChain) != 0 ? -1 : 1, flags) { }
         public Texture2D(int width, int height, GraphicsFormat format, int mipCount, TextureCreationFlags flags)
         {
             formato = format switch
@@ -331,27 +329,12 @@ namespace UnityEngine
             SemAlfa = textureFormat == TextureFormat.RGB24;
             Alocar(width, height, depth, mipChain ? NiveisCompletos(width, height) : 1);
         }
-        public Texture2DArray(int width, int height, int depth, GraphicsFormat format, TextureCreationFlags flags)
-            : this(width, height, depth, format, flags, (flags & TextureCreationFlags.MipChain) != 0 ? -1 : 1) { }
-        public Texture2DArray(int width, int height, int depth, GraphicsFormat format, TextureCreationFlags flags, int mipCount)
-        {
-            Formato = format;
-            SemAlfa = BytesPorPixel(format) < 4;
-            Alocar(width, height, depth, mipCount < 0 ? NiveisCompletos(width, height) : mipCount);
-        }
 
-        public Il2CppStructArray<Color> GetPixels(int arrayElement) => GetPixels(arrayElement, 0);
-        public Il2CppStructArray<Color> GetPixels(int arrayElement, int miplevel)
-            => Il2CppStructArray<Color>.Envolver(LerBloco(arrayElement, miplevel, 0, 0, LarguraNivel(miplevel), AlturaNivel(miplevel)));
-        public void SetPixels(Il2CppStructArray<Color> colors, int arrayElement) => SetPixels(colors, arrayElement, 0);
-        public void SetPixels(Il2CppStructArray<Color> colors, int arrayElement, int miplevel)
-            => GravarBloco(arrayElement, miplevel, 0, 0, LarguraNivel(miplevel), AlturaNivel(miplevel), colors?.Itens);
         public Il2CppStructArray<Color32> GetPixels32(int arrayElement) => GetPixels32(arrayElement, 0);
         public Il2CppStructArray<Color32> GetPixels32(int arrayElement, int miplevel) => Il2CppStructArray<Color32>.Envolver(LerBloco32(arrayElement, miplevel));
         public void SetPixels32(Il2CppStructArray<Color32> colors, int arrayElement) => SetPixels32(colors, arrayElement, 0);
         public void SetPixels32(Il2CppStructArray<Color32> colors, int arrayElement, int miplevel) => Gravar32(arrayElement, miplevel, colors?.Itens);
 
-        public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
@@ -388,10 +371,7 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public RenderTextureFormat format => formatoRt;
-        public bool sRGB => Formato == GraphicsFormat.R8G8B8A8_SRGB;
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
@@ -404,17 +384,6 @@ namespace UnityEngine
             wrapMode = TextureWrapMode.Clamp;
             Alocar(width, height, 1, 1);
         }
-        public RenderTexture(RenderTextureDescriptor desc)
-            : this(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat, desc.sRGB ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear)
-        {
-            antiAliasing = Math.Max(1, desc.msaaSamples);
-            useMipMap = desc.useMipMap;
-            autoGenerateMips = desc.autoGenerateMips;
-            if (desc.useMipMap) Alocar(desc.width, desc.height, 1, desc.mipCount < 0 ? NiveisCompletos(desc.width, desc.height) : desc.mipCount);
-        }
-
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(Largura, Altura, formatoRt, depth)
-        { msaaSamples = antiAliasing, useMipMap = useMipMap, autoGenerateMips = autoGenerateMips, mipCount = Niveis, sRGB = sRGB };
 
         /// <summary>Unity creates the surface on Create or on first use (made active, drawn into or copied).</summary>
         public bool Create() => criada = true;
@@ -428,8 +397,6 @@ namespace UnityEngine
             foreach (var f in Camadas) foreach (var n in f) Array.Clear(n, 0, n.Length);
         }
 
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             => GetTemporary(width, height, depthBuffer, format, readWrite, 1);
@@ -444,12 +411,6 @@ namespace UnityEngine
                 if (pronta != null) { livres.Remove(pronta); return pronta; }
             }
             return new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing, temporaria = true, criada = true, name = "TempBuffer" };
-        }
-        public static RenderTexture GetTemporary(RenderTextureDescriptor desc)
-        {
-            if (!desc.useMipMap) return GetTemporary(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat,
-                desc.sRGB ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear, Math.Max(1, desc.msaaSamples));
-            return new RenderTexture(desc) { temporaria = true, criada = true, name = "TempBuffer" };
         }
 
         public static void ReleaseTemporary(RenderTexture temp)
@@ -474,7 +435,6 @@ namespace UnityEngine
         public bool autoGenerateMips { get; set; }
 
         public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat) : this(width, height, colorFormat, 0) { }
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
         {
             this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits;
@@ -486,8 +446,6 @@ namespace UnityEngine
     public static partial class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) => Copiar(source, 0, dest, 0);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Copiar(source, 0, dest, 0);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Copiar(source, 0, dest, 0);
         public static void Blit(Texture source, RenderTexture dest, int sourceDepthSlice, int destDepthSlice) => Copiar(source, sourceDepthSlice, dest, destDepthSlice);
 
         /// <summary>
@@ -521,12 +479,6 @@ namespace UnityEngine
             for (int f = 0; f < src.Fatias; f++)
                 for (int n = 0; n < Math.Min(src.Niveis, dst.Niveis); n++)
                     Array.Copy(src.Camadas[f][n], dst.Camadas[f][n], src.Camadas[f][n].Length);
-        }
-
-        public static void CopyTexture(Texture src, int srcElement, Texture dst, int dstElement)
-        {
-            if (!Validas(src, dst)) return;
-            for (int n = 0; n < Math.Min(src.Niveis, dst.Niveis); n++) CopyTexture(src, srcElement, n, dst, dstElement, n);
         }
 
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
@@ -601,15 +553,6 @@ namespace UnityEngine
             var (dados, comp) = Topo(tex);
             using var ms = new MemoryStream();
             new StbImageWriteSharp.ImageWriter().WritePng(dados, tex.Largura, tex.Altura, comp, ms);
-            return Il2CppStructArray<byte>.Envolver(ms.ToArray());
-        }
-
-        public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex) => EncodeToJPG(tex, 75);
-        public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex, int quality)
-        {
-            var (dados, comp) = Topo(tex);
-            using var ms = new MemoryStream();
-            new StbImageWriteSharp.ImageWriter().WriteJpg(dados, tex.Largura, tex.Altura, comp, ms, Mathf.Clamp(quality, 1, 100));
             return Il2CppStructArray<byte>.Envolver(ms.ToArray());
         }
 
