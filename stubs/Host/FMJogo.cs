@@ -33,22 +33,15 @@ namespace Hospedeiro
     {
         public long Casa, Fora;
         public string NomeCasa = "", NomeFora = "";
-        /// <summary>The outfield kit each side wears (Home, Away or Third).</summary>
+        /// <summary>The outfield kit each side wears (Home, Away or Third); goalkeepers wear the matching goalkeeper kit.</summary>
         public KitType KitCasa = KitType.Home, KitFora = KitType.Away;
-        /// <summary>The goalkeepers' kits; null: the goalkeeper kit matching the outfield one.</summary>
-        public KitType? KitGoleiroCasa, KitGoleiroFora;
         public int Competicao, SubCompeticao, Nacao;
         public string NomeCompeticao = "";
         public bool Inverno;
-        public bool Feminina;
-        public bool CampeaoCasa, CampeaoFora;
         /// <summary>Outfield players created per side, each in its own slot with its own number.</summary>
         public int JogadoresDeLinha = 1;
         /// <summary>Width and height of the kit texture arrays.</summary>
         public int Tamanho = 1024;
-        /// <summary>The officials' generic kits; null: plain black (referee) and the same for the assistants.</summary>
-        public PlayerKitSetup Arbitro, Assistente;
-        public bool ComArbitros = true, ComBola = true;
     }
 
     /// <summary>One slot written by the factory.</summary>
@@ -57,14 +50,11 @@ namespace Hospedeiro
         /// <summary>0 home, 1 away, -1 officials.</summary>
         public int Lado;
         public bool Goleiro;
-        public bool Oficial;
         public int Indice;
         public int Numero;
         public long Clube;
         public KitType Tipo;
-        public Texture2DArray Array;
-        public MatchCharacterSetup Setup;
-        public override string ToString() => Oficial ? $"oficial {Indice}" : $"{(Lado == 0 ? "casa" : "fora")} {(Goleiro ? "goleiro" : "linha")} #{Numero} vaga {Indice} ({Clube} {Tipo})";
+        public override string ToString() => Lado < 0 ? $"oficial {Indice}" : $"{(Lado == 0 ? "casa" : "fora")} {(Goleiro ? "goleiro" : "linha")} #{Numero} vaga {Indice} ({Clube} {Tipo})";
     }
 
     /// <summary>A match the game set up: its objects, as they come.</summary>
@@ -74,20 +64,15 @@ namespace Hospedeiro
         public MatchReference Referencia;
         public MatchEnvironmentSetup Ambiente;
         public MatchCharacterFactory Fabrica;
-        public KitBuilderRegistry Registro;
-        public RenderTextureDescriptor Descritor;
         public Mesh MalhaNumero;
         /// <summary>The players' "Character Kits Array" and the officials' own one.</summary>
         public Texture2DArray Kits, KitsOficiais;
         public readonly List<VagaFM> Vagas = new List<VagaFM>();
         public readonly List<GameObject> Personagens = new List<GameObject>();
         public GameObject Estadio;
-        public AdboardsGenerator Placas;
         public BallManager GerenteDaBola;
         public GameObject Bola;
         public BallLocator Locator;
-        /// <summary>Every step has run.</summary>
-        public bool Pronta;
         /// <summary>Fim has run: the kit arrays are gone.</summary>
         public bool Terminada;
     }
@@ -97,34 +82,13 @@ namespace Hospedeiro
     {
         // ---------------------------------------------------------------- the game's data
 
+        // The game's licensed 3D and 2D (tactics icon) kits of each club: their resource ids are the textures' names.
         private static readonly Dictionary<(long, KitType), string> licenciados = new Dictionary<(long, KitType), string>();
         private static readonly Dictionary<string, Texture2D> recursos = new Dictionary<string, Texture2D>(StringComparer.Ordinal);
         private static readonly Dictionary<(long, KitType), string> kits2D = new Dictionary<(long, KitType), string>();
         private static readonly Dictionary<string, Texture2D> recursos2D = new Dictionary<string, Texture2D>(StringComparer.Ordinal);
-        private static readonly Dictionary<(long, KitType), PlayerKitSetup> cores = new Dictionary<(long, KitType), PlayerKitSetup>();
-        private static readonly Dictionary<string, Texture2D> mangas = new Dictionary<string, Texture2D>(StringComparer.Ordinal);
         private static readonly Dictionary<(int, bool), (Texture2D, Texture2D, Texture2D)> bolas = new Dictionary<(int, bool), (Texture2D, Texture2D, Texture2D)>();
-        private static readonly Dictionary<string, Texture2D> numeros = new Dictionary<string, Texture2D>(StringComparer.Ordinal);
-        private static readonly Dictionary<string, Texture2D> mascaras = new Dictionary<string, Texture2D>(StringComparer.Ordinal);
-
-        /// <summary>The game's licensed 3D kit of a club: its resource id is the texture's name.</summary>
-        public static void RegistrarKitLicenciado(long clube, KitType tipo, Texture2D textura)
-        {
-            if (textura == null) return;
-            if (string.IsNullOrEmpty(textura.name)) textura.name = NomePadrao(clube, tipo);
-            textura.hideFlags |= HideFlags.DontUnloadUnusedAsset;
-            licenciados[(clube, tipo)] = textura.name;
-            recursos[textura.name] = textura;
-        }
-
-        /// <summary>The game's licensed 2D kit (tactics icon) of a club.</summary>
-        public static void RegistrarKit2D(long clube, KitType tipo, Texture2D textura)
-        {
-            if (textura == null) return;
-            if (string.IsNullOrEmpty(textura.name)) textura.name = NomePadrao(clube, tipo) + "_2d";
-            kits2D[(clube, tipo)] = textura.name;
-            recursos2D[textura.name] = textura;
-        }
+        private static readonly Dictionary<string, Texture2D> guardadas = new Dictionary<string, Texture2D>(StringComparer.Ordinal);
 
         /// <summary>
         /// Reads a folder of the game's kits: "&lt;club&gt;_&lt;home|away|third&gt;.png" and
@@ -143,8 +107,14 @@ namespace Hospedeiro
                 var tipo = TipoDeNome(m.Groups[3].Value, m.Groups[2].Success);
                 var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = nome };
                 if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(arq))) { Object.Destroy(tex); continue; }
-                if (m.Groups[4].Success) RegistrarKit2D(long.Parse(m.Groups[1].Value), tipo, tex);
-                else RegistrarKitLicenciado(long.Parse(m.Groups[1].Value), tipo, tex);
+                var chave = (long.Parse(m.Groups[1].Value), tipo);
+                if (m.Groups[4].Success) { kits2D[chave] = nome; recursos2D[nome] = tex; }
+                else
+                {
+                    tex.hideFlags |= HideFlags.DontUnloadUnusedAsset;
+                    licenciados[chave] = nome;
+                    recursos[nome] = tex;
+                }
                 n++;
             }
             return n;
@@ -157,14 +127,13 @@ namespace Hospedeiro
         public static string IdKit2D(long clube, KitType tipo) => kits2D.TryGetValue((clube, tipo), out var id) ? id : null;
         public static Texture2D TexturaKit2D(string id) => id != null && recursos2D.TryGetValue(id, out var t) && t != null ? t : null;
 
-        /// <summary>The club's colours for a kit: those defined, else plain colours of the club's own (from its id).</summary>
+        /// <summary>The club's colours for a kit: plain colours of the club's own (from its id).</summary>
         public static PlayerKitSetup CoresDe(long clube, KitType tipo)
         {
-            if (cores.TryGetValue((clube, tipo), out var s)) return s;
             float h = (float)((clube * 0.6180339887) % 1.0);
             Color Hsv(float hh, float ss, float vv) => Color.HSVToRGB(((hh % 1f) + 1f) % 1f, ss, vv);
             Color principal = Hsv(h, 0.75f, 0.8f), branco = new Color(0.96f, 0.96f, 0.96f), escuro = Hsv(h + 0.5f, 0.6f, 0.3f);
-            s = tipo switch
+            return tipo switch
             {
                 KitType.Home => Setup((int)(clube % 4), principal, branco, principal * 0.6f, branco, principal, principal, branco),
                 KitType.Away => Setup(0, branco, principal, principal, principal, branco, branco, principal),
@@ -173,7 +142,6 @@ namespace Hospedeiro
                 KitType.GoalkeeperAway => Setup(0, new Color(0.95f, 0.85f, 0.1f), Color.black, Color.black, Color.black, Color.black, new Color(0.95f, 0.85f, 0.1f), Color.black),
                 _ => Setup(0, new Color(0.3f, 0.3f, 0.3f), Color.white, Color.black, new Color(0.3f, 0.3f, 0.3f), Color.white, new Color(0.3f, 0.3f, 0.3f), Color.white),
             };
-            return s;
         }
 
         private static PlayerKitSetup Setup(int estilo, Color fundo, Color frente, Color contorno, Color calcao, Color calcaoFrente, Color meiao, Color meiaoFrente) => new PlayerKitSetup
@@ -190,27 +158,17 @@ namespace Hospedeiro
         public static Texture2D TexturaDoNumero(int numero, Color cor)
         {
             Color32 c = cor;
-            var chave = $"{numero}|{c.r},{c.g},{c.b}";
-            if (numeros.TryGetValue(chave, out var t) && t != null) return t;
-            t = new Texture2D(128, 128, TextureFormat.RGBA32, false) { name = "kit_number_" + numero, hideFlags = HideFlags.DontUnloadUnusedAsset };
-            t.SetPixels32(PixelsFM.Digitos(numero.ToString(), 128, 128, new Color32(c.r, c.g, c.b, 255)));
-            t.Apply(false);
-            return numeros[chave] = t;
+            return Guardada($"numero|{numero}|{c.r},{c.g},{c.b}", "kit_number_" + numero, 128, () => PixelsFM.Digitos(numero.ToString(), 128, 128, new Color32(c.r, c.g, c.b, 255)));
         }
 
-        /// <summary>The sleeve patch under the key: the one registered, else the competition's badge (gold for champions).</summary>
+        /// <summary>The sleeve patch under the key: the competition's badge (gold for champions).</summary>
         public static Texture2D TexturaDaManga(string chave, int competicao, bool campeao)
         {
             if (chave == null) return null;
-            if (mangas.TryGetValue(chave, out var t) && t != null) return t;
-            var cor = campeao ? new Color(0.85f, 0.7f, 0.2f) : Color.HSVToRGB((float)((competicao * 0.381966) % 1.0), 0.7f, 0.7f);
-            t = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = chave, hideFlags = HideFlags.DontUnloadUnusedAsset };
-            t.SetPixels32(PixelsFM.Disco(64, cor));
-            t.Apply(false);
-            return mangas[chave] = t;
+            return Guardada("manga|" + chave, chave, 64, () => PixelsFM.Disco(64, campeao ? new Color(0.85f, 0.7f, 0.2f) : Color.HSVToRGB((float)((competicao * 0.381966) % 1.0), 0.7f, 0.7f)));
         }
 
-        /// <summary>A competition's ball textures: the registered ones, else a white (winter: orange) ball with dark panels.</summary>
+        /// <summary>A competition's ball textures: a white (winter: orange) ball with dark panels.</summary>
         public static (Texture2D cor, Texture2D normal, Texture2D ao) TexturasDaBola(int competicao, bool inverno)
         {
             if (bolas.TryGetValue((competicao, inverno), out var b) && b.Item1 != null) return b;
@@ -224,25 +182,43 @@ namespace Hospedeiro
 
         /// <summary>The 2D kit icon's mask for a style: shirt body red, the style's detail green, outline blue.</summary>
         public static Texture2D MascaraKit2D(string endereco, int estilo)
+            => Guardada("mask|" + estilo, "kit2d_mask_" + estilo, 64, () => PixelsFM.Mascara(64, estilo));
+
+        private static Texture2D Plana(string nome, Color32 c) => Guardada("plana|" + nome, nome, 4, () => Enumerable.Repeat(c, 16).ToArray());
+
+        /// <summary>
+        /// A small n x n picture the game keeps for the session (not unloaded), made once per key from
+        /// its pixels (bottom row first).
+        /// </summary>
+        public static Texture2D Guardada(string chave, string nome, int n, Func<Color32[]> pixels)
         {
-            var chave = "mask|" + estilo;
-            if (mascaras.TryGetValue(chave, out var t) && t != null) return t;
-            t = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "kit2d_mask_" + estilo, hideFlags = HideFlags.DontUnloadUnusedAsset };
-            t.SetPixels32(PixelsFM.Mascara(64, estilo));
+            if (guardadas.TryGetValue(chave, out var t) && t != null) return t;
+            t = new Texture2D(n, n, TextureFormat.RGBA32, false) { name = nome, hideFlags = HideFlags.DontUnloadUnusedAsset };
+            t.SetPixels32(pixels());
             t.Apply(false);
-            return mascaras[chave] = t;
+            return guardadas[chave] = t;
         }
 
-        private static Texture2D Plana(string nome, Color32 c)
+        /// <summary>A readable w x h copy of any texture, read back through a render target (bilinear scaling).</summary>
+        public static Texture2D Legivel(Texture fonte, int w, int h)
         {
-            if (numeros.TryGetValue("plana|" + nome, out var t) && t != null) return t;
-            t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = nome, hideFlags = HideFlags.DontUnloadUnusedAsset };
-            t.SetPixels32(Enumerable.Repeat(c, 16).ToArray());
-            t.Apply(false);
-            return numeros["plana|" + nome] = t;
+            var anterior = RenderTexture.active;
+            var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
+            try
+            {
+                Graphics.Blit(fonte, rt);
+                RenderTexture.active = rt;
+                var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = fonte.name };
+                t.ReadPixels(new Rect(0, 0, w, h), 0, 0, false);
+                t.Apply(false);
+                return t;
+            }
+            finally
+            {
+                RenderTexture.active = anterior;
+                RenderTexture.ReleaseTemporary(rt);
+            }
         }
-
-        private static string NomePadrao(long clube, KitType tipo) => $"{clube}_{(GraphicsUtils.IsGoalkeeperKit(tipo) ? "gk_" : "")}{GraphicsUtils.SlotName(tipo)}";
 
         private static KitType TipoDeNome(string slot, bool goleiro)
         {
@@ -303,8 +279,8 @@ namespace Hospedeiro
         {
             var d = p.Dados;
             int tam = Math.Max(16, d.Tamanho);
-            var gkCasa = d.KitGoleiroCasa ?? GraphicsUtils.GoalkeeperKitFor(d.KitCasa);
-            var gkFora = d.KitGoleiroFora ?? GraphicsUtils.GoalkeeperKitFor(d.KitFora);
+            var gkCasa = GraphicsUtils.GoalkeeperKitFor(d.KitCasa);
+            var gkFora = GraphicsUtils.GoalkeeperKitFor(d.KitFora);
 
             // 1. The match's data and environment; the game looks up each side's kit.
             p.Referencia = Referencia(d);
@@ -312,19 +288,19 @@ namespace Hospedeiro
             KitMaterials.TryGetLicensedKitTextureResourceID(d.Fora, d.KitFora, out _);
             p.Ambiente = new MatchEnvironmentSetup
             {
-                homeTeamKit = Lado(d.Casa, d.KitCasa, gkCasa, d.CampeaoCasa),
-                awayTeamKit = Lado(d.Fora, d.KitFora, gkFora, d.CampeaoFora),
-                MatchGender = d.Feminina ? MatchGender.Female : MatchGender.Male,
+                homeTeamKit = Lado(d.Casa, d.KitCasa, gkCasa),
+                awayTeamKit = Lado(d.Fora, d.KitFora, gkFora),
+                MatchGender = MatchGender.Male,
                 competitionId = d.Competicao,
-                refereeKitSetup = d.Arbitro ?? Setup(0, new Color(0.08f, 0.08f, 0.08f), new Color(0.9f, 0.9f, 0.9f), Color.black, new Color(0.08f, 0.08f, 0.08f), new Color(0.08f, 0.08f, 0.08f), new Color(0.08f, 0.08f, 0.08f), new Color(0.9f, 0.9f, 0.9f)),
+                refereeKitSetup = Setup(0, new Color(0.08f, 0.08f, 0.08f), new Color(0.9f, 0.9f, 0.9f), Color.black, new Color(0.08f, 0.08f, 0.08f), new Color(0.08f, 0.08f, 0.08f), new Color(0.08f, 0.08f, 0.08f), new Color(0.9f, 0.9f, 0.9f)),
             };
-            p.Ambiente.assistantKitSetup = d.Assistente ?? p.Ambiente.refereeKitSetup;
-            p.Registro = new KitBuilderRegistry();
-            p.Descritor = new RenderTextureDescriptor(tam, tam, RenderTextureFormat.ARGB32, 0);
+            p.Ambiente.assistantKitSetup = p.Ambiente.refereeKitSetup;
+            var registro = new KitBuilderRegistry();
+            var descritor = new RenderTextureDescriptor(tam, tam, RenderTextureFormat.ARGB32, 0);
             p.MalhaNumero = MalhaDoNumero();
             int linha = Math.Max(1, d.JogadoresDeLinha);
             p.Kits = new Texture2DArray(tam, tam, 2 * (linha + 1), TextureFormat.RGBA32, false, false) { name = "Character Kits Array" };
-            p.Fabrica = new MatchCharacterFactory(p.Ambiente, p.Registro, p.Descritor, p.MalhaNumero);
+            p.Fabrica = new MatchCharacterFactory(p.Ambiente, registro, descritor, p.MalhaNumero);
             yield return null;
 
             // 2. Each side's outfield players, then its goalkeeper: one character a frame.
@@ -343,12 +319,11 @@ namespace Hospedeiro
                         EntityKind = CharacterEntityKind.Player,
                         teamID = lado,
                         IsGoalkeeper = gk,
-                        IsMale = !d.Feminina,
                         kitType = gk ? (lado == 0 ? gkCasa : gkFora) : (lado == 0 ? d.KitCasa : d.KitFora),
                         shirtNumber = numero,
                         shirtName = (gk ? "Goalkeeper " : "Player ") + numero,
                     };
-                    p.Vagas.Add(new VagaFM { Lado = lado, Goleiro = gk, Indice = indice, Numero = numero, Clube = clube, Tipo = setup.kitType, Array = p.Kits, Setup = setup });
+                    p.Vagas.Add(new VagaFM { Lado = lado, Goleiro = gk, Indice = indice, Numero = numero, Clube = clube, Tipo = setup.kitType });
                     Conduzir(p.Fabrica.CreateMatchCharacter(setup, p.Kits, indice));
                     indice++;
                     yield return null;
@@ -356,52 +331,43 @@ namespace Hospedeiro
             }
 
             // 3. The referee and the two assistants, generic kits without numbers, slots 0..2 of their own array.
-            if (d.ComArbitros)
+            if (p.Terminada) yield break;
+            p.KitsOficiais = new Texture2DArray(tam, tam, 3, TextureFormat.RGBA32, false, false) { name = "Character Kits Array Officials" };
+            for (int i = 0; i < 3; i++)
             {
-                if (p.Terminada) yield break;
-                p.KitsOficiais = new Texture2DArray(tam, tam, 3, TextureFormat.RGBA32, false, false) { name = "Character Kits Array Officials" };
-                for (int i = 0; i < 3; i++)
+                var setup = new MatchCharacterSetup
                 {
-                    var setup = new MatchCharacterSetup
-                    {
-                        EntityKind = i == 0 ? CharacterEntityKind.Referee : CharacterEntityKind.AssistantReferee,
-                        teamID = -1,
-                        IsMale = !d.Feminina,
-                        shirtName = i == 0 ? "Referee" : "Assistant " + i,
-                    };
-                    p.Vagas.Add(new VagaFM { Lado = -1, Oficial = true, Indice = i, Array = p.KitsOficiais, Setup = setup });
-                    Conduzir(p.Fabrica.CreateMatchCharacter(setup, p.KitsOficiais, i));
-                }
-                yield return null;
+                    EntityKind = i == 0 ? CharacterEntityKind.Referee : CharacterEntityKind.AssistantReferee,
+                    teamID = -1,
+                    shirtName = i == 0 ? "Referee" : "Assistant " + i,
+                };
+                p.Vagas.Add(new VagaFM { Lado = -1, Indice = i });
+                Conduzir(p.Fabrica.CreateMatchCharacter(setup, p.KitsOficiais, i));
             }
+            yield return null;
 
             // 4. The stadium learns the match details; the ball manager loads the competition's ball.
             p.Estadio = new GameObject("Stadium");
-            p.Placas = p.Estadio.AddComponent<AdboardsGenerator>();
-            p.Placas.SetMatchDetails(d.Competicao, d.SubCompeticao, d.Nacao, d.Casa, d.Fora);
+            p.Estadio.AddComponent<AdboardsGenerator>().SetMatchDetails(d.Competicao, d.SubCompeticao, d.Nacao, d.Casa, d.Fora);
             var gerente = new GameObject("Ball Manager");
             p.GerenteDaBola = gerente.AddComponent<BallManager>();
             p.GerenteDaBola.LoadBallAssets(d.Competicao, d.Inverno);
             yield return null;
 
             // 5. The ball in the scene, textured by the ball manager.
-            if (d.ComBola)
-            {
-                p.Bola = new GameObject("Match Ball");
-                var mf = p.Bola.AddComponent<MeshFilter>();
-                mf.sharedMesh = Esfera("match_ball", 0.11f, 16, 24);
-                var mat = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Match Ball Material" };
-                var mr = p.Bola.AddComponent<MeshRenderer>();
-                mr.sharedMaterial = mat;
-                p.Locator = p.Bola.AddComponent<BallLocator>();
-                p.Locator.m_material = mat;
-                p.GerenteDaBola.ApplyTo(p.Locator);
-            }
-            p.Pronta = true;
+            p.Bola = new GameObject("Match Ball");
+            var mf = p.Bola.AddComponent<MeshFilter>();
+            mf.sharedMesh = Esfera("match_ball", 0.11f, 16, 24);
+            var mat = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Match Ball Material" };
+            var mr = p.Bola.AddComponent<MeshRenderer>();
+            mr.sharedMaterial = mat;
+            p.Locator = p.Bola.AddComponent<BallLocator>();
+            p.Locator.m_material = mat;
+            p.GerenteDaBola.ApplyTo(p.Locator);
             yield return null;
         }
 
-        private static TeamKitSetup Lado(long clube, KitType tipo, KitType tipoGk, bool campeao)
+        private static TeamKitSetup Lado(long clube, KitType tipo, KitType tipoGk)
         {
             var linha = CoresDe(clube, tipo);
             var goleiro = CoresDe(clube, tipoGk);
@@ -414,7 +380,6 @@ namespace Hospedeiro
                 goalkeeperKitSetup = goleiro,
                 numberColour = CorDoNumero(linha.shirtBackgroundColor),
                 goalkeeperNumberColour = CorDoNumero(goleiro.shirtBackgroundColor),
-                areChampions = campeao,
             };
         }
 
@@ -482,7 +447,7 @@ namespace Hospedeiro
             return l != null && l.m_material != null ? l.m_material.GetTexture(BallLocator.BaseMapProperty) : null;
         }
 
-        internal static void PersonagemCriado(GameObject personagem, MatchCharacterSetup setup, Texture2DArray array, int indice)
+        internal static void PersonagemCriado(GameObject personagem)
         {
             var p = Atual;
             if (p != null && !p.Terminada) p.Personagens.Add(personagem);
@@ -587,27 +552,12 @@ namespace Hospedeiro
 
         internal static int Propriedade(string nome) => Shader.PropertyToID(nome);
 
-        /// <summary>Any texture's picture at w x h, read back through a render target (bilinear scaling).</summary>
+        /// <summary>Any texture's picture at w x h (JogoFM.Legivel).</summary>
         internal static Color32[] Ler(Texture fonte, int w, int h)
         {
-            var anterior = RenderTexture.active;
-            var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
-            Texture2D t = null;
-            try
-            {
-                Graphics.Blit(fonte, rt);
-                RenderTexture.active = rt;
-                t = new Texture2D(w, h, TextureFormat.RGBA32, false);
-                t.ReadPixels(new Rect(0, 0, w, h), 0, 0, false);
-                Color32[] px = t.GetPixels32();
-                return px;
-            }
-            finally
-            {
-                RenderTexture.active = anterior;
-                RenderTexture.ReleaseTemporary(rt);
-                if (t != null) Object.Destroy(t);
-            }
+            var t = JogoFM.Legivel(fonte, w, h);
+            try { return t.GetPixels32(); }
+            finally { Object.Destroy(t); }
         }
 
         internal static Color32[] LerFatia(Texture2DArray arr, int indice) => arr.GetPixels32(indice);

@@ -100,7 +100,7 @@ namespace FM.Match
             var kit = CreateKitAndCopyToTextureArray(characterSetup, renderTarget, kitTextureIndex);
             while (kit.MoveNext()) yield return kit.Current;
             var personagem = new GameObject(NameOf(characterSetup));
-            Hospedeiro.JogoFM.PersonagemCriado(personagem, characterSetup, renderTarget, kitTextureIndex);
+            Hospedeiro.JogoFM.PersonagemCriado(personagem);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

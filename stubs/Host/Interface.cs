@@ -137,7 +137,7 @@ namespace Hospedeiro
             return Achar(e =>
             {
                 UnityEngine.Color32 c = e.resolvedStyle.backgroundColor;
-                return c.a > 0 && $"#{c.r:X2}{c.g:X2}{c.b:X2}".Equals(partes[0], StringComparison.OrdinalIgnoreCase) && --n == 0;
+                return c.a > 0 && Hex(c).Equals(partes[0], StringComparison.OrdinalIgnoreCase) && --n == 0;
             });
         }
 
@@ -219,7 +219,7 @@ namespace Hospedeiro
         /// </summary>
         public static bool Digitar(string nome, string texto)
         {
-            var campo = (string.IsNullOrEmpty(nome) ? Achar(e => e is TextField) : Achar(e => e.name == nome && e is TextField)) as TextField;
+            var campo = Achar(e => e is TextField && (string.IsNullOrEmpty(nome) || e.name == nome)) as TextField;
             if (campo == null) return false;
             if (!campo.Focado)
             {
@@ -271,8 +271,8 @@ namespace Hospedeiro
             if (e is TextElement t && t.text.Length > 0) sb.Append(" \"").Append(t.text.Replace("\n", "\\n")).Append('"');
             if (e is TextField tf) sb.Append(" value=\"").Append(tf.value).Append('"');
             var estilo = e.style;
-            if (estilo.backgroundColor.keyword == StyleKeyword.Undefined) sb.Append(" bg=").Append(Hex(estilo.backgroundColor.value));
-            if (estilo.color.keyword == StyleKeyword.Undefined) sb.Append(" color=").Append(Hex(estilo.color.value));
+            if (estilo.backgroundColor.keyword == StyleKeyword.Undefined) sb.Append(" bg=").Append(Hex(estilo.backgroundColor.value, true));
+            if (estilo.color.keyword == StyleKeyword.Undefined) sb.Append(" color=").Append(Hex(estilo.color.value, true));
             if (e is Image img)
             {
                 string fonte = img.image ? "image:" + img.image.name : img.sprite ? "sprite:" + img.sprite.name : img.vectorImage ? "vector:" + img.vectorImage.name : null;
@@ -285,10 +285,7 @@ namespace Hospedeiro
             for (int i = 0; i < e.hierarchy.childCount; i++) Escrever(e.hierarchy[i], nivel + 1, sb, foco);
         }
 
-        private static string Hex(UnityEngine.Color c)
-        {
-            static int B(float v) => (int)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
-            return $"#{B(c.r):X2}{B(c.g):X2}{B(c.b):X2}{B(c.a):X2}";
-        }
+        /// <summary>"#RRGGBB" (with alpha: "#RRGGBBAA"), as Tela and Achar write colours.</summary>
+        public static string Hex(UnityEngine.Color32 c, bool alfa = false) => $"#{c.r:X2}{c.g:X2}{c.b:X2}" + (alfa ? c.a.ToString("X2") : "");
     }
 }

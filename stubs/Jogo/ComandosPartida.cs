@@ -34,15 +34,11 @@ namespace Jogo;
 
 public static partial class Programa
 {
-    /// <summary>The game's data folder given to "jogo".</summary>
-    private static string pastaDoJogo;
-
     [Comando("jogo")]
     private static void ComandoJogo(string[] a)
     {
         if (a.Length < 1) { Console.WriteLine("uso: jogo <pasta>"); return; }
         var pasta = Path.GetFullPath(string.Join(" ", a));
-        pastaDoJogo = pasta;
         var kits = Path.Combine(pasta, "kits");
         int n = JogoFM.CarregarPastaDeKits(kits);
         Console.WriteLine($"jogo: {n} kit(s) do jogo em {kits}{(Directory.Exists(kits) ? "" : " (pasta nao existe)")}");
@@ -83,8 +79,8 @@ public static partial class Programa
             Competicao = competicao, SubCompeticao = Inteiro("sub", competicao), Nacao = Inteiro("nacao", 0),
             NomeCompeticao = nomeCompeticao, Inverno = inverno,
             KitCasa = Kit("kitcasa", KitType.Home), KitFora = Kit("kitfora", KitType.Away),
-            JogadoresDeLinha = Math.Max(1, Inteiro("jogadores", 1)),
-            Tamanho = Math.Max(16, Inteiro("tamanho", 1024)),
+            JogadoresDeLinha = Inteiro("jogadores", 1),
+            Tamanho = Inteiro("tamanho", 1024),
         };
         string Texto(string chave, string padrao) => chaves.TryGetValue(chave, out var v) ? v.Replace('_', ' ') : padrao;
         var detalhes = new TelasDoJogo.Detalhes
@@ -129,7 +125,7 @@ public static partial class Programa
                 arquivo = string.Join(" ", a.Skip(1));
                 var bola = JogoFM.BaseDaBola();
                 if (bola == null) { Console.WriteLine("salvar: a bola da cena nao tem textura base"); return; }
-                copia = Legivel(bola);
+                copia = JogoFM.Legivel(bola, Math.Max(1, bola.width), Math.Max(1, bola.height));
                 break;
             default:
                 Console.WriteLine($"salvar: '{a[0]}'? (vaga, bola, arbitro)");
@@ -175,27 +171,5 @@ public static partial class Programa
         if (!long.TryParse(idTexto, NumberStyles.Integer, CultureInfo.InvariantCulture, out var id)) return (-1, "");
         var nome = i >= 0 ? s.Substring(i + 1).Replace('_', ' ').Trim() : "";
         return (id, nome.Length > 0 ? nome : "Club " + id);
-    }
-
-    /// <summary>A readable copy of any texture, through a render target (as the game reads one back).</summary>
-    private static Texture2D Legivel(Texture fonte)
-    {
-        int w = Math.Max(1, fonte.width), h = Math.Max(1, fonte.height);
-        var anterior = RenderTexture.active;
-        var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
-        try
-        {
-            Graphics.Blit(fonte, rt);
-            RenderTexture.active = rt;
-            var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = fonte.name };
-            t.ReadPixels(new Rect(0, 0, w, h), 0, 0, false);
-            t.Apply(false);
-            return t;
-        }
-        finally
-        {
-            RenderTexture.active = anterior;
-            RenderTexture.ReleaseTemporary(rt);
-        }
     }
 }

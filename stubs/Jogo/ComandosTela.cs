@@ -48,7 +48,7 @@ public static partial class Programa
         for (int i = 0; i < e.hierarchy.childCount; i++) Folha(e.hierarchy[i], caminho);
     }
 
-    private static string Hex(UnityEngine.Color c) { UnityEngine.Color32 b = c; return $"#{b.r:X2}{b.g:X2}{b.b:X2}"; }
+    private static string Hex(UnityEngine.Color c) => Interface.Hex(c);
 
     [Comando("clicar")]
     private static void ComandoClicar(string[] a)
@@ -88,7 +88,7 @@ public static partial class Programa
             case "up": tecla = Key.UpArrow; return true;
             case "down": tecla = Key.DownArrow; return true;
         }
-        if (s.Length == 1 && char.IsDigit(s[0])) { tecla = s[0] == '0' ? Key.Digit0 : Key.Digit1 + (s[0] - '1'); return true; }
+        if (s.Length == 1 && s[0] >= '0' && s[0] <= '9') { tecla = Entrada.TeclaDe(s[0]).tecla; return true; }
         return Enum.TryParse(s, true, out tecla) && !int.TryParse(s, out _) && tecla != Key.None;
     }
 }

@@ -35,7 +35,6 @@
  * the match is placed in the binding store under "Match".
  */
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using FM.UI;
 using FM.UI.Utility;
@@ -60,9 +59,11 @@ internal static class TelasDoJogo
     }
 
     private static GameObject teamNews, telaPartida, tatica;
-    private static readonly Dictionary<string, Texture2D> icones = new Dictionary<string, Texture2D>();
 
     private static PanelHistoryManager Historico => ManualSingleton<PanelHistoryManagerModule>.Instance.PanelHistoryManager;
+
+    /// <summary>Opens a screen in the panel history with the current match as its argument.</summary>
+    private static void Abrir(string tela) => Historico.Abrir(tela, new PanelArgument("Match", JogoFM.ValorDaPartida()));
 
     /// <summary>Frames between the Team News screen and the match screen, as the game moves on to the match.</summary>
     internal const int QuadrosAteAPartida = 60;
@@ -80,7 +81,7 @@ internal static class TelasDoJogo
         var valor = JogoFM.ValorDaPartida();
         if (valor == null) { Console.WriteLine("telas: a partida nao tem MatchReference"); return; }
         GameSubsystems.Get<BindingSubsystem>().Definir("Match", valor);
-        Historico.Abrir("TeamNews", new PanelArgument("Match", JogoFM.ValorDaPartida()));
+        Abrir("TeamNews");
         teamNews = TeamNews(p, d);
         pendente = p;
         detalhesPendentes = d;
@@ -104,7 +105,7 @@ internal static class TelasDoJogo
         var p = pendente;
         pendente = null;
         if (p == null || p != JogoFM.Atual || p.Terminada) return;
-        Historico.Abrir("MatchScreen", new PanelArgument("Match", JogoFM.ValorDaPartida()));
+        Abrir("MatchScreen");
         telaPartida = TelaDaPartida(p, detalhesPendentes);
         Console.WriteLine($"telas: MatchScreen no quadro {Hospedeiro.Motor.Quadro}");
     }
@@ -165,7 +166,7 @@ internal static class TelasDoJogo
         detalhes.Add(Lado(r.HomeTeam, "HomeTeam"));
         var info = Caixa("MatchInfo", FlexDirection.Column);
         info.style.alignItems = Align.Center;
-        info.Add(Icone("CompetitionLogo", $"competition_logo_{r.CompetitionId}", 48, Cor.Competicao(r.CompetitionId), Color.white, 1));
+        info.Add(Icone("CompetitionLogo", $"competition_logo_{r.CompetitionId}", 48, Color.HSVToRGB((float)((r.CompetitionId * 0.381966) % 1.0), 0.6f, 0.55f), Color.white, 1));
         info.Add(Texto("CompetitionName", r.CompetitionName, Color.white, "sitext"));
         info.Add(Texto("RoundText", d.Rodada, new Color(0.7f, 0.7f, 0.75f), "sitext"));
         var local = Caixa("Venue", FlexDirection.Row);
@@ -451,7 +452,7 @@ internal static class TelasDoJogo
     internal static int MontarTatica(PartidaFM p)
     {
         if (tatica != null) Object.Destroy(tatica);
-        Historico.Abrir("Tactics", new PanelArgument("Match", JogoFM.ValorDaPartida()));
+        Abrir("Tactics");
         tatica = new GameObject("Tactics");
         var raiz = tatica.AddComponent<UIDocument>().rootVisualElement;
         var painel = Caixa("TacticsPanel", FlexDirection.Column);
@@ -528,11 +529,7 @@ internal static class TelasDoJogo
     /// <summary>An Image showing one of the game's small pictures (kept for the session, as the game's assets are).</summary>
     private static Image Icone(string nome, string textura, float tamanho, Color fundo, Color frente, int forma)
     {
-        if (!icones.TryGetValue(textura + "|" + (Color32)fundo + (Color32)frente, out var t) || t == null)
-        {
-            t = Figura(textura, 64, fundo, frente, forma);
-            icones[textura + "|" + (Color32)fundo + (Color32)frente] = t;
-        }
+        var t = JogoFM.Guardada(textura + "|" + (Color32)fundo + (Color32)frente, textura, 64, () => Figura(64, fundo, frente, forma));
         var img = new Image { name = nome, image = t, scaleMode = ScaleMode.ScaleToFit };
         img.style.width = tamanho;
         img.style.height = tamanho;
@@ -540,10 +537,10 @@ internal static class TelasDoJogo
     }
 
     /// <summary>
-    /// A small picture on transparent: 0 a sun (disc with rays), 1 a round logo with a ring, 2 a
+    /// The pixels of a small picture on transparent: 0 a sun (disc with rays), 1 a round logo with a ring, 2 a
     /// stadium (a bowl), 3 a crest (a shield in the two colours, the right half in the second).
     /// </summary>
-    private static Texture2D Figura(string nome, int n, Color fundo, Color frente, int forma)
+    private static Color32[] Figura(int n, Color fundo, Color frente, int forma)
     {
         var px = new Color32[n * n];
         float c = (n - 1) / 2f, r = n / 2f - 2f;
@@ -576,14 +573,6 @@ internal static class TelasDoJogo
                 }
                 if (cor.HasValue) { Color32 k = cor.Value; k.a = 255; px[y * n + x] = k; }
             }
-        var t = new Texture2D(n, n, TextureFormat.RGBA32, false) { name = nome, hideFlags = HideFlags.DontUnloadUnusedAsset };
-        t.SetPixels32(px);
-        t.Apply(false);
-        return t;
-    }
-
-    private static class Cor
-    {
-        public static Color Competicao(int id) => Color.HSVToRGB((float)((id * 0.381966) % 1.0), 0.6f, 0.55f);
+        return px;
     }
 }
