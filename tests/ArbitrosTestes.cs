@@ -1,4 +1,3 @@
-using System.Collections;
 using System.IO;
 using FM.Graphics.CharacterBuilder.AssetRegistry;
 using FM.Graphics.StadiumBuilder;
@@ -50,7 +49,7 @@ public class ArbitrosTestes
         Bolas.Competicao = comp;
         var arr = new Texture2DArray(64, 64, 3, TextureFormat.RGBA32, false) { name = "Character Kits Array Officials" };
         var setup = new PlayerKitSetup { shirtBackgroundColor = corDoJogo, shortsBackgroundColor = Color.black, socksBackgroundColor = Color.black };
-        for (int i = 0; i < 3; i++) Conduzir(KitMaterials.ApplyGenericKitToTextureArray(setup, new KitBuilderRegistry(), default, arr, i, null, null));
+        for (int i = 0; i < 3; i++) Apoio.Conduzir(KitMaterials.ApplyGenericKitToTextureArray(setup, new KitBuilderRegistry(), default, arr, i, null, null));
         Hospedeiro.Motor.Tempo += 1f;
         Arbitros.Vigiar();
         var r = new Color32[3];
@@ -58,8 +57,6 @@ public class ArbitrosTestes
         Object.Destroy(arr);
         return r;
     }
-
-    static void Conduzir(IEnumerator e) { while (e.MoveNext()) { } }
 
     [Fact]
     public void PastaEscolhidaPelaCompeticaoPaisOuMapaEKitPelaCorMaisPerto()

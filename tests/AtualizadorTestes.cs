@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,42 +14,36 @@ namespace Testes;
 
 public class AtualizadorProgramaTestes
 {
-    static string Manifesto(string versao, string url) => AtualizadorTestes.Manifesto(versao, url);
-
     static Task<string> Rodar(string pasta, string endereco, params string[] comandos) => Task.Run(() => Apoio.RodarCom(endereco, pasta, comandos));
 
     [Fact]
     public async Task OsTresDesfechosPeloPrograma()
     {
         using var novo = new AtualizadorTestes.Servidor();
-        novo.Corpo = Manifesto("9.9.9", novo.Base + "FMKitSwitcher-9.9.9.zip");
+        novo.Corpo = AtualizadorTestes.Manifesto("9.9.9", novo.Base + "FMKitSwitcher-9.9.9.zip");
         using var igual = new AtualizadorTestes.Servidor();
-        igual.Corpo = Manifesto("0.2.2", igual.Base + "FMKitSwitcher-0.2.2.zip");
-        var kits = Path.Combine(Apoio.PastaNova(), "Kits");
-        CatalogoProgramaTestes.Arquivo(kits, "3D/Brazil/Flamengo (322)/322_home_3d.png"); // the menu needs the club
-        string Pasta()
-        {
-            var p = Apoio.PastaNova();
-            File.WriteAllText(Path.Combine(p, "config.txt"), kits);
-            return p;
-        }
-        var pasta = Pasta();
-        File.WriteAllText(Path.Combine(pasta, "FMKitSwitcher.dll.old"), "x");
-        File.WriteAllText(Path.Combine(pasta, "FMKitSwitcher.dll.new"), "x");
-        File.WriteAllText(Path.Combine(pasta, "seen_version.txt"), "0.2.1");
-        var comandos = new[] { "esperar 25", "partida 322:Flamengo 100:Santos", "quadros 35", "clicar fmkitswitcher-menu", "quadros 40", "tela" };
+        igual.Corpo = AtualizadorTestes.Manifesto("0.2.2", igual.Base + "FMKitSwitcher-0.2.2.zip");
+        var kits = Apoio.KitsFlamengo();                   // the menu needs the club
+        string[] pastas = { Apoio.PastaCom(kits), Apoio.PastaCom(kits), Apoio.PastaCom(kits) };
+        Apoio.Arquivo(pastas[0], "FMKitSwitcher.dll.old", "x");
+        Apoio.Arquivo(pastas[0], "FMKitSwitcher.dll.new", "x");
+        Apoio.Arquivo(pastas[0], "seen_version.txt", "0.2.1");    // updated since the last start
+        Apoio.Arquivo(pastas[1], "seen_version.txt", Plugin.Versao); // started before in this version; pastas[2]: first start
+        // The check runs 20 s after the start.
+        var comandos = new[] { "esperar 22", "partida 322:Flamengo 100:Santos", "quadros 35", "clicar fmkitswitcher-menu", "quadros 40", "tela" };
 
         var s = await Task.WhenAll(
-            Rodar(pasta, novo.Base, comandos),
-            Rodar(Pasta(), igual.Base, comandos),
-            Rodar(Pasta(), "http://127.0.0.1:1/", comandos));
+            Rodar(pastas[0], novo.Base, comandos),
+            Rodar(pastas[1], igual.Base, comandos),
+            Rodar(pastas[2], "http://127.0.0.1:1/", comandos));
 
         const string Bolinha = @"image:FMKitSwitcher icone\n\s+VisualElement bg=#F2475AFF";
         Assert.Contains("atualizacao 9.9.9 ignorada: assinatura nao confere", s[0]);
         Assert.Matches(Bolinha + "\n", s[0]);
         Assert.Contains("\"v0.2.2  →  v9.9.9\"", s[0]);
         Assert.Contains("Updated to v0.2.2", s[0]);
-        Assert.Empty(Directory.GetFiles(pasta, "*.old").Concat(Directory.GetFiles(pasta, "*.new")));
+        Assert.Empty(Directory.GetFiles(pastas[0], "*.old").Concat(Directory.GetFiles(pastas[0], "*.new")));
+        Assert.Equal(Plugin.Versao, File.ReadAllText(Path.Combine(pastas[0], "seen_version.txt"))); // announced once only
 
         Assert.DoesNotContain("atualizacao", s[1]);
         Assert.Matches(Bolinha + " \\[none\\]", s[1]);
@@ -59,7 +52,7 @@ public class AtualizadorProgramaTestes
         Assert.Contains("atualizacao do plugin nao foi feita", s[2]);
         Assert.Matches(Bolinha + " \\[none\\]", s[2]);
         Assert.Matches("icone tique \\[none\\]\n\\s+Label[^\n]*\"v0.2.2\"", s[2]); // no connection: no tick
-        Assert.DoesNotContain("Updated to", s[1] + s[2]);
+        Assert.DoesNotContain("Updated to", s[1] + s[2]);       // same version, first start: nothing to announce
     }
 }
 
@@ -125,61 +118,21 @@ public class AtualizadorTestes
     }
 
     [Fact]
-    public async Task CadaRespostaDoServidorDaSeuEstado()
+    public async Task SoUm404NaoEFaltaDeConexao()
     {
         using var s = new Servidor();
         Environment.SetEnvironmentVariable("FMKITSWITCHER_UPDATE_BASE", s.Base);
         try
         {
-            (int, string, Atualizador.Situacao, string)[] casos =
+            // 404: nothing published yet, the state left for the check to end up to date; any other error: no connection
+            foreach (var (status, estado) in new[] { (404, Atualizador.Situacao.Verificando), (503, Atualizador.Situacao.SemConexao) })
             {
-                (200, Manifesto("0.2.2", s.Base + "a.zip"), Atualizador.Situacao.Verificando, null),
-                (200, Manifesto("1.0", s.Base + "a.zip"), Atualizador.Situacao.Falhou, "1.0"),
-                (404, "", Atualizador.Situacao.Verificando, null),
-                (503, "", Atualizador.Situacao.SemConexao, null),
-            };
-            foreach (var (status, corpo, estado, nova) in casos)
-            {
-                Atualizador.Estado = Atualizador.Situacao.Verificando; Atualizador.Nova = null;
-                s.Status = status; s.Corpo = corpo;
+                Atualizador.Estado = Atualizador.Situacao.Verificando;
+                s.Status = status;
                 Assert.Null(await Verificar());
-                Assert.Equal((estado, nova), (Atualizador.Estado, Atualizador.Nova));
+                Assert.Equal(estado, Atualizador.Estado);
             }
         }
         finally { Environment.SetEnvironmentVariable("FMKITSWITCHER_UPDATE_BASE", null); }
-    }
-
-    [Fact]
-    public async Task SemServidorFicaSemConexao()
-    {
-        Environment.SetEnvironmentVariable("FMKITSWITCHER_UPDATE_BASE", "http://127.0.0.1:1/");
-        try
-        {
-            Atualizador.Estado = Atualizador.Situacao.Verificando; Atualizador.Nova = null;
-            await (Task)typeof(Atualizador).GetMethod("VerificarEInstalarAsync", Priv).Invoke(null, null);
-            Assert.Equal(Atualizador.Situacao.SemConexao, Atualizador.Estado);
-            Assert.False(Atualizador.Desatualizado);
-        }
-        finally { Environment.SetEnvironmentVariable("FMKITSWITCHER_UPDATE_BASE", null); }
-    }
-
-    [Fact]
-    public void AvisoDeAtualizadoSoUmaVez()
-    {
-        var arquivo = Path.Combine(Path.GetDirectoryName(typeof(Atualizador).Assembly.Location), "seen_version.txt");
-        void Lembrar() => typeof(Atualizador).GetMethod("LembrarVersao", Priv).Invoke(null, null);
-        try
-        {
-            File.Delete(arquivo);
-            Lembrar();
-            Assert.False(Atualizador.AcabouDeAtualizar); // first install: nothing to announce
-            File.WriteAllText(arquivo, "0.2.1\n");
-            Lembrar();
-            Assert.True(Atualizador.AcabouDeAtualizar);
-            Assert.Equal(Plugin.Versao, File.ReadAllText(arquivo));
-            Lembrar();
-            Assert.False(Atualizador.AcabouDeAtualizar);
-        }
-        finally { File.Delete(arquivo); }
     }
 }

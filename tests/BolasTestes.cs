@@ -1,7 +1,7 @@
-using System;
+using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using FM.Graphics.StadiumBuilder;
 using FMKitSwitcher;
@@ -19,20 +19,16 @@ internal static class BolasFeitas
     /// <summary>A folder ball: ball.obj and the named image of one colour.</summary>
     public static void Pasta(string dir, string imagem, Color32 cor, int lado = 64)
     {
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "ball.obj"), Obj);
+        Apoio.Arquivo(dir, "ball.obj", Obj);
         Figuras.Solida(Path.Combine(dir, imagem), cor, lado, lado);
     }
 
     /// <summary>A .fmball: ball.obj, the named colour image and, when given, info.txt.</summary>
     public static void Zip(string arquivo, string imagem, Color32 cor, string info = null)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(arquivo));
-        var png = Figuras.Solida(Path.Combine(Apoio.PastaNova(), "c.png"), cor);
-        using var z = ZipFile.Open(arquivo, ZipArchiveMode.Create);
-        using (var w = new StreamWriter(z.CreateEntry("ball.obj").Open())) w.Write(Obj);
-        z.CreateEntryFromFile(png, imagem);
-        if (info != null) using (var w = new StreamWriter(z.CreateEntry("info.txt").Open())) w.Write(info);
+        var itens = new List<(string, byte[])> { ("ball.obj", Encoding.UTF8.GetBytes(Obj)), (imagem, Figuras.Png(64, 64, _ => cor)) };
+        if (info != null) itens.Add(("info.txt", Encoding.UTF8.GetBytes(info)));
+        Figuras.Zip(arquivo, itens.ToArray());
     }
 }
 
@@ -81,8 +77,7 @@ public class BolasTestes
         Figuras.Solida(Path.Combine(bolas, "Plain", "ball_nrm.png"), Figuras.Azul);
         BolasFeitas.Zip(Path.Combine(bolas, "Pack", "Pack.fmball"), "ball_color.png", Figuras.Ciano, "name=Winter Zip\n");
         BolasFeitas.Zip(Path.Combine(bolas, "Loose.fmball"), "base.png", Figuras.Amarelo);
-        Directory.CreateDirectory(Path.Combine(bolas, "NoImage"));
-        File.WriteAllText(Path.Combine(bolas, "NoImage", "ball.obj"), BolasFeitas.Obj);
+        Apoio.Arquivo(bolas, "NoImage/ball.obj", BolasFeitas.Obj);
 
         Bolas.Ler();
 

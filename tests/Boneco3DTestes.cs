@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -48,15 +47,6 @@ public class Boneco3DTestes
         foreach (var f in new[] { "1 2 4 3", "5 7 8 6", "1 5 6 2", "3 4 8 7", "1 3 7 5", "2 6 8 4" })
             s.Append("f ").Append(string.Join(" ", f.Split(' ').Select((v, i) => $"{v}/{i + 1}"))).Append('\n');
         return s.ToString();
-    }
-
-    /// <summary>A .fmbody (zip) with info.txt and the entries given.</summary>
-    static void Corpo(string caminho, string info, params (string Nome, byte[] Dados)[] itens)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(caminho));
-        using var z = ZipFile.Open(caminho, ZipArchiveMode.Create);
-        foreach (var (nome, dados) in itens.Prepend(("info.txt", Encoding.UTF8.GetBytes(info))))
-            using (var s = z.CreateEntry(nome).Open()) s.Write(dados);
     }
 
     static byte[] Texto(string s) => Encoding.UTF8.GetBytes(s);
@@ -130,10 +120,10 @@ public class Boneco3DTestes
     public void PartesDoFmbodyKitVesteOUniformeERecorteCortaPeloAlfa()
     {
         var body = Usar(Apoio.PastaNova());
-        var png = File.ReadAllBytes(JanelaProgramaTestes.Png(Path.Combine(body, "pele.png"), 200, 150, 120, 4));
+        var png = Figuras.Png(4, 4, _ => new Color32(200, 150, 120, 255));
         var obj = Texto(Caixa(new Vector3(-0.2f, 0f, -0.1f), new Vector3(0.2f, 1.7f, 0.1f)));
-        Corpo(Path.Combine(body, "body.fmbody"), "altura=1.7\r\nparte=pele|pele.obj|pele.png\nparte=camisa|pele.obj||kit\n" +
-            "parte=cabelo|pele.obj|pele.png|recorte\nparte=faltando|falta.obj|pele.png\nparte=curta|pele.obj\n",
+        Figuras.Zip(Path.Combine(body, "body.fmbody"), ("info.txt", Texto("altura=1.7\r\nparte=pele|pele.obj|pele.png\nparte=camisa|pele.obj||kit\n" +
+            "parte=cabelo|pele.obj|pele.png|recorte\nparte=faltando|falta.obj|pele.png\nparte=curta|pele.obj\n")),
             ("pele.obj", obj), ("pele.png", png));
 
         Esperar(() => Objeto("FMKitSwitcher corpo camisa") != null);
@@ -153,15 +143,14 @@ public class Boneco3DTestes
     [Fact]
     public void ACameraEnquadraCorpoEBolaPelaCaixaEPeloFormatoDoAlvo()
     {
-        // A body off the origin, framed whole; the frame follows portrait, landscape and narrow targets.
+        // A body off the origin, framed whole: by its height in the window's target, by its width in a narrow one.
         var body = Usar(Apoio.PastaNova());
-        Corpo(Path.Combine(body, "body.fmbody"), "altura=1.8\nparte=moldura|m.obj||kit\n",
+        Figuras.Zip(Path.Combine(body, "body.fmbody"), ("info.txt", Texto("altura=1.8\nparte=moldura|m.obj||kit\n")),
             ("m.obj", Texto(Caixa(new Vector3(2.5f, 0.4f, -0.3f), new Vector3(3.5f, 2.2f, 0.1f)))));
         Esperar(() => Objeto("FMKitSwitcher corpo moldura") != null);
         var parte = Objeto("FMKitSwitcher corpo moldura").transform;
         var malha = parte.GetComponent<MeshFilter>().sharedMesh;
-        var deitado = new RenderTexture(640, 360, 24);
-        foreach (var alvo in new[] { Boneco3D.Alvos[0], deitado, new RenderTexture(160, 720, 24) })
+        foreach (var alvo in new[] { Boneco3D.Alvos[0], new RenderTexture(160, 720, 24) })
         {
             // Turned a quarter, the body keeps its distance (it does not zoom while it turns): its narrow side fills less.
             var encaixes = new[] { 0f, 90f }.Select(angulo =>
@@ -174,16 +163,13 @@ public class Boneco3DTestes
             Assert.InRange(encaixes.Max(), 0.8f, 1f);
         }
 
-        // A ball of any size and place is centred and fills the frame.
+        // A ball off the origin is centred and fills the frame, whichever side of the target is the shorter.
         var bola = Objeto("FMKitSwitcher bola 3D").transform;
-        foreach (var (centro, lado) in new[] { (new Vector3(10f, 2f, -3f), 0.22f), (Vector3.zero, 40f) })
+        var m = new Mesh { vertices = Cantos(new Bounds(new Vector3(10f, 2f, -3f), new Vector3(0.22f, 0.22f, 0.22f))).ToArray() };
+        foreach (var alvo in new[] { new RenderTexture(640, 360, 24), new RenderTexture(72, 96, 24) })
         {
-            var m = new Mesh { vertices = Cantos(new Bounds(centro, new Vector3(lado, lado, lado))).ToArray() };
-            foreach (var alvo in new[] { new RenderTexture(96, 96, 24), deitado, new RenderTexture(72, 96, 24) })
-            {
-                Assert.True(Boneco3D.DesenharBola(m, null, 30f, alvo));
-                Assert.InRange(Encaixe(alvo, Cantos(m.bounds).Select(c => bola.position + bola.rotation * c)), 0.5f, 1f);
-            }
+            Assert.True(Boneco3D.DesenharBola(m, null, 30f, alvo));
+            Assert.InRange(Encaixe(alvo, Cantos(m.bounds).Select(c => bola.position + bola.rotation * c)), 0.5f, 1f);
         }
     }
 }

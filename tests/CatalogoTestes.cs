@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -11,15 +10,6 @@ namespace Testes;
 /// <summary>The kit catalogue as the program reaches it: config.txt, the game's graphics folder, the watcher.</summary>
 public class CatalogoProgramaTestes
 {
-    /// <summary>An empty file at the path given (folder made); the catalogue reads names only.</summary>
-    internal static string Arquivo(string raiz, string rel, string texto = "")
-    {
-        var p = Path.Combine(raiz, rel.Replace('/', Path.DirectorySeparatorChar));
-        Directory.CreateDirectory(Path.GetDirectoryName(p));
-        File.WriteAllText(p, texto);
-        return p;
-    }
-
     static bool NoLog(string pasta, string texto)
     {
         try
@@ -31,41 +21,35 @@ public class CatalogoProgramaTestes
     }
 
     [Fact]
-    public void KitsDaPastaDoConfigEKitNovoComOJogoAberto()
+    public async Task KitsDaPastaDoConfigEKitNovoComOJogoAberto()
     {
-        var pasta = Apoio.PastaNova();
-        var kits = Path.Combine(Apoio.PastaNova(), "Kits");
-        Arquivo(kits, "3D/Brazil/Flamengo (322)/322_home_3d.png");
-        File.WriteAllText(Path.Combine(pasta, "config.txt"), "\nidioma=pt\n" + kits + "\n");
+        var kits = Apoio.KitsFlamengo();
+        var pasta = Apoio.PastaCom("", "idioma=pt", kits);   // the folder is the first line that is neither blank nor idioma=
         var novo = Task.Run(() =>
         {
             for (int i = 0; i < 600 && !NoLog(pasta, "catalogo: vigiando"); i++) Thread.Sleep(50);
-            Arquivo(kits, "3D/Brazil/Flamengo (322)/322_away_3d.png");
+            Apoio.Arquivo(kits, "3D/Brazil/Flamengo (322)/322_away_3d.png");
         });
 
-        var saida = Apoio.Rodar(pasta, "esperar 8");
-        novo.Wait();
+        var saida = Apoio.Rodar(pasta, "esperar 5");           // the change is read 2 s after the last event
+        await novo;
 
         Assert.Contains($"catalogo: 1 kits 3D, 0 de goleiro ({kits})", saida);
         Assert.Contains("catalogo: 2 kits 3D, 0 de goleiro depois das mudancas", saida);
     }
 
     [Fact]
-    public void PastaGraphicsDoJogoSoValeSemPastaNoConfig()
+    public async Task PastaGraphicsDoJogoSoValeSemPastaNoConfig()
     {
         var jogo = Apoio.PastaNova();
         var kitsDoJogo = Path.Combine(jogo, "graphics", "Kits");
-        Arquivo(kitsDoJogo, "3D/England/Arsenal (1)/1_home_3d.png");
-        var semPasta = Apoio.PastaNova();
-        File.WriteAllText(Path.Combine(semPasta, "config.txt"), "idioma=pt\n");
-        var comPasta = Apoio.PastaNova();
-        var kits = Path.Combine(Apoio.PastaNova(), "Kits");
-        Arquivo(kits, "3D/Brazil/Flamengo (322)/322_home_3d.png");
-        File.WriteAllText(Path.Combine(comPasta, "config.txt"), kits + "\n");
+        Apoio.Arquivo(kitsDoJogo, "3D/England/Arsenal (1)/1_home_3d.png");
+        var semPasta = Apoio.PastaCom("idioma=pt");
+        var comPasta = Apoio.PastaCom(Apoio.KitsFlamengo());
 
-        var saidas = Task.WhenAll(
+        var saidas = await Task.WhenAll(
             Task.Run(() => Apoio.Rodar(semPasta, "jogo " + jogo, "esperar 2")),
-            Task.Run(() => Apoio.Rodar(comPasta, "jogo " + jogo, "esperar 2"))).Result;
+            Task.Run(() => Apoio.Rodar(comPasta, "jogo " + jogo, "esperar 2")));
 
         Assert.Contains("catalogo relido na pasta do jogo", saidas[0]);
         Assert.Contains($"catalogo: 1 kits 3D, 0 de goleiro ({kitsDoJogo})", saidas[0]);
@@ -82,7 +66,7 @@ public class CatalogoTestes
     {
         var graphics = Path.Combine(Apoio.PastaNova(), "graphics");
         var k = Path.Combine(graphics, "Kits");
-        string a(string rel, string texto = "") => CatalogoProgramaTestes.Arquivo(k, rel, texto);
+        string a(string rel, string texto = "") => Apoio.Arquivo(k, rel, texto);
         var home = a("3D/Brazil/Flamengo (322)/322_home_3d.png");
         var mini = a("2D/Brazil/Flamengo (322)/322_home_2d.png");
         a("GK/Brazil/Flamengo (322)/322_gk_home_3d.png");
@@ -99,11 +83,9 @@ public class CatalogoTestes
             """);
         var suite = a("KitsSuite/322_home_ks.png");
         a("KitsSuite/config.xml", """<record from="322_home_ks" to="pictures/team/322/kit_textures/home"/>""");
-        CatalogoProgramaTestes.Arquivo(graphics, "pictures/team/322/kit_textures/third.png");
-        CatalogoProgramaTestes.Arquivo(graphics, "pictures/team/322/kit_textures/home.png"); // 322 already has a home kit
-        var plugin = Apoio.PastaNova();
-        File.WriteAllText(Path.Combine(plugin, "config.txt"), k);
-        Plugin.Pasta = Path.Combine(plugin, "kits");
+        Apoio.Arquivo(graphics, "pictures/team/322/kit_textures/third.png");
+        Apoio.Arquivo(graphics, "pictures/team/322/kit_textures/home.png"); // 322 already has a home kit
+        Plugin.Pasta = Path.Combine(Apoio.PastaCom(k), "kits");
 
         Catalogo.Carregar();
 

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace Testes;
@@ -11,8 +10,7 @@ public class DadosKitsTestes
     {
         // No kit files at all: the window offers each club the game's kits, and the plug-in draws
         // them from the bound shirt styles (club 3's home style is 3, club 4's third style 2).
-        var pasta = Apoio.PastaNova();
-        File.WriteAllText(Path.Combine(pasta, "config.txt"), Apoio.PastaNova() + "\n");
+        var pasta = Apoio.PastaCom(Apoio.PastaNova());
 
         var saida = Apoio.Rodar(pasta, "partida 3:Gamma 4:Delta", "quadros 40", "clicar Kit Switcher", "quadros 5", "tela");
 

@@ -23,7 +23,6 @@ public class DiagnosticoTestes
         var estilos = Directory.GetFiles(Path.Combine(kits, "style_dump"), "style_*.png").Select(Path.GetFileName).OrderBy(n => n).ToArray();
         Assert.Equal(58, estilos.Length);
         Assert.Equal(("style_01.png", "style_58.png"), (estilos[0], estilos[^1]));
-        var im = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(Path.Combine(kits, "style_dump", "style_02.png")), StbImageSharp.ColorComponents.RedGreenBlue);
-        Assert.Contains(Enumerable.Range(0, im.Width * im.Height), i => im.Data[i * 3] == 0 && im.Data[i * 3 + 1] == 255 && im.Data[i * 3 + 2] == 0);
+        Assert.Contains(Figuras.Ler(Path.Combine(kits, "style_dump", "style_02.png")).Px, c => c.r == 0 && c.g == 255 && c.b == 0);
     }
 }

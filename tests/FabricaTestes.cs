@@ -2,7 +2,6 @@ using FM.Graphics.CharacterBuilder.AssetRegistry;
 using FM.Match;
 using FMKitSwitcher;
 using HarmonyLib;
-using UnityEngine;
 using Xunit;
 using KitType = FM.Graphics.GraphicsUtils.KitType;
 

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -22,12 +21,8 @@ public class GaleriaProgramaTestes
     public void PesquisaEEnterEscolhemABolaDaPartida()
     {
         var pasta = JanelaProgramaTestes.PastaComKits();
-        foreach (var (nome, r, g, b) in new[] { ("Moon Ball", 20, 200, 200), ("Zebra Ball", 200, 50, 200) })
-        {
-            var dir = Path.Combine(pasta, "balls", nome);
-            JanelaProgramaTestes.Png(Path.Combine(dir, "ball_c.png"), (byte)r, (byte)g, (byte)b);
-            File.WriteAllText(Path.Combine(dir, "ball.obj"), "o ball\nv -1 0 0\nv 1 0 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt .5 1\nf 1/1 2/2 3/3\n");
-        }
+        BolasFeitas.Pasta(Path.Combine(pasta, "balls", "Moon Ball"), "ball_c.png", Figuras.Ciano);
+        BolasFeitas.Pasta(Path.Combine(pasta, "balls", "Zebra Ball"), "ball_c.png", Figuras.Magenta);
         var bola = Path.Combine(pasta, "bola.png");
 
         var saida = Apoio.Rodar(pasta, "partida 101:Alpha 202:Beta 5:Premier_Cup tamanho=64", "quadros 100",
@@ -45,7 +40,7 @@ public class GaleriaProgramaTestes
         Assert.Equal(new[] { "", "" }, Cartoes(saida, "Zebra Ball"));
         Assert.Single(Regex.Matches(saida, @"bola da competicao 5 \(so nesta partida\): "));
         Assert.Contains("bola da competicao 5 (so nesta partida): Zebra Ball", saida);
-        Assert.Equal(((byte)200, (byte)50, (byte)200), JanelaProgramaTestes.Cor(bola));
+        Assert.Equal(Figuras.Magenta, Figuras.Pixel(bola, 0, 0));
     }
 }
 

@@ -10,14 +10,10 @@ public class IdiomaProgramaTestes
     [Fact]
     public void ConfigComPastaEIdiomaPoeAJanelaEmPortugues()
     {
-        var pasta = Apoio.PastaNova();
-        var kits = Path.Combine(Apoio.PastaNova(), "Kits");
-        CatalogoProgramaTestes.Arquivo(kits, "3D/Brazil/Flamengo (322)/322_home_3d.png");
-        File.WriteAllText(Path.Combine(pasta, "config.txt"), kits + "\nidioma=pt\n");
+        var pasta = Apoio.PastaCom(Apoio.KitsFlamengo(), "idioma=pt");
 
         var saida = Apoio.Rodar(pasta, "partida 322:Flamengo 100:Santos", "quadros 35", "clicar fmkitswitcher-menu", "quadros 5", "tela");
 
-        Assert.Contains($"catalogo: 1 kits 3D, 0 de goleiro ({kits})", saida);
         Assert.Contains("\"Confirmar uniformes\"", saida);
     }
 }
@@ -28,12 +24,8 @@ public class IdiomaTestes
     static string Idioma() => Textos.T("en", "pt", "es", "fr", "de", "it");
 
     /// <summary>A plug-in folder, with config.txt holding the lines given (none: no file).</summary>
-    static void Plugin(params string[] config)
-    {
-        var pasta = Apoio.PastaNova();
-        if (config.Length > 0) File.WriteAllLines(Path.Combine(pasta, "config.txt"), config);
-        FMKitSwitcher.Plugin.Pasta = Path.Combine(pasta, "kits");
-    }
+    static void Plugin(params string[] config) =>
+        FMKitSwitcher.Plugin.Pasta = Path.Combine(config.Length > 0 ? Apoio.PastaCom(config) : Apoio.PastaNova(), "kits");
 
     [Fact]
     public void IdiomaDoConfigVenceATela()

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -12,36 +11,15 @@ namespace Testes;
 /// <summary>The Team News screen and the kit picker window, as a player reaches them from the start command.</summary>
 public class JanelaProgramaTestes
 {
-    /// <summary>A solid square PNG at the path (folders made).</summary>
-    internal static string Png(string caminho, byte r, byte g, byte b, int lado = 16)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(caminho));
-        var px = new byte[lado * lado * 4];
-        for (int i = 0; i < px.Length; i += 4) { px[i] = r; px[i + 1] = g; px[i + 2] = b; px[i + 3] = 255; }
-        using var f = File.Create(caminho);
-        new StbImageWriteSharp.ImageWriter().WritePng(px, lado, lado, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
-        return caminho;
-    }
-
-    /// <summary>The colour most pixels of a PNG have.</summary>
-    internal static (byte, byte, byte) Cor(string png)
-    {
-        var im = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(png), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
-        return Enumerable.Range(0, im.Width * im.Height).Select(i => (im.Data[i * 4], im.Data[i * 4 + 1], im.Data[i * 4 + 2]))
-            .GroupBy(c => c).OrderByDescending(g => g.Count()).First().Key;
-    }
-
     /// <summary>A plug-in folder naming a Kits folder: Alpha (101) home red, away blue, third, alt 2, two goalkeeper kits; Beta (202) home, third.</summary>
     internal static string PastaComKits()
     {
-        var pasta = Apoio.PastaNova();
         var k = Path.Combine(Apoio.PastaNova(), "Kits");
         foreach (var (rel, r, g, b) in new[] { ("3D/England/Alpha (101)/101_home_3d", 255, 0, 0), ("3D/England/Alpha (101)/101_away_3d", 0, 0, 255),
             ("3D/England/Alpha (101)/101_third_3d", 0, 0, 0), ("Alt/3D/101_2", 128, 128, 128), ("GK/England/Alpha (101)/101_gk_home_3d", 255, 128, 0),
             ("GK/England/Alpha (101)/101_gk_away_3d", 0, 128, 255), ("3D/England/Beta (202)/202_home_3d", 0, 255, 0), ("3D/England/Beta (202)/202_third_3d", 255, 255, 0) })
-            Png(Path.Combine(k, rel + ".png"), (byte)r, (byte)g, (byte)b);
-        File.WriteAllText(Path.Combine(pasta, "config.txt"), k + "\n");
-        return pasta;
+            Figuras.Solida(Path.Combine(k, rel + ".png"), new Color32((byte)r, (byte)g, (byte)b, 255), 16, 16);
+        return Apoio.PastaCom(k);
     }
 
     [Fact]
@@ -60,7 +38,7 @@ public class JanelaProgramaTestes
         Assert.Equal(4, Regex.Matches(janela[..janela.IndexOf("UIDocument MatchScreen")], "\"Alpha Ground\"|\"Matchday 1\"").Count); // screen and window
         var fora = @"[^|]*/101_away_3d\.png";
         Assert.Matches($@"^101\|{fora}\|{fora}\|{fora}\|\s*$", File.ReadAllText(Path.Combine(pasta, "kits", "selection.txt")));
-        Assert.Equal(((byte)0, (byte)0, (byte)255), Cor(vaga));
+        Assert.Equal(new Color32(0, 0, 255, 255), Figuras.Pixel(vaga, 31, 18));
         // The crest on screen is stored once a club and the game's generated kits (Beta's goalkeeper) are redone with it.
         Assert.Single(Regex.Matches(saida, @"escudo do clube 202 \(Beta\) lido da tela"));
         var gerados = Regex.Matches(saida, @"kit do jogo gerado .*clube=202 .*escudo=(\w+)").Select(m => m.Groups[1].Value).ToList();
@@ -91,13 +69,11 @@ public class JanelaTestes
     /// <summary>A catalogue with Alpha (101), Beta (202) and Gamma (303), home and away each; Partida and the match sides forgotten.</summary>
     static void Catalogo3Clubes()
     {
-        var plugin = Apoio.PastaNova();
         var k = Path.Combine(Apoio.PastaNova(), "Kits");
         foreach (var (id, nome) in new[] { (101, "Alpha"), (202, "Beta"), (303, "Gamma") })
             foreach (var tipo in new[] { "home", "away" })
-                CatalogoProgramaTestes.Arquivo(k, $"3D/England/{nome} ({id})/{id}_{tipo}_3d.png");
-        File.WriteAllText(Path.Combine(plugin, "config.txt"), k);
-        Plugin.Pasta = Path.Combine(plugin, "kits");
+                Apoio.Arquivo(k, $"3D/England/{nome} ({id})/{id}_{tipo}_3d.png");
+        Plugin.Pasta = Path.Combine(Apoio.PastaCom(k), "kits");
         Catalogo.Carregar();
         Partida.Esquecer();
         Partida.EsquecerConsultas();

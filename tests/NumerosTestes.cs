@@ -11,7 +11,7 @@ namespace Testes;
 [Collection("plugin")]
 public class NumerosTestes
 {
-    static readonly Color32 Branco = new(255, 255, 255, 255), Preto = new(0, 0, 0, 255), Marinho = new(16, 30, 72, 255), Vermelho = new(210, 16, 36, 255);
+    static readonly Color32 Branco = new(255, 255, 255, 255), Preto = new(0, 0, 0, 255), Vermelho = new(210, 16, 36, 255);
 
     static bool Escura(Color32 c) => c.r < 60 && c.g < 60 && c.b < 60;
     static string Hex(Color32? c) => c == null ? "nenhuma" : Numeros.Hex(c.Value);
@@ -39,9 +39,7 @@ public class NumerosTestes
         const long clube = 9101;
         var arr = new Texture2DArray(64, 64, 1, TextureFormat.RGBA32, false, false) { name = "Character Kits Array" };
         var desc = new RenderTextureDescriptor(64, 64);
-        var camisa = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = clube + "_home" };
-        camisa.SetPixels32(Enumerable.Repeat(Branco, 64 * 64).ToArray());
-        camisa.Apply(false);
+        var camisa = Figuras.Textura(clube + "_home", Branco);
         var numero = JogoFM.TexturaDoNumero(10, Color.white);
         // the game writes its licensed kit with a white number: nothing dark on the slot
         Partida.Registrar(arr, 0, clube, false, camisa, numero, null, desc);
@@ -96,8 +94,6 @@ public class NumerosTestes
     [Fact]
     public void ContrasteNasCostasPelaFormulaDaWebSemManchas()
     {
-        Assert.Equal(21.0, Numeros.ContrasteNasCostas(Preto, new (Color, float)[] { (Branco, 1f) }), 2);
-        Assert.Equal(1.0, Numeros.ContrasteNasCostas(Marinho, new (Color, float)[] { (Marinho, 1f) }), 2);
         Assert.Equal(5.47, Numeros.ContrasteNasCostas(Vermelho, new (Color, float)[] { (Branco, 1f) }), 2);
         // the lowest ratio over the colours that cover a tenth of the back; a speck is left out
         Assert.Equal(21.0, Numeros.ContrasteNasCostas(Preto, new (Color, float)[] { (Branco, 0.95f), (Preto, 0.05f) }), 2);

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -10,32 +9,6 @@ using Xunit;
 using KitMaterials = FM.Graphics.CharacterBuilder.KitCreator.KitMaterials;
 
 namespace Testes;
-
-/// <summary>Small PNGs for test data, written and read back through the stb libraries the stand-in uses.</summary>
-internal static class Figuras
-{
-    /// <summary>A w x h PNG of one colour at the path (folder made); returns the path.</summary>
-    public static string Solida(string caminho, Color32 c, int w = 64, int h = 64)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(caminho));
-        var px = new byte[w * h * 4];
-        for (int i = 0; i < px.Length; i += 4) { px[i] = c.r; px[i + 1] = c.g; px[i + 2] = c.b; px[i + 3] = c.a; }
-        using var f = File.Create(caminho);
-        new StbImageWriteSharp.ImageWriter().WritePng(px, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
-        return caminho;
-    }
-
-    /// <summary>The pixel at (x, y), counted from the top-left, of a PNG file.</summary>
-    public static Color32 Pixel(string caminho, int x, int y)
-    {
-        var img = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(caminho), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
-        int i = (y * img.Width + x) * 4;
-        return new Color32(img.Data[i], img.Data[i + 1], img.Data[i + 2], img.Data[i + 3]);
-    }
-
-    public static readonly Color32 Vermelho = new(220, 20, 20, 255), Azul = new(20, 40, 220, 255), Verde = new(20, 200, 40, 255),
-        Amarelo = new(240, 220, 10, 255), Ciano = new(10, 220, 230, 255), Magenta = new(230, 20, 200, 255);
-}
 
 public class PartidaProgramaTestes
 {
@@ -50,10 +23,8 @@ public class PartidaProgramaTestes
         var calcao = Path.Combine("3D", "England", "Club C (3)", "3_home_3d.png");
         Figuras.Solida(Path.Combine(kits, camisa), Figuras.Vermelho);
         Figuras.Solida(Path.Combine(kits, calcao), Figuras.Amarelo);
-        var pasta = Apoio.PastaNova();
-        File.WriteAllText(Path.Combine(pasta, "config.txt"), kits + "\n");
-        Directory.CreateDirectory(Path.Combine(pasta, "kits"));
-        File.WriteAllText(Path.Combine(pasta, "kits", "selection.txt"), $"1|{camisa}|{calcao}||\n");
+        var pasta = Apoio.PastaCom(kits);
+        Apoio.Arquivo(pasta, "kits/selection.txt", $"1|{camisa}|{calcao}||\n");
         string casa = Path.Combine(pasta, "casa.png"), fora = Path.Combine(pasta, "fora.png");
 
         var saida = Apoio.Rodar(pasta, "jogo " + jogo, "partida 1:A 2:B", "quadros 120",
@@ -71,14 +42,6 @@ public class PartidaProgramaTestes
 public class PartidaTestes
 {
     static Texture2DArray Arranjo() => new(64, 64, 3, TextureFormat.RGBA32, false) { name = "Character Kits Array" };
-
-    static Texture2D Textura(string nome, Color32 c)
-    {
-        var t = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = nome };
-        t.SetPixels32(Enumerable.Repeat(c, 64 * 64).ToArray());
-        t.Apply();
-        return t;
-    }
 
     static Kit Arquivo(Color32 c, bool gk = false)
     {
@@ -110,8 +73,8 @@ public class PartidaTestes
         const long clube = 91001;
         Limpar(clube);
         var arr = Arranjo();
-        Licenciado(arr, 0, clube, false, Textura("91001_home", Figuras.Azul));
-        Licenciado(arr, 1, clube, true, Textura("91001_gk_home", Figuras.Ciano));
+        Licenciado(arr, 0, clube, false, Figuras.Textura("91001_home", Figuras.Azul));
+        Licenciado(arr, 1, clube, true, Figuras.Textura("91001_gk_home", Figuras.Ciano));
         Assert.True(Partida.Ativa);
         var e = Selecao.De(clube);
         e.Camisa = Arquivo(Figuras.Vermelho);
@@ -151,10 +114,10 @@ public class PartidaTestes
             shortsStyle = 1, shortsBackgroundColor = Color.black, socksStyle = 1, socksBackgroundColor = Color.white,
         };
         var reg = new KitBuilderRegistry();
-        var numero = Textura("kit_number_9", new Color32(0, 0, 0, 0));
+        var numero = Figuras.Textura("kit_number_9", new Color32(0, 0, 0, 0));
         // the game's generic write, with the arguments the generic-kit hook keeps and registers
         Partida.UltimaChamada = [reg, setup, default(RenderTextureDescriptor), arr, 0, numero, null];
-        Conduzir(KitMaterials.ApplyGenericKitToTextureArray(setup, reg, default, arr, 0, numero, null));
+        Apoio.Conduzir(KitMaterials.ApplyGenericKitToTextureArray(setup, reg, default, arr, 0, numero, null));
         var v = Partida.Registrar(arr, 0, clube, false, null, numero, null, default);
         v.Generico = v.Exato = true;
         v.Setup = setup;
@@ -178,6 +141,4 @@ public class PartidaTestes
         }
         finally { Limpar(clube); Object.Destroy(arr); }
     }
-
-    static void Conduzir(IEnumerator e) { while (e.MoveNext()) { } }
 }

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Testes;
@@ -11,33 +13,16 @@ namespace Testes;
 /// </summary>
 public class PlacarTestes
 {
-    /// <summary>A 1024 px kit texture in the user's kits folder: one colour, a vertical stripe down the front.</summary>
-    internal static void Kit(string kits, string rel, (byte r, byte g, byte b) fundo, (byte r, byte g, byte b) faixa)
+    /// <summary>A plug-in folder whose config.txt names a kits folder holding the given 1024 px kits: one colour, a vertical stripe down the front.</summary>
+    static string Pasta(params (string Rel, Color32 Fundo, Color32 Faixa)[] kits)
     {
-        const int n = 1024;
-        var px = new byte[n * n * 4];
-        for (int i = 0; i < n * n; i++)
-        {
-            var c = i % n is >= 480 and < 544 ? faixa : fundo;
-            px[4 * i] = c.r; px[4 * i + 1] = c.g; px[4 * i + 2] = c.b; px[4 * i + 3] = 255;
-        }
-        var p = Path.Combine(kits, rel);
-        Directory.CreateDirectory(Path.GetDirectoryName(p));
-        using var f = File.Create(p);
-        new StbImageWriteSharp.ImageWriter().WritePng(px, n, n, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
-    }
-
-    /// <summary>A plug-in folder whose config.txt names a kits folder holding the given kits.</summary>
-    static string Pasta(params (string rel, (byte, byte, byte) fundo, (byte, byte, byte) faixa)[] kits)
-    {
-        var pasta = Apoio.PastaNova();
         var raiz = Path.Combine(Apoio.PastaNova(), "Kits");
-        foreach (var k in kits) Kit(raiz, k.rel, k.fundo, k.faixa);
-        File.WriteAllText(Path.Combine(pasta, "config.txt"), raiz + "\n");
-        return pasta;
+        foreach (var k in kits) Figuras.Gravar(Path.Combine(raiz, k.Rel), Figuras.Png(1024, 1024, i => i % 1024 is >= 480 and < 544 ? k.Faixa : k.Fundo));
+        return Apoio.PastaCom(raiz);
     }
 
-    const string KitCasa = "3D/England/Alpha (1)/1_home_3d.png";
+    static readonly Color32 Vermelho = new(200, 30, 30, 255), Branco = new(240, 240, 240, 255);
+    const string KitCasa = "3D/England/Alpha (1)/1_home_3d.png", KitFora = "3D/England/Beta (2)/2_away_3d.png";
 
     /// <summary>A match of clubs 1 and 2 where the window's keys pick kits on Team News, then 200 frames of the match screen.</summary>
     static string[] Partida(string extra, params string[] teclas) =>
@@ -48,12 +33,17 @@ public class PlacarTestes
     /// <summary>The last dump of the match screen's document in the output.</summary>
     static string UltimaTela(string saida) => saida[saida.LastIndexOf("UIDocument MatchScreen")..];
 
+    /// <summary>
+    /// One run serves the jobs that start alike: club 1 picks its red kit, and the match screen is
+    /// dumped in the match, with the tactics screen up, at full time (screen kept) and in the next match.
+    /// </summary>
+    static readonly Lazy<string> CasaDeVermelho = new(() => Apoio.Rodar(Pasta((KitCasa, Vermelho, Branco)), Partida("", "Right")
+        .Concat(new[] { "tatica", "quadros 30", "tela", "fim manter", "quadros 60", "tela", "partida 1:Alpha 2:Beta", "quadros 200", "tela" }).ToArray()));
+
     [Fact]
     public void KitEscolhidoPintaABarraDoPlacarEOSetterDoKit()
     {
-        var saida = Apoio.Rodar(Pasta((KitCasa, (200, 30, 30), (240, 240, 240))), Partida("", "Right"));
-
-        var tela = UltimaTela(saida);
+        var tela = CasaDeVermelho.Value.Split("UIDocument MatchScreen")[1];
         Assert.Contains("ScoreBug/TeamBar bg=#3360CC -> visto #DC2121", tela);
         Assert.Contains("SIStyleSetter #HomeTeamKitColours bg=#DC2121FF", tela);
         // The away club chose nothing: its bar and setter keep the game's colours.
@@ -64,10 +54,9 @@ public class PlacarTestes
     [Fact]
     public void CamisasDaTaticaMostramOKitEscolhido()
     {
-        var saida = Apoio.Rodar(Pasta((KitCasa, (200, 30, 30), (240, 240, 240))),
-            Partida("", "Right").Concat(new[] { "tatica", "quadros 30", "tela" }).ToArray());
-
-        var tatica = saida[saida.LastIndexOf("UIDocument Tactics")..];
+        var saida = CasaDeVermelho.Value;
+        int i = saida.IndexOf("UIDocument Tactics");
+        var tatica = saida[i..saida.IndexOf("fim: arrays", i)];
         int fora = tatica.IndexOf("#AwayFormation");
         var casa = tatica[..fora];
         // The ten home outfield shirts show our shirt, numbered in the chosen kit's colour; the
@@ -82,7 +71,7 @@ public class PlacarTestes
     public void LadoDoClubeQueEscolheu()
     {
         // Only the away club has a kit and chooses it; the screen has the header chips, no ScoreBug.
-        var saida = Apoio.Rodar(Pasta(("3D/England/Beta (2)/2_away_3d.png", (200, 30, 30), (240, 240, 240))), Partida("placar=cabecalho", "D"));
+        var saida = Apoio.Rodar(Pasta((KitFora, Vermelho, Branco)), Partida("placar=cabecalho", "D"));
 
         var tela = UltimaTela(saida);
         Assert.Contains("AwayTeamColours/ShirtChip bg=#F5F5F5 -> visto #DC2121", tela);
@@ -94,9 +83,8 @@ public class PlacarTestes
     [Fact]
     public void CorProximaDoJogoFicaADoJogoETextoLegivel()
     {
-        var saida = Apoio.Rodar(Pasta(
-            (KitCasa, (250, 215, 40), (240, 240, 240)),
-            ("3D/England/Beta (2)/2_away_3d.png", (236, 236, 230), (140, 200, 60))), Partida("", "Right", "D"));
+        var saida = Apoio.Rodar(Pasta((KitCasa, new(250, 215, 40, 255), Branco), (KitFora, new(236, 236, 230, 255), new(140, 200, 60, 255))),
+            Partida("", "Right", "D"));
 
         var tela = UltimaTela(saida);
         // Yellow is no colour of club 1's: shown a little lighter. Neither white (the kit's
@@ -112,17 +100,14 @@ public class PlacarTestes
     [Fact]
     public void FimDaPartidaDevolveAsCoresDoJogo()
     {
-        var saida = Apoio.Rodar(Pasta((KitCasa, (200, 30, 30), (240, 240, 240))),
-            Partida("", "Right").Concat(new[] { "fim manter", "quadros 60", "tela", "partida 1:Alpha 2:Beta", "quadros 200", "tela" }).ToArray());
-
-        var telas = saida.Split("UIDocument MatchScreen");
-        Assert.Equal(4, telas.Length);
+        var telas = CasaDeVermelho.Value.Split("UIDocument MatchScreen");
+        Assert.Equal(5, telas.Length);
         Assert.Contains("PossessionBar/HomeTeamPossession bg=#3360CC -> visto #DC2121", telas[1]);
         // At full time (screen kept): the loose pieces are given back and the text copies removed.
-        Assert.Contains("PossessionBar/HomeTeamPossession bg=#3360CC -> visto #3360CC", telas[2]);
-        Assert.DoesNotContain("FMKitSwitcherTxt", telas[2]);
+        Assert.Contains("PossessionBar/HomeTeamPossession bg=#3360CC -> visto #3360CC", telas[3]);
+        Assert.DoesNotContain("FMKitSwitcherTxt", telas[3]);
         // The choice was for that match only: the next one shows the game's colours.
-        Assert.Contains("ScoreBug/TeamBar bg=#3360CC -> visto #3360CC", telas[3]);
-        Assert.Contains("SIStyleSetter #HomeTeamKitColours bg=#3360CCFF", telas[3]);
+        Assert.Contains("ScoreBug/TeamBar bg=#3360CC -> visto #3360CC", telas[4]);
+        Assert.Contains("SIStyleSetter #HomeTeamKitColours bg=#3360CCFF", telas[4]);
     }
 }
