@@ -84,10 +84,13 @@ namespace UnityEngine.UIElements
             return v.value.unit == LengthUnit.Percent ? v.value.value * @base / 100f : v.value.value;
         }
         private float Px(string n) => TemEstilo<StyleLength>(n, out var v) && v.value.unit == LengthUnit.Pixel ? v.value.value : 0f;
-        private E Herdado<E>(string n, E raiz) where E : struct, IConvertible
+        private E Herdado<E>(string n, E raiz) where E : struct, IConvertible => Herdado<StyleEnum<E>, E>(n, v => v.value, raiz);
+
+        // An inherited property: the nearest element up the hierarchy that sets it, else raiz.
+        private V Herdado<S, V>(string n, Func<S, V> valor, V raiz) where S : struct, IValorDeEstilo
         {
             for (var e = this; e != null; e = e.paiHierarquia)
-                if (e.TemEstilo<StyleEnum<E>>(n, out var v)) return v.value;
+                if (e.TemEstilo<S>(n, out var v)) return valor(v);
             return raiz;
         }
 
@@ -102,51 +105,19 @@ namespace UnityEngine.UIElements
         float IResolvedStyle.borderTopLeftRadius => Px("borderTopLeftRadius");
         float IResolvedStyle.borderTopRightRadius => Px("borderTopRightRadius");
         float IResolvedStyle.borderTopWidth => Float("borderTopWidth", 0f);
-        Color IResolvedStyle.color
-        {
-            get
-            {
-                for (var e = this; e != null; e = e.paiHierarquia)
-                    if (e.TemEstilo<StyleColor>("color", out var v)) return v.value;
-                return Branco;
-            }
-        }
+        Color IResolvedStyle.color => Herdado<StyleColor, Color>("color", v => v.value, Branco);
         DisplayStyle IResolvedStyle.display => Enum("display", DisplayStyle.Flex);
         float IResolvedStyle.fontSize => TamanhoFonte();
         float IResolvedStyle.height => layout.height;
-        float IResolvedStyle.letterSpacing
-        {
-            get
-            {
-                for (var e = this; e != null; e = e.paiHierarquia)
-                    if (e.TemEstilo<StyleLength>("letterSpacing", out var v)) return v.value.value;
-                return 0f;
-            }
-        }
+        float IResolvedStyle.letterSpacing => Herdado<StyleLength, float>("letterSpacing", v => v.value.value, 0f);
         float IResolvedStyle.opacity => Float("opacity", 1f);
         float IResolvedStyle.paddingBottom => Comp("paddingBottom", PaiLargura()) ?? 0f;
         float IResolvedStyle.paddingLeft => Comp("paddingLeft", PaiLargura()) ?? 0f;
         float IResolvedStyle.paddingRight => Comp("paddingRight", PaiLargura()) ?? 0f;
         float IResolvedStyle.paddingTop => Comp("paddingTop", PaiLargura()) ?? 0f;
         Color IResolvedStyle.unityBackgroundImageTintColor => Cor("unityBackgroundImageTintColor", Branco);
-        Font IResolvedStyle.unityFont
-        {
-            get
-            {
-                for (var e = this; e != null; e = e.paiHierarquia)
-                    if (e.TemEstilo<StyleFont>("unityFont", out var v)) return v.value;
-                return null;
-            }
-        }
-        FontDefinition IResolvedStyle.unityFontDefinition
-        {
-            get
-            {
-                for (var e = this; e != null; e = e.paiHierarquia)
-                    if (e.TemEstilo<StyleFontDefinition>("unityFontDefinition", out var v)) return v.value;
-                return default;
-            }
-        }
+        Font IResolvedStyle.unityFont => Herdado<StyleFont, Font>("unityFont", v => v.value, null);
+        FontDefinition IResolvedStyle.unityFontDefinition => Herdado<StyleFontDefinition, FontDefinition>("unityFontDefinition", v => v.value, default);
         FontStyle IResolvedStyle.unityFontStyleAndWeight => Herdado("unityFontStyleAndWeight", FontStyle.Normal);
         TextAnchor IResolvedStyle.unityTextAlign => Herdado("unityTextAlign", TextAnchor.UpperLeft);
         Visibility IResolvedStyle.visibility => Herdado("visibility", Visibility.Visible);
