@@ -47,6 +47,22 @@ public class JanelaProgramaTestes
     }
 
     [Fact]
+    public void EscudoLidoDaTelaChegaAMisturaSobreOKitDoJogo()
+    {
+        var pasta = PastaComKits();
+        var vaga = Path.Combine(pasta, "vaga2.png");
+        Apoio.Arquivo(pasta, "kits/selection.txt", "303||3D/England/Alpha (101)/101_away_3d.png||\n");
+
+        var saida = Apoio.Rodar(pasta, "partida 101:Alpha 303:Gamma tamanho=256", "quadros 400", "salvar vaga 2 " + vaga);
+
+        // Gamma has no kit files: its game kit gets the shorts of Alpha's away file, and the mix made before the
+        // crest was read is made again with it (the crest's right half, beside the plain shirt).
+        Assert.Contains("escudo do clube 303 (Gamma) lido da tela", saida);
+        Assert.Equal(new Color32(0, 0, 255, 255), Figuras.Pixel(vaga, 240, 240));
+        Assert.NotEqual(Figuras.Pixel(vaga, 135, 170), Figuras.Pixel(vaga, 145, 170));
+    }
+
+    [Fact]
     public void SetasDeCadaLadoETabPercorremAsListasDoCatalogo()
     {
         var pasta = PastaComKits();
