@@ -47,6 +47,30 @@ public class JanelaProgramaTestes
     }
 
     [Fact]
+    public void SetasDasPartesMisturamOsKitsEACruzFechaAplicando()
+    {
+        var k = Path.Combine(Apoio.PastaNova(), "Kits");
+        Figuras.Solida(Path.Combine(k, "3D/England/Alpha (101)/101_home_3d.png"), new Color32(255, 0, 0, 255), 16, 16);
+        Figuras.Solida(Path.Combine(k, "3D/England/Alpha (101)/101_away_3d.png"), new Color32(0, 0, 255, 255), 16, 16);
+        var jogo = Path.GetDirectoryName(k);
+        File.Copy(Path.Combine(k, "3D/England/Alpha (101)/101_home_3d.png"), Path.Combine(Directory.CreateDirectory(Path.Combine(jogo, "kits")).FullName, "101_home.png"));
+        var pasta = Apoio.PastaCom(k);
+        var vaga = Path.Combine(pasta, "vaga0.png");
+
+        // The home club's right arrows of the shirt (the 5th "dir" icon) and of the socks (the 7th); the cross closes.
+        var saida = Apoio.Rodar(pasta, "jogo " + jogo, "partida 101:Alpha 202:Beta tamanho=256", "quadros 100", "clicar fmkitswitcher-menu", "quadros 30",
+            "clicar image:FMKitSwitcher icone dir/5", "clicar image:FMKitSwitcher icone dir/7", "clicar image:FMKitSwitcher icone cruz", "quadros 60",
+            "salvar vaga 0 " + vaga);
+
+        var fora = "3D/England/Alpha (101)/101_away_3d.png";
+        Assert.Equal($"101|{fora}||{fora}|", File.ReadAllText(Path.Combine(pasta, "kits", "selection.txt")).Trim());
+        Assert.Contains("janela fechada", saida);
+        // Shirt and socks of the away kit, the shorts of the home kit the game wears.
+        foreach (var (x, y, r, b) in new[] { (128, 60, 0, 255), (20, 140, 0, 255), (40, 230, 255, 0) })
+            Assert.Equal(new Color32((byte)r, 0, (byte)b, 255), Figuras.Pixel(vaga, x, y));
+    }
+
+    [Fact]
     public void EscudoLidoDaTelaChegaAMisturaSobreOKitDoJogo()
     {
         var pasta = PastaComKits();

@@ -38,6 +38,8 @@ namespace Hospedeiro
         public int Competicao, SubCompeticao, Nacao;
         public string NomeCompeticao = "";
         public bool Inverno;
+        /// <summary>A women's match: the environment's MatchGender and the players' IsMale say so.</summary>
+        public bool Feminino;
         /// <summary>Outfield players created per side, each in its own slot with its own number.</summary>
         public int JogadoresDeLinha = 1;
         /// <summary>Width and height of the kit texture arrays.</summary>
@@ -290,7 +292,7 @@ namespace Hospedeiro
             {
                 homeTeamKit = Lado(d.Casa, d.KitCasa, gkCasa),
                 awayTeamKit = Lado(d.Fora, d.KitFora, gkFora),
-                MatchGender = MatchGender.Male,
+                MatchGender = d.Feminino ? MatchGender.Female : MatchGender.Male,
                 competitionId = d.Competicao,
                 refereeKitSetup = Setup(0, new Color(0.08f, 0.08f, 0.08f), new Color(0.9f, 0.9f, 0.9f), Color.black, new Color(0.08f, 0.08f, 0.08f), new Color(0.08f, 0.08f, 0.08f), new Color(0.08f, 0.08f, 0.08f), new Color(0.9f, 0.9f, 0.9f)),
             };
@@ -319,6 +321,7 @@ namespace Hospedeiro
                         EntityKind = CharacterEntityKind.Player,
                         teamID = lado,
                         IsGoalkeeper = gk,
+                        IsMale = !d.Feminino,
                         kitType = gk ? (lado == 0 ? gkCasa : gkFora) : (lado == 0 ? d.KitCasa : d.KitFora),
                         shirtNumber = numero,
                         shirtName = (gk ? "Goalkeeper " : "Player ") + numero,

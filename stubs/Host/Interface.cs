@@ -125,19 +125,22 @@ namespace Hospedeiro
         /// The first visible element (display not None up the chain), depth first, whose name is
         /// <paramref name="nome"/>; when none has that name, the first visible text element whose
         /// text (rich-text tags stripped) is <paramref name="nome"/>; for "#RRGGBB" or "#RRGGBB/n", the
-        /// first (or n-th) visible element with that background colour, such as a palette dot.
+        /// first (or n-th) visible element with that background colour, such as a palette dot; for
+        /// "image:&lt;texture name&gt;[/n]", as Tela prints it, the first (or n-th) Image showing that texture.
         /// </summary>
         public static VisualElement Achar(string nome)
         {
             var achado = Achar(e => e.name == nome)
                 ?? Achar(e => e is TextElement t && !string.IsNullOrEmpty(nome) && Marcas.Replace(t.text, "").Trim() == nome);
-            if (achado != null || nome == null || !nome.StartsWith("#")) return achado;
-            var partes = nome.Split('/');
-            int n = partes.Length > 1 ? int.Parse(partes[1]) : 1;
+            if (achado != null || nome == null || !nome.StartsWith("#") && !nome.StartsWith("image:")) return achado;
+            int barra = nome.LastIndexOf('/');
+            if (barra < 0 || !int.TryParse(nome[(barra + 1)..], out int n)) { n = 1; barra = nome.Length; }
+            var alvo = nome[..barra];
             return Achar(e =>
             {
+                if (alvo.StartsWith("image:")) return e is Image img && img.image && "image:" + img.image.name == alvo && --n == 0;
                 UnityEngine.Color32 c = e.resolvedStyle.backgroundColor;
-                return c.a > 0 && Hex(c).Equals(partes[0], StringComparison.OrdinalIgnoreCase) && --n == 0;
+                return c.a > 0 && Hex(c).Equals(alvo, StringComparison.OrdinalIgnoreCase) && --n == 0;
             });
         }
 
@@ -169,7 +172,7 @@ namespace Hospedeiro
         /// centre, bubbling), then ClickEvent, and clicked for a Button. As with a real pointer, the
         /// events go to the element or, when its pickingMode is Ignore, to the nearest ancestor that
         /// can be picked. Focus moves to the nearest focusable element up the chain, or is cleared.
-        /// The element is found by Achar (name, else text). False when there is none.
+        /// The element is found by Achar (name, else text, colour or image). False when there is none.
         /// </summary>
         public static bool Clicar(string nome)
         {

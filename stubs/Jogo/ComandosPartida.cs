@@ -3,15 +3,16 @@
  *   jogo <pasta>                    the game's own data: <pasta>/kits/<club>_<home|away|third>.png and
  *                                   <club>_gk_<...>.png (licensed kits; "_2d" names are 2D icons), and
  *                                   <pasta>/graphics registered through SI.Core.ResourcesSubsystem.RegisterLocalPath.
- *   partida <casa> <fora> [competicao [inverno]] [nacao=<id>] [sub=<id>] [kitcasa=home|away|third]
+ *   partida <casa> <fora> [competicao [inverno]] [feminino] [nacao=<id>] [sub=<id>] [kitcasa=home|away|third]
  *           [kitfora=...] [jogadores=<n>] [tamanho=<px>] [placar=bug|cabecalho] [rodada=..] [estadio=..]
  *           [data=..] [hora=..] [clima=..]
  *                                   clubs and the competition written id:Nome ('_' stands for a space);
  *                                   runs the match set-up through JogoFM (one step a frame), puts up the
- *                                   Team News screen and, 60 frames later or when its ContinueButton is
- *                                   clicked, the match screen (TelasDoJogo.cs; placar=cabecalho: without
+ *                                   Team News screen and, 60 frames later or on its Continue (button or
+ *                                   C), the match screen (TelasDoJogo.cs; placar=cabecalho: without
  *                                   the ScoreBug). Defaults: away club in its away kit, 1 outfield player
- *                                   a side, 1024 px kit arrays, competition 0, nation 0, sub = competition.
+ *                                   a side, 1024 px kit arrays, competition 0, nation 0, sub = competition;
+ *                                   feminino: a women's match (the environment's and the players' gender).
  *   salvar vaga <n> <arquivo.png>   slot n of the players' "Character Kits Array"
  *   salvar bola <arquivo.png>       the base map of the scene ball's material
  *   salvar arbitro <0..2> <arquivo.png>  a slot of the officials' kit array
@@ -53,10 +54,11 @@ public static partial class Programa
     private static void ComandoPartida(string[] a)
     {
         var pos = a.Where(x => !x.Contains('=')).ToList();
+        bool feminino = pos.RemoveAll(x => x.Equals("feminino", StringComparison.OrdinalIgnoreCase)) > 0;
         var chaves = a.Where(x => x.Contains('=')).Select(x => x.Split('=', 2)).ToDictionary(p => p[0].ToLowerInvariant(), p => p[1]);
         if (pos.Count < 2)
         {
-            Console.WriteLine("uso: partida <id:Nome> <id:Nome> [competicao[:Nome] [inverno]] [nacao=<id>] [sub=<id>] [kitcasa=home|away|third] [kitfora=...] [jogadores=<n>] [tamanho=<px>] [placar=bug|cabecalho]");
+            Console.WriteLine("uso: partida <id:Nome> <id:Nome> [competicao[:Nome] [inverno]] [feminino] [nacao=<id>] [sub=<id>] [kitcasa=home|away|third] [kitfora=...] [jogadores=<n>] [tamanho=<px>] [placar=bug|cabecalho]");
             return;
         }
         var (casa, nomeCasa) = Clube(pos[0]);
@@ -77,7 +79,7 @@ public static partial class Programa
         {
             Casa = casa, Fora = fora, NomeCasa = nomeCasa, NomeFora = nomeFora,
             Competicao = competicao, SubCompeticao = Inteiro("sub", competicao), Nacao = Inteiro("nacao", 0),
-            NomeCompeticao = nomeCompeticao, Inverno = inverno,
+            NomeCompeticao = nomeCompeticao, Inverno = inverno, Feminino = feminino,
             KitCasa = Kit("kitcasa", KitType.Home), KitFora = Kit("kitfora", KitType.Away),
             JogadoresDeLinha = Inteiro("jogadores", 1),
             Tamanho = Inteiro("tamanho", 1024),
@@ -95,7 +97,7 @@ public static partial class Programa
 
         // A new match: the last one's screens go first (JogoFM ends the last match itself).
         TelasDoJogo.Tirar(false);
-        Console.WriteLine($"partida: {casa} '{nomeCasa}' x {fora} '{nomeFora}', competicao {competicao} '{nomeCompeticao}'{(inverno ? " (inverno)" : "")}, sub {dados.SubCompeticao}, nacao {dados.Nacao}");
+        Console.WriteLine($"partida: {casa} '{nomeCasa}' x {fora} '{nomeFora}', competicao {competicao} '{nomeCompeticao}'{(inverno ? " (inverno)" : "")}{(feminino ? " (feminino)" : "")}, sub {dados.SubCompeticao}, nacao {dados.Nacao}");
         int antes = Hospedeiro.Motor.Quadro;
         var p = JogoFM.Partida(dados);
         foreach (var v in p.Vagas) Console.WriteLine("partida:   " + v);

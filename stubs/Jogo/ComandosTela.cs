@@ -3,7 +3,8 @@
  *   tela                       every live UIDocument's tree as text (Hospedeiro.Interface.Tela), then
  *                              what the tree does not show: "(USS)" lines for colours the game's style
  *                              sheet gives (set -> seen), and the colours the charts and the pass map hold
- *   clicar <nome>              clicks the first visible element of that name (else of that text)
+ *   clicar <nome>              clicks the first visible element of that name (else of that text; or
+ *                              #RRGGBB[/n]: by background colour; image:<texture name>[/n]: by image)
  *   tecla <Key> [shift]        the key (UnityEngine.InputSystem.Key name) is pressed in the next frame,
  *                              and that one frame runs
  *   digitar <nome> <texto...>  types the rest of the line into the TextField of that name ("*": the

@@ -10,8 +10,10 @@
  *                                              MatchDate, MatchTime, Weather > WeatherIcon (Image), WeatherText
  *                                  AwayTeam > AwayTeamLogo (Image), AwayTeamName
  *     TeamBlock                    the opponent (the player manages the home club): TeamName, TeamInfo
- * Match screen ("MatchScreen" document), up QuadrosAteAPartida frames after Team News (or when its
- * ContinueButton is clicked), coloured by the game with the worn kits' colours:
+ * While Team News is up, the game's Continue shortcut (an InputAction on C) is enabled; Continue (the
+ * shortcut or the ContinueButton) leaves Team News for the match screen.
+ * Match screen ("MatchScreen" document), up QuadrosAteAPartida frames after Team News (or on
+ * Continue), coloured by the game with the worn kits' colours:
  *   MatchPanel
  *     ScoreBug                     TeamBar .fm-club-primary-color > ClubHomeTeamText, Score,
  *                                  TeamBar .fm-club-primary-color > ClubAwayTeamText, MatchClock
@@ -43,6 +45,7 @@ using SI.Bindable;
 using SI.Core;
 using SI.Match;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using GraphicsUtils = FM.Graphics.GraphicsUtils;
 using Object = UnityEngine.Object;
@@ -72,9 +75,12 @@ internal static class TelasDoJogo
     private static PartidaFM pendente;
     private static Detalhes detalhesPendentes;
 
+    //  the Continue shortcut of the Team News screen up now
+    private static InputAction atalhoContinuar;
+
     /// <summary>
     /// The screens the game puts up for a match: Team News now, the match screen
-    /// QuadrosAteAPartida frames later (or at once when Team News' ContinueButton is clicked).
+    /// QuadrosAteAPartida frames later (or at once on Continue).
     /// </summary>
     internal static void Montar(PartidaFM p, Detalhes d)
     {
@@ -83,10 +89,24 @@ internal static class TelasDoJogo
         GameSubsystems.Get<BindingSubsystem>().Definir("Match", valor);
         Abrir("TeamNews");
         teamNews = TeamNews(p, d);
+        var atalho = atalhoContinuar = new InputAction("Continue", InputActionType.Button, "<Keyboard>/c");
+        atalho.performed += _ => { if (atalho == atalhoContinuar) Continuar(); };
+        atalho.Enable();
         pendente = p;
         detalhesPendentes = d;
         JogoFM.Agendar(Esperar(p));
-        Console.WriteLine($"telas: TeamNews; MatchScreen{(d.SoCabecalho ? " (sem ScoreBug)" : "")} em {QuadrosAteAPartida} quadros ou ao clicar ContinueButton");
+        Console.WriteLine($"telas: TeamNews; MatchScreen{(d.SoCabecalho ? " (sem ScoreBug)" : "")} em {QuadrosAteAPartida} quadros ou em Continue (ContinueButton, tecla C)");
+    }
+
+    /// <summary>Continue on Team News: the screen and its shortcut go, and the match screen comes if it is not up yet.</summary>
+    private static void Continuar()
+    {
+        Console.WriteLine("jogo: Continue (Team News)");
+        atalhoContinuar?.Disable();
+        atalhoContinuar = null;
+        if (teamNews != null) Object.Destroy(teamNews);
+        teamNews = null;
+        MontarPartida();
     }
 
     private static System.Collections.IEnumerator Esperar(PartidaFM p)
@@ -114,6 +134,8 @@ internal static class TelasDoJogo
     internal static void Tirar(bool manterPartida)
     {
         pendente = null;
+        atalhoContinuar?.Disable();
+        atalhoContinuar = null;
         foreach (var go in new[] { teamNews, tatica }) if (go != null) Object.Destroy(go);
         teamNews = tatica = null;
         if (manterPartida) return;
@@ -151,7 +173,7 @@ internal static class TelasDoJogo
         continuar.style.borderTopColor = continuar.style.borderBottomColor = continuar.style.borderLeftColor = continuar.style.borderRightColor = new Color(0.3f, 0.3f, 0.36f);
         continuar.style.borderTopWidth = continuar.style.borderBottomWidth = continuar.style.borderLeftWidth = continuar.style.borderRightWidth = 1;
         continuar.Add(Texto("ContinueLabel", "Continue", Color.white, "sitext", "body-regular-14px-regular", "global-text-primary"));
-        continuar.clicked += () => { Console.WriteLine("jogo: Continue (Team News)"); MontarPartida(); };
+        continuar.clicked += Continuar;
         cabecalho.Add(continuar);
         var titulo = Texto("HeaderTitle", "Team News", Color.white, "sitext");
         titulo.style.marginLeft = 24;
