@@ -218,10 +218,8 @@ internal static class InfoPartida
         if (clube < 0 || EscudoTela.De(clube) != null) return;
         var ic = IconeEm(painel, elemento);
         if (ic == null || !EscudoTela.Guardar(clube, ic, nome)) return;
-        //  os kits gerados do jogo levam o escudo: descarta os ja feitos e as misturas feitas sobre eles
-        //  (a mistura fica no cache pelo nome da base, que o kit refeito mantem) e reaplica o clube
+        //  os kits gerados do jogo levam o escudo: descarta os ja feitos e reaplica o clube
         Memoria.Esquecer($"jogo://{clube}/");
-        Memoria.Esquecer($"FMKitSwitcher jogo {clube} ");
         Partida.Reaplicar(clube, 2);
     }
 

@@ -550,6 +550,10 @@ static class Memoria
         var velhos = new List<string>();
         foreach (var k in carregadas.Keys)
             if (k.StartsWith(prefixo, StringComparison.Ordinal)) velhos.Add(k);
+        // as misturas feitas sobre uma textura descartada saem com ela: a chave da mistura comeca
+        //  pelo nome da base, que a textura refeita mantem
+        var bases = velhos.Where(k => carregadas[k] != null).Select(k => carregadas[k].name + "|").ToList();
+        velhos.AddRange(carregadas.Keys.Where(k => bases.Any(b => k.StartsWith(b, StringComparison.Ordinal))).ToList());
         foreach (var k in velhos)
         {
             if (carregadas[k] != null) UnityEngine.Object.Destroy(carregadas[k]);

@@ -53,7 +53,7 @@ public class JanelaProgramaTestes
         Figuras.Solida(Path.Combine(k, "3D/England/Alpha (101)/101_home_3d.png"), new Color32(255, 0, 0, 255), 16, 16);
         Figuras.Solida(Path.Combine(k, "3D/England/Alpha (101)/101_away_3d.png"), new Color32(0, 0, 255, 255), 16, 16);
         var jogo = Path.GetDirectoryName(k);
-        File.Copy(Path.Combine(k, "3D/England/Alpha (101)/101_home_3d.png"), Path.Combine(Directory.CreateDirectory(Path.Combine(jogo, "kits")).FullName, "101_home.png"));
+        Figuras.Solida(Path.Combine(jogo, "kits", "101_home.png"), new Color32(255, 0, 0, 255), 16, 16);
         var pasta = Apoio.PastaCom(k);
         var vaga = Path.Combine(pasta, "vaga0.png");
 
