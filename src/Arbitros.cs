@@ -992,11 +992,12 @@ internal static class Arbitros
         // cannot be read back. A file LoadImage rejects gives null and is not cached, so it is
         // tried again on the next call.
         if (texturas.TryGetValue(k.Arquivo, out var t) && t != null) return t;
+        var bytes = File.ReadAllBytes(k.Arquivo); // lido antes de criar a textura: um erro aqui nao deixa textura para tras
         var px = new Texture2D(2, 2, TextureFormat.RGBA32, true)
         { name = "FMKitSwitcher arbitro " + k.Nome, hideFlags = HideFlags.DontUnloadUnusedAsset };
         px.filterMode = FilterMode.Trilinear;
         px.anisoLevel = 4;
-        if (!ImageConversion.LoadImage(px, File.ReadAllBytes(k.Arquivo)))
+        if (!ImageConversion.LoadImage(px, bytes))
         { UnityEngine.Object.Destroy(px); Plugin.Escrever($"arbitros: '{k.Arquivo}' ilegivel"); return null; }
         px.Apply(true, true);   // com mipmaps
         texturas[k.Arquivo] = px;

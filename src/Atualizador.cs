@@ -349,11 +349,10 @@ internal static class Atualizador
             {
                 try
                 {
-                    if (!File.Exists(destino + ".old")) continue;
-                    // Rollback moves any new file back to .new and restores .old. Targets without
-                    // an .old file are skipped.
+                    // Rollback moves any new file back to .new and restores .old. A dll the update
+                    // added has no .old file and only goes back to .new, to be removed below.
                     if (File.Exists(destino)) File.Move(destino, destino + ".new", true);
-                    File.Move(destino + ".old", destino);
+                    if (File.Exists(destino + ".old")) File.Move(destino + ".old", destino);
                 }
                 catch { }
             }

@@ -755,6 +755,7 @@ internal static class Bolas
             Plugin.Escrever("bola '" + b.Nome + "': ERRO ao carregar: " + e.Message);
             falhou = b;
             Abandonar();
+            entrar = true; // a carga terminou, mal: o Aplicar devolve a bola do jogo
             return false;
         }
         pedido = null;
@@ -1111,7 +1112,8 @@ internal static class Bolas
     /// <summary>
     /// Brings the scene in line with the current choice. No ball means restore and free everything.
     /// A ball still loading leaves the scene as it is, and entrar calls this again when the load
-    /// finishes. A failed load, which leaves no pending request, restores the game's ball.
+    /// finishes. A failed load, which leaves no pending request, restores the game's ball and frees
+    /// the ball loaded before, so Vigiar does not put it back.
     /// </summary>
     internal static void Aplicar()
     {
@@ -1130,7 +1132,7 @@ internal static class Bolas
             var c = Carregar(b, false);
             if (c is null)
             {
-                if (pedido is null) Restaurar(true);
+                if (pedido is null) { Restaurar(alvos.Any(a => a.Nossa)); if (atual is not null) { Destruir(atual); atual = null; } }
                 Versao++;
                 return;
             }

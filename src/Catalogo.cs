@@ -776,11 +776,10 @@ internal static class Catalogo
                     (k.Goleiro ? mG : mL).Add(k); idPorNome[Normalizar(k.Clube)] = k.Id; novos++;
                 }
             }
-            var cfg = Path.Combine(pasta, "config.xml");
-            if (File.Exists(cfg))
+            // Todos os config.xml, como no Carregar: o de um pacote pode estar numa pasta acima dos PNGs.
+            var m2 = LerConfigs();
+            if (m2.Count > 0)
             {
-                var m2 = new Dictionary<string, (long id, string tipo, bool gk)>(StringComparer.OrdinalIgnoreCase);
-                LerConfig(cfg, m2);
                 // AdicionarPorConfig writes to the static lists, so the working copies are put
                 // there for the call and the originals restored afterwards, even if it throws.
                 var saveL = Linha; var saveG = Goleiros; Linha = mL; Goleiros = mG;

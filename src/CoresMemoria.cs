@@ -233,7 +233,8 @@ internal static class CoresMemoria
                 lock (trava)
                 {
                     alvo = new HashSet<long>(pedidos.Where(p => !prontos.ContainsKey(p)));
-                    if (alvo.Count == 0) return;
+                    // fio vira null na mesma trava, para o Pegar de um clube novo abrir outro fio
+                    if (alvo.Count == 0) { fio = null; return; }
                 }
                 var sw = Stopwatch.StartNew();
                 var achados = Varrer(alvo);

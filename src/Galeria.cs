@@ -1304,10 +1304,11 @@ namespace FMKitSwitcher
         private static void Miniaturas()
         {
             // In-flight counts are taken once per frame: started PNG reads not yet decoded (limit
-            // 8) and started mesh reads not yet built (limit 2). liberados allows at most one
-            // decode or mesh build per frame across both paths.
-            int lendoPv = minis.Count(m => !m.Feito && m.TP != null && m.Tex == null);
-            int lendoMi = minis.Count(m => !m.Feito && m.T != null && m.M == null);
+            // 8) and started mesh reads not yet built (limit 2), of visible cards only, since hidden
+            // ones are skipped below. liberados allows at most one decode or mesh build per frame
+            // across both paths.
+            int lendoPv = minis.Count(m => !m.Feito && !m.It.Oculto && m.TP != null && m.Tex == null);
+            int lendoMi = minis.Count(m => !m.Feito && !m.It.Oculto && m.T != null && m.M == null);
             bool liberados = false;
 
             foreach (var min in minis)

@@ -140,6 +140,7 @@ static class Memoria
             var regMeiao = Escalar(RegiaoMeiao, w, h);
 
             var mix = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "FMKitSwitcher mistura" };
+            temporarias.Add(mix); // sai no finally se a mistura falhar
 
             // The CPU path copies the shirt pixels, pastes the regions and rebuilds the mipmaps;
             // it runs only when the GPU copy is refused or fails.
@@ -153,6 +154,7 @@ static class Memoria
 
             // Only successful mixes are cached; a null or an exception leads to a new attempt on
             // the next call.
+            temporarias.Remove(mix);
             carregadas[chaveMix] = mix;
             return mix;
         }
@@ -164,7 +166,7 @@ static class Memoria
         finally
         {
             // The rescaled parts can go here because their pixels were already copied into the
-            // mix.
+            // mix; a mix that failed halfway goes with them.
             foreach (var t in temporarias)
                 if (t != null) UnityEngine.Object.Destroy(t);
         }
@@ -419,10 +421,11 @@ static class Memoria
         }
         // leitura falhou ou nao houve: le o arquivo aqui mesmo
         if (!File.Exists(caminho)) { Plugin.Escrever("arquivo nao existe: " + caminho); return null; }
+        var bytes = File.ReadAllBytes(caminho);
         var tex2 = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "FMKitSwitcher " + Path.GetFileName(caminho) };
         // LoadImage resizes the 2x2 placeholder to the file's real size; on failure the
         // placeholder is destroyed so it is not left behind.
-        if (!ImageConversion.LoadImage(tex2, File.ReadAllBytes(caminho)))
+        if (!ImageConversion.LoadImage(tex2, bytes))
         {
             UnityEngine.Object.Destroy(tex2);
             Plugin.Escrever("nao consegui ler " + caminho);
@@ -530,7 +533,13 @@ static class Memoria
     {
         // Prefixes are matched case-insensitively here, unlike Esquecer; the matching warm marks
         // are dropped too so those kits are warmed again.
-        foreach (var k in carregadas.Keys.Where(k => k.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase)).ToList())
+        //  As misturas com uma parte desta pasta (a chave traz o Relativo de cada parte) ou feitas
+        //  sobre uma textura dela saem junto, e as cores medidas dos kits dela tambem
+        var rel = Path.GetRelativePath(Catalogo.Raiz, prefixo);
+        var bases = carregadas.Keys.Where(k => k.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase) && carregadas[k] != null).Select(k => carregadas[k].name + "|").ToList();
+        foreach (var c in cores.Keys.Where(c => c.StartsWith(rel, StringComparison.OrdinalIgnoreCase)).ToList()) cores.Remove(c);
+        foreach (var k in carregadas.Keys.Where(k => k.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase)
+            || k.Contains("|" + rel, StringComparison.OrdinalIgnoreCase) || bases.Any(b => k.StartsWith(b, StringComparison.Ordinal))).ToList())
         {
             if (carregadas[k] != null) UnityEngine.Object.Destroy(carregadas[k]);
             carregadas.Remove(k);

@@ -390,8 +390,9 @@ namespace FMKitSwitcher
                     if (!FMKitSwitcher.Memoria.Pronta(m.Kit.Caminho)) { FMKitSwitcher.Memoria.Antecipar(m.Kit.Caminho); i++; continue; }
                     var kit = FMKitSwitcher.Memoria.Carregar(m.Kit.Caminho);
                     // A kit that fails to load is dropped and revealed anyway, so its tiles fade
-                    // in instead of staying hidden.
-                    if (kit == null) { pendentes.RemoveAt(i); Revelar(m); continue; }
+                    // in instead of staying hidden; counted as drawn, its tiles on later rebuilds
+                    // show at once.
+                    if (kit == null) { m.Vezes = 3; pendentes.RemoveAt(i); Revelar(m); continue; }
                     if (!Boneco3D.DesenharMini(kit, m.Rt, 0f)) break;      // tenta no proximo quadro
                     // i moves on after every draw, so each mini is drawn at most once per frame
                     // and needs at least three frames. Example: with ten ready kits inside the

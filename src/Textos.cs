@@ -138,7 +138,7 @@ internal static class Textos
         "home" => T("home", "casa", "local", "domicile", "heim", "casa"),
         "away" => T("away", "fora", "visitante", "extérieur", "auswärts", "trasferta"),
         "alt" => "alt",
-        _ => T("third", "3o", "tercero", "third", "dritt", "terza"),
+        _ => T("third", "3o", "tercero", "troisième", "dritt", "terza"),
     };
 
     /// <summary>

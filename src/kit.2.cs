@@ -454,8 +454,10 @@ internal static class DadosKits
                 // Only the first MatchReference argument is used; the method returns once it has
                 // bound that one.
                 var geracao = ++contador;
-                // Earlier values are cleared, so the report and KitsDe see only this match.
+                // Earlier values are cleared, so the report and KitsDe see only this match; the
+                // earlier callbacks are let go too, and their weak bindings go with them.
                 Valores.Clear();
+                Vivos.Clear();
                 var raiz = $"FMKitSwitcher.N{geracao}";
                 // Places the match under a root name unique to this generation, so paths like
                 // FMKitSwitcher.N3.HomeTeam.KitHome.Name resolve against it.
@@ -483,12 +485,12 @@ internal static class DadosKits
             // expects.
             Bindings.ValueChangedCallback callback = new Action<Bindings.Key, TypedValue>((_, v) =>
             {
-                // Callbacks from an earlier generation stay bound but are ignored here, so an old
+                // A callback from an earlier generation that still fires is ignored here, so an old
                 // match can't overwrite the new values.
                 if (geracao != contador) return;
                 try { if (v != null && !v.IsNull) Valores[chave] = v.AsString(); } catch (Exception e) { Plugin.Escrever("dados: " + caminho + ": " + e.Message); }
             });
-            // Vivos grows with every binding and is never cleared in this class.
+            // Vivos holds this generation's callbacks; Explorar empties it for the next one.
             Vivos.Add(callback);
             ChamadaNativa.Bind(dados, caminho, callback);
         }

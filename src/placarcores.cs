@@ -255,8 +255,8 @@ namespace FMKitSwitcher
         private static readonly Dictionary<string, Texture2D> icones = new Dictionary<string, Texture2D>();
         private static int camisaSeq;
         /// <summary>
-        /// Keeps a managed reference to each callback delegate handed to ChamadaNativa.Bind for as
-        /// long as the class lives; the list is never emptied.
+        /// Keeps a managed reference to each callback delegate handed to ChamadaNativa.Bind while
+        /// its shirts live; LimparCampo empties it with them.
         /// </summary>
         private static readonly List<Il2CppSystem.Object> vivosCamisa = new List<Il2CppSystem.Object>();
         // O contorno da camisinha, em fração do quadro (y de cima para baixo).
@@ -1471,6 +1471,7 @@ namespace FMKitSwitcher
             cacheKitGk.Clear();
             foreach (var c in camisas) Restaurar(c);
             camisas.Clear();
+            vivosCamisa.Clear();
             foreach (var icone in icones.Values)
                 if (icone != null) Object.Destroy(icone);
             icones.Clear();
@@ -1626,12 +1627,13 @@ namespace FMKitSwitcher
                 origCasa = origFora = null;
                 return;
             }
-            // Copies follow their originals on every call; on failure the pair table is emptied.
+            // Copies follow their originals on every call; on failure every pair is restored and
+            // dropped.
             try { SincronizarTextos(); }
             catch (Exception ex)
             {
                 Plugin.Escrever("ERRO ao sincronizar textos do placar: " + ex.Message);
-                pares.Clear();
+                LimparTextos();
             }
             float agora = Time.unscaledTime;
             // The scan interval follows its cost: 0.04 s per millisecond taken, kept between 0.4

@@ -24,18 +24,21 @@ public class CatalogoProgramaTestes
     public async Task KitsDaPastaDoConfigEKitNovoComOJogoAberto()
     {
         var kits = Apoio.KitsFlamengo();
+        Apoio.Arquivo(kits, "Pack/config.xml", """<record from="kits/Santos_Home" to="graphics/pictures/team/500/kit_textures/home"/>""");
+        var santos = Apoio.Arquivo(kits, "Pack/kits/Santos_Home.png");
         var pasta = Apoio.PastaCom("", "idioma=pt", kits);   // the folder is the first line that is neither blank nor idioma=
         var novo = Task.Run(() =>
         {
             for (int i = 0; i < 600 && !NoLog(pasta, "catalogo: vigiando"); i++) Thread.Sleep(50);
             Apoio.Arquivo(kits, "3D/Brazil/Flamengo (322)/322_away_3d.png");
+            File.AppendAllText(santos, " ");                  // a pack's kit changes: its config.xml sits a folder above
         });
 
         var saida = Apoio.Rodar(pasta, "esperar 5");           // the change is read 2 s after the last event
         await novo;
 
-        Assert.Contains($"catalogo: 1 kits 3D, 0 de goleiro ({kits})", saida);
-        Assert.Contains("catalogo: 2 kits 3D, 0 de goleiro depois das mudancas", saida);
+        Assert.Contains($"catalogo: 2 kits 3D, 0 de goleiro ({kits})", saida);
+        Assert.Contains("catalogo: 3 kits 3D, 0 de goleiro depois das mudancas", saida);
     }
 
     [Fact]
@@ -103,5 +106,30 @@ public class CatalogoTestes
         Assert.Equal(plano, Catalogo.Plano(1));
         Assert.Equal("Arsenal", Catalogo.NomeDoClube(1));
         Assert.Equal(1, Catalogo.IdDoClube("arsenal"));
+    }
+
+    [Fact]
+    public void PastaRelidaRefazAsMisturasDosSeusKits()
+    {
+        var k = Path.Combine(Apoio.PastaNova(), "Kits");
+        var casa = Figuras.Solida(Path.Combine(k, "3D/Brazil/Santos (93001)/93001_home_3d.png"), Figuras.Vermelho, 16, 16);
+        var fora = Figuras.Solida(Path.Combine(k, "3D/Brazil/Santos (93001)/93001_away_3d.png"), Figuras.Azul, 16, 16);
+        Plugin.Pasta = Path.Combine(Apoio.PastaCom(k), "kits");
+        Catalogo.Carregar();
+        var e = Selecao.De(93001);
+        e.Camisa = Catalogo.Linha.Single(x => x.Caminho == casa);
+        e.Calcao = Catalogo.Linha.Single(x => x.Caminho == fora);
+        var jogo = Figuras.Textura("93001_home", Figuras.Verde);
+        try
+        {
+            Assert.Equal(Figuras.Azul, Memoria.Para(93001, jogo, false).GetPixels32()[0]);   // bottom-left: the shorts
+            Figuras.Solida(fora, Figuras.Amarelo, 16, 16);
+            Catalogo.Marcar(fora);
+            Thread.Sleep(2100);
+            Catalogo.AplicarMudancas();
+
+            Assert.Equal(Figuras.Amarelo, Memoria.Para(93001, jogo, false).GetPixels32()[0]);
+        }
+        finally { e.Camisa = e.Calcao = null; }
     }
 }
