@@ -751,6 +751,7 @@ internal static class Catalogo
         // meanwhile.
         var mL = new List<Kit>(Linha); var mG = new List<Kit>(Goleiros);
         var antes = mL.Count + mG.Count;
+        Dictionary<string, (long id, string tipo, bool gk)>? configs = null; // lidos uma vez para todas as pastas
         foreach (var pasta in pastas)
         {
             // Drops every non-alt kit whose file sits directly in this folder; alts are left to
@@ -777,7 +778,7 @@ internal static class Catalogo
                 }
             }
             // Todos os config.xml, como no Carregar: o de um pacote pode estar numa pasta acima dos PNGs.
-            var m2 = LerConfigs();
+            var m2 = configs ??= LerConfigs();
             if (m2.Count > 0)
             {
                 // AdicionarPorConfig writes to the static lists, so the working copies are put
