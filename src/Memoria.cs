@@ -536,10 +536,9 @@ static class Memoria
         //  As misturas com uma parte desta pasta (a chave traz o Relativo de cada parte) ou feitas
         //  sobre uma textura dela saem junto, e as cores medidas dos kits dela tambem
         var rel = Path.GetRelativePath(Catalogo.Raiz, prefixo);
-        var bases = carregadas.Keys.Where(k => k.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase) && carregadas[k] != null).Select(k => carregadas[k].name + "|").ToList();
         foreach (var c in cores.Keys.Where(c => c.StartsWith(rel, StringComparison.OrdinalIgnoreCase)).ToList()) cores.Remove(c);
-        foreach (var k in carregadas.Keys.Where(k => k.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase)
-            || k.Contains("|" + rel, StringComparison.OrdinalIgnoreCase) || bases.Any(b => k.StartsWith(b, StringComparison.Ordinal))).ToList())
+        var daPasta = carregadas.Keys.Where(k => k.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase)).ToList();
+        foreach (var k in daPasta.Union(MisturasSobre(daPasta)).Union(carregadas.Keys.Where(k => k.Contains("|" + rel, StringComparison.OrdinalIgnoreCase))).ToList())
         {
             if (carregadas[k] != null) UnityEngine.Object.Destroy(carregadas[k]);
             carregadas.Remove(k);
@@ -552,6 +551,14 @@ static class Memoria
         naFila.RemoveAll(k => k.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase));
     }
 
+    //  As chaves das misturas feitas sobre estas texturas: a chave da mistura
+    //  comeca pelo nome da base
+    static List<string> MisturasSobre(List<string> chaves)
+    {
+        var bases = chaves.Where(k => carregadas[k] != null).Select(k => carregadas[k].name + "|").ToList();
+        return carregadas.Keys.Where(k => bases.Any(b => k.StartsWith(b, StringComparison.Ordinal))).ToList();
+    }
+
     // Descarta as texturas ja carregadas com este prefixo, para serem
     //  refeitas
     internal static void Esquecer(string prefixo)
@@ -559,10 +566,8 @@ static class Memoria
         var velhos = new List<string>();
         foreach (var k in carregadas.Keys)
             if (k.StartsWith(prefixo, StringComparison.Ordinal)) velhos.Add(k);
-        // as misturas feitas sobre uma textura descartada saem com ela: a chave da mistura comeca
-        //  pelo nome da base, que a textura refeita mantem
-        var bases = velhos.Where(k => carregadas[k] != null).Select(k => carregadas[k].name + "|").ToList();
-        velhos.AddRange(carregadas.Keys.Where(k => bases.Any(b => k.StartsWith(b, StringComparison.Ordinal))).ToList());
+        // as misturas feitas sobre uma textura descartada saem com ela (a textura refeita mantem o nome)
+        velhos.AddRange(MisturasSobre(velhos));
         foreach (var k in velhos)
         {
             if (carregadas[k] != null) UnityEngine.Object.Destroy(carregadas[k]);
