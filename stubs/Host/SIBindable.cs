@@ -2,7 +2,7 @@
  * STAND-IN, not the real host. The game's SI.Bindable types the plug-in uses: TypedValue (a bound
  * value and its text), SIStyleSetter (an element coloured from a bound colour, through setters the
  * plug-in hooks), SIText, Charts.DefaultLegend, and the namespace SI.Bindable.Bindings with Key and
- * ValueChangedCallback, which are SI.Core.Bindings' nested types under the names placarcores.cs
+ * ValueChangedCallback, which are SI.Core.Bindings' nested types under the names PlacarCores.cs
  * imports (the callback derives from the nested one, SI.Core's key converts to this one).
  */
 using System;
@@ -149,7 +149,7 @@ namespace SI.Bindable.Charts
 
 namespace SI.Bindable.Bindings
 {
-    /// <summary>Bindings.Key under the name placarcores.cs imports.</summary>
+    /// <summary>Bindings.Key under the name PlacarCores.cs imports.</summary>
     public struct Key
     {
         public ulong Id;
@@ -158,7 +158,7 @@ namespace SI.Bindable.Bindings
         public override string ToString() => "Key#" + Id;
     }
 
-    /// <summary>Bindings.ValueChangedCallback under the name placarcores.cs imports; Bind takes it as its base.</summary>
+    /// <summary>Bindings.ValueChangedCallback under the name PlacarCores.cs imports; Bind takes it as its base.</summary>
     public class ValueChangedCallback : global::SI.Core.Bindings.ValueChangedCallback
     {
         public ValueChangedCallback(Action<Key, TypedValue> acao) : base((k, v) => acao?.Invoke(k, v)) { }
