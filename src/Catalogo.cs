@@ -959,7 +959,7 @@ FM Kits Hub - https://fmkitshub.com
                 if (!m.Success || !long.TryParse(m.Groups[1].Value, out var id) || !int.TryParse(m.Groups[2].Value, out var num)) { nomeErrado.Add(rel); continue; }
                 // Mesmo clube e numero duas vezes no mesmo tipo (subpastas): so o primeiro fica
                 if (!vistos.Add($"{ehGk}|{id}|{num}")) { repetidos.Add(rel); continue; }
-                res.Add(new Kit { Id = id, Goleiro = ehGk, Tipo = "alt", AltNum = num, AltN = "Alt " + num, Clube = id.ToString(), Pais = "", Caminho = png, Relativo = rel });
+                res.Add(new Kit { Id = id, Goleiro = ehGk, Tipo = "alt", AltNum = num, AltRotulo = "Alt " + num, Clube = id.ToString(), Pais = "", Caminho = png, Relativo = rel });
             }
         }
         // Any added, removed, renamed or duplicated file changes this text; AtualizarAlts compares

@@ -11,7 +11,7 @@ internal class Kit
 {
     public long Id;
     public int AltNum;
-    public string AltN = "";
+    public string AltRotulo = "";
     public string Clube;
     public string Pais;
     public string Tipo;
@@ -43,5 +43,5 @@ internal class Kit
     }
 
     // rótulo no formato "Clube (Tipo GK)"
-    public string Rotulo => $"{Clube} ({(Tipo == "alt" ? AltN : Textos.Tipo(Tipo))}{(Goleiro ? " GK" : "")})";
+    public string Rotulo => $"{Clube} ({(Tipo == "alt" ? AltRotulo : Textos.Tipo(Tipo))}{(Goleiro ? " GK" : "")})";
 }

@@ -2113,11 +2113,11 @@ namespace FMKitSwitcher
 
         private static string Nome(Kit k)
         {
-            // A null kit shows a dash, and "alt" kits show their AltN. Other types use the
+            // A null kit shows a dash, and "alt" kits show their AltRotulo. Other types use the
             // localised type name with its first letter upper-cased, and an empty name stays
             // empty.
             if (k == null) return "—";
-            if (k.Tipo == "alt") return k.AltN;
+            if (k.Tipo == "alt") return k.AltRotulo;
             var t = Textos.Tipo(k.Tipo);
             if (t.Length != 0) return char.ToUpperInvariant(t[0]) + t.Substring(1);
             return t;

@@ -92,7 +92,7 @@ public class CatalogoTestes
 
         Catalogo.Carregar();
 
-        string L(Kit x) => $"{x.Id} {x.Clube} {x.Tipo}{(x.Tipo == "alt" ? x.AltN : "")} {x.Pais}";
+        string L(Kit x) => $"{x.Id} {x.Clube} {x.Tipo}{(x.Tipo == "alt" ? x.AltRotulo : "")} {x.Pais}";
         Assert.Equal(new[]
         {
             "322 Flamengo home KitsSuite",                   // KitsSuite first (priority 0)
