@@ -424,8 +424,7 @@ internal static class Catalogo
         // For a goalkeeper with only game kits, the first game kit is returned without looking at
         // the type.
         if (goleiro && lista.Count > 0 && lista[0].Caminho.StartsWith("jogo://")) return lista[0];
-        var comTipo = lista.FirstOrDefault(k => k.Tipo == TipoDe(clube)) ?? lista.FirstOrDefault(k => k.Tipo == "home") ?? lista.FirstOrDefault();
-        return comTipo;
+        return lista.FirstOrDefault(k => k.Tipo == TipoDe(clube)) ?? lista.FirstOrDefault(k => k.Tipo == "home") ?? lista.FirstOrDefault();
     }
 
     internal static string NomeDoClube(long id)
