@@ -777,13 +777,13 @@ internal static class Catalogo
                 }
             }
             // Todos os config.xml, como no Carregar: o de um pacote pode estar numa pasta acima dos PNGs.
-            var m2 = configs ??= LerConfigs();
-            if (m2.Count > 0)
+            var mapa = configs ??= LerConfigs();
+            if (mapa.Count > 0)
             {
                 // AdicionarPorConfig writes to the static lists, so the working copies are put
                 // there for the call and the originals restored afterwards, even if it throws.
                 var saveL = Linha; var saveG = Goleiros; Linha = mL; Goleiros = mG;
-                try { novos += AdicionarPorConfig(m2); } finally { mL = Linha; mG = Goleiros; Linha = saveL; Goleiros = saveG; }
+                try { novos += AdicionarPorConfig(mapa); } finally { mL = Linha; mG = Goleiros; Linha = saveL; Goleiros = saveG; }
             }
             // Forces the next Reescanear to reread every config.xml.
             mapaCache = null;
