@@ -803,7 +803,7 @@ internal static class Catalogo
     {
         var rel = Path.GetRelativePath(raiz, pasta ?? raiz);
         if (rel == ".") return false;
-        return rel.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(paj => paj.Equals(PastaAlt, StringComparison.OrdinalIgnoreCase));
+        return rel.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(parte => parte.Equals(PastaAlt, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Kits soltos em pictures\team\&lt;id&gt;\kit_textures da pasta graphics que ainda nao estao nas listas
