@@ -964,11 +964,10 @@ FM Kits Hub - https://fmkitshub.com
         // Any added, removed, renamed or duplicated file changes this text; AtualizarAlts compares
         // it to skip an unchanged folder.
         assinatura = string.Join("|", res.Select(k => k.Relativo)) + "#" + string.Join("|", nomeErrado) + "#" + string.Join("|", repetidos);
-        var anotacoes = new List<string> { $"{res.Count(k => !k.Goleiro)} alternativo(s) de linha e {res.Count(k => k.Goleiro)} de goleiro em {Path.Combine(Raiz, PastaAlt)} ({res.Select(k => k.Id).Distinct().Count()} clube(s))" };
+        avisos = new List<string> { $"{res.Count(k => !k.Goleiro)} alternativo(s) de linha e {res.Count(k => k.Goleiro)} de goleiro em {Path.Combine(Raiz, PastaAlt)} ({res.Select(k => k.Id).Distinct().Count()} clube(s))" };
         // At most ten names are listed, followed by ", ..." when there are more.
-        if (nomeErrado.Count > 0) anotacoes.Add($"{nomeErrado.Count} arquivo(s) em {PastaAlt} fora do padrao <id do clube>_<numero>.png, ignorados: {string.Join(", ", nomeErrado.Take(10))}{(nomeErrado.Count > 10 ? ", ..." : "")}");
-        if (repetidos.Count > 0) anotacoes.Add($"{repetidos.Count} alternativo(s) repetido(s) (mesmo clube e numero), ignorados: {string.Join(", ", repetidos.Take(10))}{(repetidos.Count > 10 ? ", ..." : "")}");
-        avisos = anotacoes;
+        if (nomeErrado.Count > 0) avisos.Add($"{nomeErrado.Count} arquivo(s) em {PastaAlt} fora do padrao <id do clube>_<numero>.png, ignorados: {string.Join(", ", nomeErrado.Take(10))}{(nomeErrado.Count > 10 ? ", ..." : "")}");
+        if (repetidos.Count > 0) avisos.Add($"{repetidos.Count} alternativo(s) repetido(s) (mesmo clube e numero), ignorados: {string.Join(", ", repetidos.Take(10))}{(repetidos.Count > 10 ? ", ..." : "")}");
         return res;
     }
 
