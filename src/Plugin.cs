@@ -512,9 +512,9 @@ internal static class PatchesGraphics
     {
         try
         {
-            if (__args != null && __args.Length > 0 && __args[0] is string port)
+            if (__args != null && __args.Length > 0 && __args[0] is string caminho)
             {
-                Catalogo.GraphicsRegistrado(port);
+                Catalogo.GraphicsRegistrado(caminho);
             }
         }
         catch { }
