@@ -76,19 +76,19 @@ internal static class EscudoTela
             int cw = Mathf.Min(w - cx, Mathf.RoundToInt(miolo.width * escala));
             int ch = Mathf.Min(h - cy, Mathf.RoundToInt(miolo.height * escala));
             if (cw < 2 || ch < 2) return null;
-            var onde = new Texture2D(cw, ch, TextureFormat.RGBA32, false);
+            var copia = new Texture2D(cw, ch, TextureFormat.RGBA32, false);
             // ReadPixels reads from the active RenderTexture, which is why rt was made active
             // first.
-            onde.ReadPixels(new Rect(cx, cy, cw, ch), 0, 0, false);
-            onde.Apply(false);
+            copia.ReadPixels(new Rect(cx, cy, cw, ch), 0, 0, false);
+            copia.Apply(false);
 
             // Escudo vazio ou com falha de leitura: menos de 2% dos pixels opacos.
-            var px = onde.GetPixels32();
+            var px = copia.GetPixels32();
             int opacos = 0;
             foreach (var px32 in px) if (px32.a > 16) opacos++;
             // Integer division sets the threshold. A 100x100 copy needs at least 200 pixels with
             // alpha above 16, or it is destroyed and null is returned.
-            if (opacos < px.Length / 50) { UnityEngine.Object.Destroy(onde); return null; }
+            if (opacos < px.Length / 50) { UnityEngine.Object.Destroy(copia); return null; }
 
             // reduz para no maximo 128 de lado
             int lado = Mathf.Max(cw, ch);
@@ -102,18 +102,18 @@ internal static class EscudoTela
                 var cores = new Color32[nw * nh];
                 for (int y = 0; y < nh; y++)
                     for (int x = 0; x < nw; x++)
-                        cores[y * nw + x] = onde.GetPixelBilinear((x + 0.5f) / nw, (y + 0.5f) / nh);
+                        cores[y * nw + x] = copia.GetPixelBilinear((x + 0.5f) / nw, (y + 0.5f) / nh);
                 menor.SetPixels32(cores);
                 menor.Apply(false);
-                UnityEngine.Object.Destroy(onde);
-                onde = menor;
+                UnityEngine.Object.Destroy(copia);
+                copia = menor;
             }
-            onde.name = "FMKitSwitcher escudo tela";
-            onde.wrapMode = TextureWrapMode.Clamp;
+            copia.name = "FMKitSwitcher escudo tela";
+            copia.wrapMode = TextureWrapMode.Clamp;
             // DontUnloadUnusedAsset keeps the cached copy alive through Unity's unused-asset
             // unloading.
-            onde.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            return onde;
+            copia.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            return copia;
         }
         catch (Exception e)
         {
