@@ -93,12 +93,12 @@ internal static class Estadios
             }
             string casa = Catalogo.Normalizar(clubeCasa);
             // The folder is checked once per call; without it, no photo paths are looked up.
-            bool pasta = Directory.Exists(Pasta);
+            bool temPasta = Directory.Exists(Pasta);
             // Owner matching is a substring test in either direction on normalised names. An empty
             // name on either side never matches.
             bool Dono((string Dono, string, string) x) => casa.Length > 0 && x.Dono.Length > 0
                 && (x.Dono.Contains(casa) || casa.Contains(x.Dono));
-            var candidatos = lista.Select(x => (x.Dono, x.Pais, Foto: pasta ? Existe(x.Id) : null)).ToList();
+            var candidatos = lista.Select(x => (x.Dono, x.Pais, Foto: temPasta ? Existe(x.Id) : null)).ToList();
             var escolha = candidatos.FirstOrDefault(x => Dono(x) && x.Foto != null);
             // A default tuple has a null Dono, which signals that the previous rule found nothing.
             if (escolha.Dono == null) escolha = candidatos.FirstOrDefault(Dono);
