@@ -153,13 +153,13 @@ internal static class Estadios
             rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
             Graphics.Blit(grande, rt);
             RenderTexture.active = rt;
-            var net = new Texture2D(w, h, TextureFormat.RGB24, false) { name = "FMKitSwitcher fundo" };
-            net.wrapMode = TextureWrapMode.Clamp;
-            net.ReadPixels(new Rect(0, 0, w, h), 0, 0);
+            var reduzida = new Texture2D(w, h, TextureFormat.RGB24, false) { name = "FMKitSwitcher fundo" };
+            reduzida.wrapMode = TextureWrapMode.Clamp;
+            reduzida.ReadPixels(new Rect(0, 0, w, h), 0, 0);
             // The second argument makes the texture non-readable, which frees its CPU-side pixel
             // copy.
-            net.Apply(false, true);
-            return net;
+            reduzida.Apply(false, true);
+            return reduzida;
         }
         catch (Exception e)
         {
