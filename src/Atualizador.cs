@@ -26,8 +26,8 @@ namespace FMKitSwitcher;
 ///
 /// Tem que ser bem chato pra nao virar um problema. O FM trancaria a propria dll
 /// em uso, entao a gente nunca toca no que esta rodando: baixa pro lado, confere
-/// o checksum, troca os nomes de arquivo, e o c\u00f3digo novo s\u00f3 vale quando o
-/// pr\u00f3prio FM reabrir. Qualquer falha e s\u00f3 deixa anotado e segue a vida.
+/// o checksum, troca os nomes de arquivo, e o código novo só vale quando o
+/// próprio FM reabrir. Qualquer falha e só deixa anotado e segue a vida.
 /// </summary>
 internal static class Atualizador
 {
@@ -105,7 +105,7 @@ internal static class Atualizador
     /// </summary>
     private static string Pasta => Path.GetDirectoryName(typeof(Atualizador).Assembly.Location)!;
 
-    /// <summary>Endere\u00e7o dos arquivos. Fora o de produ\u00e7\u00e3o, s\u00f3 aceita 127.0.0.1 pela vari\u00e1vel de ambiente.</summary>
+    /// <summary>Endereço dos arquivos. Fora o de produção, só aceita 127.0.0.1 pela variável de ambiente.</summary>
     private static string Base
     {
         get
@@ -175,7 +175,7 @@ internal static class Atualizador
         }
         catch (Exception e)
         {
-            // Nunca atrapalha o jogo. Se j\u00e1 sabia da nova, falhou; sen\u00e3o, \u00e9 falta de conex\u00e3o.
+            // Nunca atrapalha o jogo. Se já sabia da nova, falhou; senão, é falta de conexão.
             Estado = Nova != null ? Situacao.Falhou : Situacao.SemConexao;
             Plugin.Escrever("atualizacao do plugin nao foi feita: " + e.Message);
         }
@@ -187,7 +187,7 @@ internal static class Atualizador
         // A 404 returns null without touching Estado, so the caller then reports EmDia.
         if (!resp.IsSuccessStatusCode)
         {
-            // 404 \u00e9 "ainda n\u00e3o publicaram nada", n\u00e3o \u00e9 falta de rede.
+            // 404 é "ainda não publicaram nada", não é falta de rede.
             if (resp.StatusCode != HttpStatusCode.NotFound) Estado = Situacao.SemConexao;
             return null;
         }
@@ -203,7 +203,7 @@ internal static class Atualizador
         var invalido = MotivoInvalida(info);
         if (invalido != null)
         {
-            // Veio algo que n\u00e3o \u00e9 o nosso bin\u00e1rio assinado: n\u00e3o tocamos em nada.
+            // Veio algo que não é o nosso binário assinado: não tocamos em nada.
             Plugin.Escrever("atualizacao " + info.Versao + " ignorada: " + invalido);
             Nova = info.Versao;
             Estado = Situacao.Falhou;
@@ -246,7 +246,7 @@ internal static class Atualizador
         try { assinatura = Convert.FromBase64String(info.Assinatura.Trim()); }
         catch (FormatException) { return false; }
 
-        // Campo a campo com barra vertical no meio: assim uma vers\u00e3o com cara de hash n\u00e3o d\u00e1 pra confundir uma com a outra.
+        // Campo a campo com barra vertical no meio: assim uma versão com cara de hash não dá pra confundir uma com a outra.
         var texto = $"{NomeAssinatura}|{info.Versao}|{info.Sha256}";
         // For example, the signed text is "FMKitSwitcherPlugin|1.3.0|" followed by the 64 hex
         // characters of the hash, encoded as UTF-8.
@@ -271,7 +271,7 @@ internal static class Atualizador
         return false;
     }
 
-    /// <summary>Baixa o zip e confere os 64 caracteres inteiros, n\u00e3o s\u00f3 o come\u00e7o.</summary>
+    /// <summary>Baixa o zip e confere os 64 caracteres inteiros, não só o começo.</summary>
     private static async Task<byte[]> BaixarAsync(Info info)
     {
         // Reading headers first lets the declared Content-Length be rejected before the body is
@@ -310,7 +310,7 @@ internal static class Atualizador
                 // "FMKitSwitcher/Foo.dll" becomes "Foo.dll" and is kept. "FMKitSwitcher/sub/x.dll"
                 // and non-dll files are skipped.
                 var sem = nome[PastaNoZip.Length..];
-                // S\u00f3 as dlls daqui, nenhum pasta nem nada que venha do zip.
+                // Só as dlls daqui, nenhum pasta nem nada que venha do zip.
                 if (sem.Length == 0 || sem.Contains('/') || sem != Path.GetFileName(sem) || !sem.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
                     continue;
 
@@ -363,7 +363,7 @@ internal static class Atualizador
         }
     }
 
-    /// <summary>Guarda a vers\u00e3o que o jogo abriu, pra saber se acabou de instalar uma nova.</summary>
+    /// <summary>Guarda a versão que o jogo abriu, pra saber se acabou de instalar uma nova.</summary>
     private static void LembrarVersao()
     {
         try

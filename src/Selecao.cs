@@ -98,9 +98,8 @@ internal static class Selecao
         var lidas = new Dictionary<long, Escolha>();
         try
         {
-            var arquivo = Path.Combine(Plugin.Pasta, "selection.txt");
-            if (!File.Exists(arquivo)) return lidas;
-            foreach (var linha in File.ReadAllLines(arquivo))
+            if (!File.Exists(Arquivo)) return lidas;
+            foreach (var linha in File.ReadAllLines(Arquivo))
             {
                 var p = linha.Split('|');
                 // Skips lines without exactly five fields or with a non-numeric club id.
