@@ -3452,7 +3452,7 @@ namespace FMKitSwitcher
                     bool temFundo = false;
                     foreach (var cor in cs)
                     {
-                        var (d, papel) = Papel3(cor, kit);
+                        var (d, papel) = PapelNaCamisa(cor, kit);
                         // E.g. r 0.01 from a home kit's background, g 0.02 from its detail, b
                         // matching nothing: 2 matches, sum 0.03.
                         if (d > 0.03f) continue;
@@ -3479,7 +3479,7 @@ namespace FMKitSwitcher
             // 0.03) and to secondary otherwise. Unmatched colours stay, and alpha is always kept.
             Color32 Um(Color u, Color32 orig)
             {
-                var (d, papel) = Papel3(u, melhor);
+                var (d, papel) = PapelNaCamisa(u, melhor);
                 if (d > 0.03f) return orig;
                 Color nova = papel == 1 ? v.S : papel == 0 ? v.P : Dist(melhor.CamisaContorno, melhor.CamisaFundo) <= 0.03f ? v.P : v.S;
                 Color32 saida = nova;
@@ -3525,7 +3525,7 @@ namespace FMKitSwitcher
         /// Nearest of a kit's shirt background (0), detail (1) and outline (2); a later one must be
         /// closer by over 0.0001.
         /// </summary>
-        private static (float Dist, int Papel) Papel3(Color c, KitJogo k)
+        private static (float Dist, int Papel) PapelNaCamisa(Color c, KitJogo k)
         {
             float melhor = Dist(c, k.CamisaFundo);
             int papel = 0;
