@@ -2990,8 +2990,7 @@ namespace FMKitSwitcher
             // near-black, whichever contrasts more.
             if (Contraste(detalhe, fundo) >= 3.5f) return detalhe;
             var branco = Color.white;
-            var preto = new Color(0.08f, 0.08f, 0.08f, 1f);
-            return Contraste(branco, fundo) >= Contraste(preto, fundo) ? branco : preto;
+            return Contraste(branco, fundo) >= Contraste(Preto, fundo) ? branco : Preto;
         }
 
         // A cor da letra sobre o fundo: a do número do kit, o detalhe, as do banco do jogo; a primeira que lê bem.
@@ -3187,7 +3186,7 @@ namespace FMKitSwitcher
             // (luminance over 0.4) or white. Otherwise the secondary snaps to its family among the
             // candidates.
             if (Dist(s, medido) < 0.004f)
-                s = banco != null && detalhes.Count > 0 ? detalhes[0] : Lum(p) > 0.4f ? new Color(0.08f, 0.08f, 0.08f, 1f) : Color.white;
+                s = banco != null && detalhes.Count > 0 ? detalhes[0] : Lum(p) > 0.4f ? Preto : Color.white;
             else
                 s = Nominal(s, detalhes);
             var chave = $"{clube}|{kit.Caminho}|{banco != null}";
