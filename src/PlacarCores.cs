@@ -2965,7 +2965,7 @@ namespace FMKitSwitcher
         private static string Hex(Color c)
         {
             // #RRGGBB for logs and signatures; alpha is left out.
-            return $"#{(int)Math.Round((double)(c.r * 255f)):X2}{(int)Math.Round((double)(c.g * 255f)):X2}{(int)Math.Round((double)(c.b * 255f)):X2}";
+            return $"#{(int)Math.Round(c.r * 255f):X2}{(int)Math.Round(c.g * 255f):X2}{(int)Math.Round(c.b * 255f):X2}";
         }
 
         private static float Lum(Color c)
