@@ -544,11 +544,11 @@ namespace FMKitSwitcher
                 ArvoreZona(e, 0, ref l);
                 try
                 {
-                    var poli = e.TryCast<FMPassMapPanel>()?.m_colours;
-                    if (poli != null)
+                    var cores = e.TryCast<FMPassMapPanel>()?.m_colours;
+                    if (cores != null)
                     {
                         var s = new StringBuilder();
-                        for (int i = 0; i < poli.Length && i < 8; i++) s.Append(' ').Append(Hex(poli[i]));
+                        for (int i = 0; i < cores.Length && i < 8; i++) s.Append(' ').Append(Hex(cores[i]));
                         Plugin.Escrever($"placar: zona ({tipo}): cores do desenho:{s}");
                     }
                 }
@@ -1049,15 +1049,15 @@ namespace FMKitSwitcher
             return true;
         }
 
-        private static void DiagCamisa(FMTacticsShirt t, string caminho)
+        private static void DiagCamisa(FMTacticsShirt camisa, string caminho)
         {
             try
             {
-                Image img = t.m_kitImage;
+                Image img = camisa.m_kitImage;
                 var s = new StringBuilder("tatica: camisinha " + caminho + ": imagem=" + (img == null ? "nenhuma" : img.name));
                 if (img != null)
                     s.Append($" textura={(img.image != null ? img.image.name : "-")} sprite={(img.sprite != null ? img.sprite.name : "-")} vetor={(img.vectorImage != null ? img.vectorImage.name : "-")} tint={Hex(img.tintColor)}");
-                s.Append($" goleiro={t.m_isGoalkeeper}");
+                s.Append($" goleiro={camisa.m_isGoalkeeper}");
                 Plugin.Escrever(s.ToString());
             }
             catch (Exception ex)
