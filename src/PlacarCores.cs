@@ -3476,9 +3476,9 @@ namespace FMKitSwitcher
             // Maps one colour by its role in the best kit: detail to secondary, background to
             // primary, outline to primary when that kit's outline equals its background (within
             // 0.03) and to secondary otherwise. Unmatched colours stay, and alpha is always kept.
-            Color32 Um(Color u, Color32 orig)
+            Color32 Um(Color cor, Color32 orig)
             {
-                var (d, papel) = PapelNaCamisa(u, melhor);
+                var (d, papel) = PapelNaCamisa(cor, melhor);
                 if (d > 0.03f) return orig;
                 Color nova = papel == 1 ? v.S : papel == 0 ? v.P : Dist(melhor.CamisaContorno, melhor.CamisaFundo) <= 0.03f ? v.P : v.S;
                 Color32 saida = nova;
