@@ -17,7 +17,6 @@ using System.Text.RegularExpressions;
 using FM.UI;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SI.Bindable;
-using SI.Bindable.Bindings;
 using SI.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -1248,7 +1247,7 @@ namespace FMKitSwitcher
                 c.No ??= $"FMKitSwitcher.T{++camisaSeq}";
                 ChamadaNativa.Set(ligacoes, c.No, dado);
                 if (!primeira) return;
-                var porId = (ValueChangedCallback)new Action<Key, TypedValue>((_, val) =>
+                var porId = (Bindings.ValueChangedCallback)new Action<Bindings.Key, TypedValue>((_, val) =>
                 {
                     try
                     {
@@ -1262,7 +1261,7 @@ namespace FMKitSwitcher
                     }
                     catch { }
                 });
-                var porCor = (ValueChangedCallback)new Action<Key, TypedValue>((_, val) =>
+                var porCor = (Bindings.ValueChangedCallback)new Action<Bindings.Key, TypedValue>((_, val) =>
                 {
                     try
                     {
