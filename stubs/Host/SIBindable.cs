@@ -1,9 +1,7 @@
 /*
  * STAND-IN, not the real host. The game's SI.Bindable types the plug-in uses: TypedValue (a bound
  * value and its text), SIStyleSetter (an element coloured from a bound colour, through setters the
- * plug-in hooks), SIText, Charts.DefaultLegend, and the namespace SI.Bindable.Bindings with Key and
- * ValueChangedCallback, which are SI.Core.Bindings' nested types under the names PlacarCores.cs
- * imports (the callback derives from the nested one, SI.Core's key converts to this one).
+ * plug-in hooks), SIText and Charts.DefaultLegend.
  */
 using System;
 using System.Globalization;
@@ -145,23 +143,4 @@ namespace SI.Bindable.Charts
 {
     /// <summary>A chart's legend.</summary>
     public class DefaultLegend : VisualElement { }
-}
-
-namespace SI.Bindable.Bindings
-{
-    /// <summary>Bindings.Key under the name PlacarCores.cs imports.</summary>
-    public struct Key
-    {
-        public ulong Id;
-        public Key(ulong id) { Id = id; }
-        public static implicit operator Key(global::SI.Core.Bindings.Key k) => new Key(k.Id);
-        public override string ToString() => "Key#" + Id;
-    }
-
-    /// <summary>Bindings.ValueChangedCallback under the name PlacarCores.cs imports; Bind takes it as its base.</summary>
-    public class ValueChangedCallback : global::SI.Core.Bindings.ValueChangedCallback
-    {
-        public ValueChangedCallback(Action<Key, TypedValue> acao) : base((k, v) => acao?.Invoke(k, v)) { }
-        public static implicit operator ValueChangedCallback(Action<Key, TypedValue> acao) => acao == null ? null : new ValueChangedCallback(acao);
-    }
 }
