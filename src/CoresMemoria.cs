@@ -116,7 +116,7 @@ internal static class CoresMemoria
     /// </summary>
     private static Thread fio;
 
-    /// K30: palette do goleiro LIDA DA MEMORIA e montada clonando o shape da linha;
+    /// palette do goleiro LIDA DA MEMORIA e montada clonando o shape da linha;
     /// todos os campos de cor vem do kit lido, nada hardcoded.
     internal static List<KitJogo> Kits(long clube, KitJogo molde)
     {
