@@ -147,9 +147,9 @@ internal static class CoresMemoria
     {
         // Ids look like "42.away.camisa.secundaria" for club 42; nothing is added for a club that
         // is not yet in the cache.
-        var outro = new List<(string, Color)>();
+        var conhecidas = new List<(string, Color)>();
         var d = Pegar(clube);
-        if (d == null) return outro;
+        if (d == null) return conhecidas;
         var fams = new[] { "home", "away", "third" };
         var pecas = new[] { "principal", "secundaria", "terciaria" };
         for (int f = 0; f < 3; f++)
@@ -160,24 +160,24 @@ internal static class CoresMemoria
             foreach (var (nome, p) in cores)
                 if (p != null)
                     for (int i = 0; i < 3; i++)
-                        outro.Add(($"{clube}.{fams[f]}.{nome}.{pecas[i]}", p[i]));
+                        conhecidas.Add(($"{clube}.{fams[f]}.{nome}.{pecas[i]}", p[i]));
             if (d.Linha[f] != null)
             {
-                outro.Add(($"{clube}.{fams[f]}.numero", d.Linha[f].Numero));
-                outro.Add(($"{clube}.{fams[f]}.numero.contorno", d.Linha[f].Contorno));
+                conhecidas.Add(($"{clube}.{fams[f]}.numero", d.Linha[f].Numero));
+                conhecidas.Add(($"{clube}.{fams[f]}.numero.contorno", d.Linha[f].Contorno));
             }
             // Gk always has three slots, but guarding the length also covers the empty Dados
             // stored for a club that was not found.
-            var gg = d.Gk != null && f < d.Gk.Length ? d.Gk[f] : null;
-            if (gg != null)
+            var goleiro = d.Gk != null && f < d.Gk.Length ? d.Gk[f] : null;
+            if (goleiro != null)
             {
-                outro.Add(($"{clube}.{fams[f]}.goleiro.camisa.principal", gg.CamisaFundo));
-                outro.Add(($"{clube}.{fams[f]}.goleiro.camisa.secundaria", gg.CamisaDetalhe));
-                outro.Add(($"{clube}.{fams[f]}.goleiro.calcao", gg.CalcaoFundo));
-                outro.Add(($"{clube}.{fams[f]}.goleiro.meiao", gg.MeiaoFundo));
+                conhecidas.Add(($"{clube}.{fams[f]}.goleiro.camisa.principal", goleiro.CamisaFundo));
+                conhecidas.Add(($"{clube}.{fams[f]}.goleiro.camisa.secundaria", goleiro.CamisaDetalhe));
+                conhecidas.Add(($"{clube}.{fams[f]}.goleiro.calcao", goleiro.CalcaoFundo));
+                conhecidas.Add(($"{clube}.{fams[f]}.goleiro.meiao", goleiro.MeiaoFundo));
             }
         }
-        return outro;
+        return conhecidas;
     }
 
     /// Liga para pegar os numeros do clube: devolve so o que JA esta pronto, sem travar.
@@ -253,18 +253,18 @@ internal static class CoresMemoria
                     $"{sw.ElapsedMilliseconds} ms ({achados.Count} achados)");
                 foreach (var kvDiag in achados)
                 {
-                    foreach (var x in kvDiag.Value.Gk ?? new KitJogo[0])
-                        if (x != null) Plugin.Escrever(
-                            $"  memoria {kvDiag.Key} {x.Tipo}: camisa={C(x.CamisaFundo)}/{C(x.CamisaDetalhe)} " +
-                            $"calcao={C(x.CalcaoFundo)} meiao={C(x.MeiaoFundo)}");
+                    foreach (var kit in kvDiag.Value.Gk ?? new KitJogo[0])
+                        if (kit != null) Plugin.Escrever(
+                            $"  memoria {kvDiag.Key} {kit.Tipo}: camisa={C(kit.CamisaFundo)}/{C(kit.CamisaDetalhe)} " +
+                            $"calcao={C(kit.CalcaoFundo)} meiao={C(kit.MeiaoFundo)}");
                     for (int i = 0; i < 3; i++)
                     {
-                        var d = kvDiag.Value.Linha[i];
-                        var gg = kvDiag.Value.Goleiro[i];
+                        var linha = kvDiag.Value.Linha[i];
+                        var goleiro = kvDiag.Value.Goleiro[i];
                         Plugin.Escrever($"  memoria {kvDiag.Key} fam{i}: linha numero=" +
-                            (d != null ? C(d.Numero) + " contorno=" + C(d.Contorno) +
-                                (d.TemTexto ? " texto=" + C(d.Texto) : "") : "-") +
-                            " | goleiro numero=" + (gg != null ? C(gg.Numero) + " contorno=" + C(gg.Contorno) : "-"));
+                            (linha != null ? C(linha.Numero) + " contorno=" + C(linha.Contorno) +
+                                (linha.TemTexto ? " texto=" + C(linha.Texto) : "") : "-") +
+                            " | goleiro numero=" + (goleiro != null ? C(goleiro.Numero) + " contorno=" + C(goleiro.Contorno) : "-"));
                     }
                 }
                 // Formats colours as [r,g,b] for the log lines above.
@@ -387,18 +387,18 @@ internal static class CoresMemoria
         if (blocos.Count == 0 || blocos.Any(b => b.Fam > 5 || b.Peca < 1 || b.Peca > 63))
             return null;
 
-        var gk0 = new[] { "home", "away", "third" };
+        var fams = new[] { "home", "away", "third" };
         var gk = new KitJogo[3];
         for (int f = 0; f < 3; f++)
         {
-            var camisa = jp(f, p => p == 1 || p == 33);
+            var camisa = CoresGoleiro(f, p => p == 1 || p == 33);
             if (camisa == null) continue;
             // Without separate shorts or sock blocks, the goalkeeper kit reuses the shirt colours.
-            var calcao = jp(f, p => p == 4) ?? camisa;
-            var meiao = jp(f, p => p == 5) ?? camisa;
+            var calcao = CoresGoleiro(f, p => p == 4) ?? camisa;
+            var meiao = CoresGoleiro(f, p => p == 5) ?? camisa;
             gk[f] = new KitJogo
             {
-                Tipo = gk0[f], Goleiro = true,
+                Tipo = fams[f], Goleiro = true,
                 CamisaFundo = camisa[0], CamisaDetalhe = camisa[1], CamisaContorno = camisa[2],
                 CalcaoFundo = calcao[0], CalcaoDetalhe = calcao[1],
                 MeiaoFundo = meiao[0], MeiaoDetalhe = meiao[1]
@@ -418,15 +418,15 @@ internal static class CoresMemoria
                 if (c == null) return null;
                 var nc = new NumCores
                 {
-                    Numero = jq(12),
-                    Contorno = jq(16)
+                    Numero = CorEm(12),
+                    Contorno = CorEm(16)
                 };
                 // The number text colour comes from the family's first piece-3 block, so outfield
                 // and goalkeeper numbers of one family share it.
-                var tt = blocos.FirstOrDefault(b => b.Fam == f && b.Peca == 3);
-                if (tt.Ptr != 0 && Ler(h, tt.Ptr, 4) is { } td)
+                var blocoTexto = blocos.FirstOrDefault(b => b.Fam == f && b.Peca == 3);
+                if (blocoTexto.Ptr != 0 && Ler(h, blocoTexto.Ptr, 4) is { } bytesTexto)
                 {
-                    var t = BitConverter.ToUInt32(td, 0);
+                    var t = BitConverter.ToUInt32(bytesTexto, 0);
                     // Each colour is a 32-bit value with red in bits 16–23, green in 8–15 and blue
                     // in 0–7, and alpha is forced to 255; for example 0x00FF8000 gives
                     // (255,128,0).
@@ -435,7 +435,7 @@ internal static class CoresMemoria
                 }
                 return nc;
 
-                Color32 jq(int o)
+                Color32 CorEm(int o)
                 {
                     var t = BitConverter.ToUInt32(c, o);
                     return new Color32((byte)(t >> 16), (byte)(t >> 8), (byte)t, 255);
@@ -445,13 +445,13 @@ internal static class CoresMemoria
             // least two, the last one gives the goalkeeper's.
             d.Linha[f] = Num(0);
             d.Goleiro[f] = camisas.Count >= 2 ? Num(camisas.Count - 1) : null;
-            d.CamisaLinha[f] = jr(camisas);
-            d.CalcaoLinha[f] = jr(blocos.Where(b => b.Fam == f && b.Peca == 4).ToList());
-            d.MeiaoLinha[f] = jr(blocos.Where(b => b.Fam == f && b.Peca == 5).ToList());
+            d.CamisaLinha[f] = CoresLinha(camisas);
+            d.CalcaoLinha[f] = CoresLinha(blocos.Where(b => b.Fam == f && b.Peca == 4).ToList());
+            d.MeiaoLinha[f] = CoresLinha(blocos.Where(b => b.Fam == f && b.Peca == 5).ToList());
         }
         return d;
 
-        Color32[] jp(int fam, Func<int, bool> peca)
+        Color32[] CoresGoleiro(int fam, Func<int, bool> peca)
         {
             var l = blocos.Where(b => b.Fam == fam && peca(b.Peca)).ToList();
             // Needs at least two blocks of the piece and uses the last one, the same rule that
@@ -469,7 +469,7 @@ internal static class CoresMemoria
         }
 
         // Primeiro bloco da lista: as tres cores da peca (principal, secundaria, terciaria).
-        Color32[] jr(List<(long Ptr, int Fam, int Peca)> l)
+        Color32[] CoresLinha(List<(long Ptr, int Fam, int Peca)> l)
         {
             // Returns null when the family has no block of this piece or the read fails, and
             // Conhecidas then skips that garment.
