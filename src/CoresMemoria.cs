@@ -8,36 +8,12 @@
  * table into shirt, shorts, sock and number colours. All shared state (the cache, the queue and
  * the thread reference) is guarded by one lock, and the results are final once stored.
  */
-using BepInEx;
-using BepInEx.Unity.IL2CPP;
-using BepInEx.Configuration;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Linq;
-using System.Reflection.Emit;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using FM.UI;
-using FM.UI.Elements;
-using FM.UI.GameElements;
-using UnityEngine.InputSystem;
-using FM.Match.Simulation;
-using SI.Bindable;
-using SI.UI;
-using FM.Menu.Community;
-using Il2CppInterop.Runtime.Injection; // para IL2CPP
-using FM.Graphics;
-using Il2CppInterop.Runtime; // para IL2CPP: GetIl2CppType (IL2CPP -> Il2CppSystem.Type)
 using System.Diagnostics;
-using BepInEx.Unity.IL2CPP.Utils;
 using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
 using System.Threading;
 
 namespace FMKitSwitcher;
