@@ -361,11 +361,11 @@ internal static class Fabrica
         }
 
         // Narrowed to int only after the 0-or-1 check above, so the cast cannot lose a value.
-        var jogador = (int)lado;
+        var ladoDoJogador = (int)lado;
 
         Genero(Membro(setup, "IsMale", "isMale", "m_isMale"), "IsMale do jogador", jogador: true);
 
-        var clube = clubeDoLado[jogador]; // preenchido em ColherAmbiente
+        var clube = clubeDoLado[ladoDoJogador]; // preenchido em ColherAmbiente
         // Without a club from the environment there is nothing to match the kit to, so no record
         // is kept.
         if (clube <= 0)
@@ -378,12 +378,12 @@ internal static class Fabrica
             ? k switch { 0 => "home", 1 => "away", 2 => "third", _ => null }
             : null;
         // o uniforme do ambiente prevalece sobre o do personagem.
-        var p = new Personagem { Lado = jogador, Clube = clube, Tipo = tipoDoLado[jogador] ?? tipo, Goleiro = Booleano(setup, "IsGoalkeeper", "isGoalkeeper"), Quadro = Time.frameCount };
-        var a = atual;
+        var p = new Personagem { Lado = ladoDoJogador, Clube = clube, Tipo = tipoDoLado[ladoDoJogador] ?? tipo, Goleiro = Booleano(setup, "IsGoalkeeper", "isGoalkeeper"), Quadro = Time.frameCount };
+        var anterior = atual;
         // Example: in frame 100 a home goalkeeper is defined and not yet used, then an away
         // outfield player follows; they differ, so the new record is marked in doubt and Usar will
         // return null for it.
-        p.Duvida = a != null && !a.Usado && a.Quadro == p.Quadro && !a.Igual(p);
+        p.Duvida = anterior != null && !anterior.Usado && anterior.Quadro == p.Quadro && !anterior.Igual(p);
         atual = p;
     }
 
@@ -393,23 +393,23 @@ internal static class Fabrica
     /// </summary>
     internal static Personagem? Usar()
     {
-        var a = atual;
-        if (a is null || a.Quadro != Time.frameCount || a.Usado)
+        var personagem = atual;
+        if (personagem is null || personagem.Quadro != Time.frameCount || personagem.Usado)
         {
             semContexto++;
             return null;
         }
         // Marked used before the doubt check, so a second call in the same frame counts as without
         // context.
-        a.Usado = true;
+        personagem.Usado = true;
 
-        if (a.Duvida)
+        if (personagem.Duvida)
         {
             emDuvida++;
             return null; // dois personagens no mesmo quadro, desfecho nao decidido
         }
         comContexto++;
-        return a;
+        return personagem;
     }
 
     internal static string Resumo => $"kits com contexto={comContexto} sem={semContexto} em duvida={emDuvida}";
