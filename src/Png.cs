@@ -182,11 +182,11 @@ internal static class Png
         long total = 0;
         for (int l = 0; l < niveis; l++)
             total += (long)System.Math.Max(1, w >> l) * System.Math.Max(1, h >> l) * 4;
-        var rgba2 = new byte[total];
+        var dados = new byte[total];
         // Only the first w*h*4 bytes are copied, so the source may be longer but not shorter.
-        System.Buffer.BlockCopy(rgba, 0, rgba2, 0, w * h * 4); // fatia pode vir maior que o pixel buffer
-        Mips(rgba2, w, h, niveis);
-        return new Imagem { Largura = w, Altura = h, Niveis = niveis, Dados = rgba2 };
+        System.Buffer.BlockCopy(rgba, 0, dados, 0, w * h * 4); // fatia pode vir maior que o pixel buffer
+        Mips(dados, w, h, niveis);
+        return new Imagem { Largura = w, Altura = h, Niveis = niveis, Dados = dados };
     }
 
     private static void Mips(byte[] dados, int w, int h, int niveis)
