@@ -236,11 +236,11 @@ namespace FMKitSwitcher
                 // Nearly transparent crest pixels leave the kit colour untouched.
                 if (c.a <= 0.01f) continue;
                 // Turns the top-down row into the bottom-up row that the pixel array uses.
-                int dente = (N - 1) - ty;   // Unity le de baixo e a textura eh vertical invertida
-                Color fundo = px[dente * N + tx];
+                int linha = (N - 1) - ty;   // Unity le de baixo e a textura eh vertical invertida
+                Color fundo = px[linha * N + tx];
                 // The crest colour is blended over the kit by its alpha; the kit pixel is opaque,
                 // so the result stays opaque.
-                px[dente * N + tx] = (Color32)Color.Lerp(fundo, new Color(c.r, c.g, c.b, 1f), c.a);
+                px[linha * N + tx] = (Color32)Color.Lerp(fundo, new Color(c.r, c.g, c.b, 1f), c.a);
             }
         }
 
@@ -256,7 +256,7 @@ namespace FMKitSwitcher
             for (int ty = 0; ty < N; ty++)
             for (int tx = 0; tx < N; tx++)
             {
-                int iy = 1023 - ty;    // tela vertical invertida
+                int iy = (N - 1) - ty;    // tela vertical invertida
                 // Shorts are tested before socks, so a pixel inside both counts as shorts.
                 m[ty * N + tx] = (byte)(Dentro(Memoria.RegiaoCalcao, tx, iy) ? 1 : Dentro(Memoria.RegiaoMeiao, tx, iy) ? 2 : 0);
             }
