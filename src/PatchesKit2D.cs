@@ -16,7 +16,7 @@ internal static class PatchesKit2D
 {
     internal static void Aplicar(Harmony h)
     {
-        var anos = new HarmonyMethod(typeof(PatchesKit2D), nameof(Depois));
+        var comResultado = new HarmonyMethod(typeof(PatchesKit2D), nameof(Depois));
         // Harmony refuses __result on constructors and void methods: those get the postfix without it.
         var semResultado = new HarmonyMethod(typeof(PatchesKit2D), nameof(DepoisSemResultado));
         IEnumerator<MethodBase> metodos;
@@ -33,7 +33,7 @@ internal static class PatchesKit2D
                 m = metodos.Current;
             }
             catch (System.Exception e) { Plugin.Registro.LogWarning($"[FMKitSwitcher] kit2d: {e.Message}"); break; }
-            try { h.Patch(m, postfix: m is MethodInfo mi && mi.ReturnType != typeof(void) ? anos : semResultado); }
+            try { h.Patch(m, postfix: m is MethodInfo mi && mi.ReturnType != typeof(void) ? comResultado : semResultado); }
             catch (System.Exception e) { Plugin.Registro.LogWarning($"[FMKitSwitcher] kit2d: {m.DeclaringType?.Name}.{m.Name} nao vigiado ({e.Message})"); }
         }
     }
