@@ -192,8 +192,8 @@ internal static class DadosKits
             // KitHomeGK.
             var id = Num(lado + "|KitHome|UniqueId") ?? (Num(lado + "|KitAway|UniqueId") ?? Num(lado + "|KitHomeGK|UniqueId"));
             // A missing ID or one of zero or less falls back to IdCasa or IdFora for that side.
-            var achar = id is > 0 ? id.Value : (lado == "HomeTeam" ? IdCasa : IdFora);
-            if (achar != clube) continue;
+            var clubeDoLado = id is > 0 ? id.Value : (lado == "HomeTeam" ? IdCasa : IdFora);
+            if (clubeDoLado != clube) continue;
             var nomes = goleiro ? NomesGoleiro : NomesLinha;
             for (var t = 0; t < nomes.Length; t++)
             {
