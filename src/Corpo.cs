@@ -67,15 +67,15 @@ internal static class Corpo
     {
         // The referee slot has a null female entry, so it skips straight to the male search;
         // out-of-range slots also skip it.
-        if (Feminino && vaga >= 0 && vaga < Vagas && arquivosFem[vaga] is { } fem)
+        if (Feminino && vaga >= 0 && vaga < Vagas && arquivosFem[vaga] is { })
         {
             // Fallback chain: each goalkeeper slot steps down by two to the matching outfield
             // slot, and every other slot steps to Casa. For example, GoleiroFora tries 3, then 1
             // (Fora), then 0 (Casa).
             for (var i = vaga; ; i = i is GoleiroCasa or GoleiroFora ? i - GoleiroCasa : Casa)
             {
-                var c = Path.Combine(Pasta, arquivosFem[i]);
-                if (File.Exists(c)) return c;
+                var caminho = Path.Combine(Pasta, arquivosFem[i]);
+                if (File.Exists(caminho)) return caminho;
                 if (TemEmbutido(arquivosFem[i])) return Embutido + arquivosFem[i];
                 // After Casa there is nowhere left to fall back, so a female search that found
                 // nothing drops to the male search below.
