@@ -36,23 +36,23 @@ namespace FMKitSwitcher {
             if (d >= 0.36f) return true;                                     // anel
             if (Pentagono(x, y, 0.5f, 0.5f, 0.13f, MathF.PI / 2)) return true; // bola
             for (int i = 0; i < 5; i++) {                                    // 5 gomos externos e costuras
-                // ele walks five directions 72° apart starting straight up, and em sits 36° past
-                // each one; for i=0, ele=90° and em=126°.
-                float ele = MathF.PI / 2 + i * (MathF.PI * 2 / 5);
-                float em = ele + MathF.PI / 5;
+                // angCostura walks five directions 72° apart starting straight up, and angGomo sits 36° past
+                // each one; for i=0, angCostura=90° and angGomo=126°.
+                float angCostura = MathF.PI / 2 + i * (MathF.PI * 2 / 5);
+                float angGomo = angCostura + MathF.PI / 5;
                 // The outer patches are centred at radius 0.41, so the ring test above cuts away
                 // their outer part.
-                if (Pentagono(x, y, 0.5f + 0.41f * MathF.Cos(em), 0.5f + 0.41f * MathF.Sin(em), 0.12f, em))
+                if (Pentagono(x, y, 0.5f + 0.41f * MathF.Cos(angGomo), 0.5f + 0.41f * MathF.Sin(angGomo), 0.12f, angGomo))
                     return true;
-                float fx = 0.5f + 0.27f * MathF.Cos(ele), fy = 0.5f + 0.27f * MathF.Sin(ele);
+                float fx = 0.5f + 0.27f * MathF.Cos(angCostura), fy = 0.5f + 0.27f * MathF.Sin(angCostura);
                 // This seam runs from the central pentagon's vertex at radius 0.13 out to the fork
                 // point at radius 0.27.
-                if (Seg(x, y, 0.5f + 0.13f * MathF.Cos(ele), 0.5f + 0.13f * MathF.Sin(ele), fx, fy) <= 0.025f)
+                if (Seg(x, y, 0.5f + 0.13f * MathF.Cos(angCostura), 0.5f + 0.13f * MathF.Sin(angCostura), fx, fy) <= 0.025f)
                     return true;
                 for (int s = -1; s <= 1; s += 2) {                           // haste bifurcada
-                    // The two branches leave the fork at ele ±36° and end at radius 0.3.
-                    float hastel = ele + s * (MathF.PI * 2 / 5) / 2;
-                    if (Seg(x, y, fx, fy, 0.5f + 0.3f * MathF.Cos(hastel), 0.5f + 0.3f * MathF.Sin(hastel)) <= 0.025f)
+                    // The two branches leave the fork at angCostura ±36° and end at radius 0.3.
+                    float angHaste = angCostura + s * (MathF.PI * 2 / 5) / 2;
+                    if (Seg(x, y, fx, fy, 0.5f + 0.3f * MathF.Cos(angHaste), 0.5f + 0.3f * MathF.Sin(angHaste)) <= 0.025f)
                         return true;
                 }
             }
