@@ -60,18 +60,18 @@ namespace FMKitSwitcher {
         });
 
         /// <summary>
-        /// giro points at a vertex and r is the circumradius. ant folds the angle into [-36°, 36°),
+        /// giro points at a vertex and r is the circumradius. ang folds the angle into [-36°, 36°),
         /// so at a vertex the limit is r, and midway between vertices it is r·cos36°, the apothem.
         /// The centre is accepted early because its angle is undefined.
         /// </summary>
         static bool Pentagono(float x, float y, float cx, float cy, float r, float giro) {
             float dx = x - cx, dy = y - cy, d = MathF.Sqrt(dx * dx + dy * dy);
             if (d < 1e-6f) return true;
-            const float fat = MathF.PI * 2 / 5;
-            // C# % keeps the sign of the dividend, so adding fat and taking % again keeps the
+            const float fatia = MathF.PI * 2 / 5;
+            // C# % keeps the sign of the dividend, so adding fatia and taking % again keeps the
             // folded angle non-negative before it is centred.
-            float ant = ((MathF.Atan2(dy, dx) - giro) % fat + fat) % fat - fat / 2;
-            return d <= r * MathF.Cos(fat / 2) / MathF.Cos(ant);
+            float ang = ((MathF.Atan2(dy, dx) - giro) % fatia + fatia) % fatia - fatia / 2;
+            return d <= r * MathF.Cos(fatia / 2) / MathF.Cos(ang);
         }
 
         static float Seg(float x, float y, float ax, float ay, float bx, float by) {
