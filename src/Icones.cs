@@ -157,17 +157,17 @@ namespace FMKitSwitcher {
 
         /// Teclado (keyboard): moldura, duas fileiras de teclas e barra de espaço.
         internal static Texture2D Teclado => Pegar("teclado", (x, y) => {
-            bool kq(float cx, float cy) =>
+            bool Tecla(float cx, float cy) =>
                 MathF.Abs(x - cx) <= 0.045f && MathF.Abs(y - cy) <= 0.040f;
             // Subtracting the inner rounded box from the outer one leaves a frame band about 0.07
             // wide.
             bool moldura = Ret(x, y, 0.06f, 0.22f, 0.94f, 0.78f, 0.10f)
                 && !Ret(x, y, 0.13f, 0.29f, 0.87f, 0.71f, 0.05f);
             if (moldura) return true;
-            for (int i = 0; i < 6; i++) if (kq(0.22f + i * 0.112f, 0.60f)) return true;
+            for (int i = 0; i < 6; i++) if (Tecla(0.22f + i * 0.112f, 0.60f)) return true;
             // The second row is shifted by half a pitch (0.275 − 0.22 = 0.055), so its five keys
             // sit between the six above.
-            for (int i = 0; i < 5; i++) if (kq(0.275f + i * 0.112f, 0.49f)) return true;
+            for (int i = 0; i < 5; i++) if (Tecla(0.275f + i * 0.112f, 0.49f)) return true;
             return MathF.Abs(x - 0.50f) <= 0.22f && MathF.Abs(y - 0.38f) <= 0.035f;
         });
 
