@@ -174,7 +174,7 @@ namespace FMKitSwitcher {
         internal static Texture2D Girar => Pegar("girar", (x, y) => {
             // Dividing by the semi-axes 0.40 and 0.16 makes d equal 1 on the ellipse, so the band
             // 0.8–1.18 traces a flat loop.
-            float e = (x - 0.5f) / 0.40f, a = (y - 0.5f) / 0.16f, d = MathF.Sqrt(e * e + a * a);
+            float nx = (x - 0.5f) / 0.40f, ny = (y - 0.5f) / 0.16f, d = MathF.Sqrt(nx * nx + ny * ny);
             bool arco = d >= 0.8f && d <= 1.18f && !(y > 0.5f && MathF.Abs(x - 0.5f) < 0.12f);
             float px = (x - 0.53f) / 0.16f;
             // The arrowhead narrows from half-height 0.10 at x=0.53 to a point at x=0.69, centred
@@ -198,12 +198,12 @@ namespace FMKitSwitcher {
             float d = Seg(x, y, 0.2f, 0.86f, 0.8f, 0.14f);
             // Keeping only distances from 0.045 to 0.10 draws the stroke as a hollow outline.
             bool diag = d <= 0.10f && d >= 0.045f;
-            bool seta = MathF.Abs(y - 0.86f) <= 0.035f && x >= 0.10f && x <= 0.36f          // haste
+            bool hastes = MathF.Abs(y - 0.86f) <= 0.035f && x >= 0.10f && x <= 0.36f        // haste
                 || MathF.Abs(y - 0.14f) <= 0.035f && x >= 0.64f && x <= 0.90f;              // haste
             // The crossing stroke is dropped wherever d ≤ 0.13, which leaves a gap around the
             // outlined diagonal.
-            bool tangente = Seg(x, y, 0.16f, 0.14f, 0.84f, 0.86f) <= 0.045f && d > 0.13f;
-            return diag || seta || tangente;
+            bool cruzada = Seg(x, y, 0.16f, 0.14f, 0.84f, 0.86f) <= 0.045f && d > 0.13f;
+            return diag || hastes || cruzada;
         });
 
         internal static Texture2D Anel => Pegar("anel", (x, y) => {
