@@ -141,8 +141,7 @@ namespace FMKitSwitcher
             // Drops any running tween of the same owner without calling its Fim, so a tween that
             // is cut short never runs its completion.
             if (dono != null) tweens.RemoveAll(t => t.Dono == dono);
-            var t = new Tw { Dono = dono, Ini = Time.unscaledTime, Dur = dur, Passo = passo, Fim = fim };
-            tweens.Add(t);
+            tweens.Add(new Tw { Dono = dono, Ini = Time.unscaledTime, Dur = dur, Passo = passo, Fim = fim });
             // Applies the starting state at once, so the element doesn't show a stale frame before
             // the next Atualizar; any exception from this first step is swallowed.
             try { passo(0f); } catch { }
