@@ -146,9 +146,8 @@ namespace FMKitSwitcher
             if (Atualizador.AcabouDeAtualizar)
             {
                 Atualizador.AcabouDeAtualizar = false;
-                var raizAviso = raiz;
                 Pele.Animar(new object(), 0.6f, _ => { }, () =>
-                    Pele.Aviso(raizAviso, string.Format(Textos.AtualizadoPara, "0.2.2"), Textos.AtualizadoDetalhe));
+                    Pele.Aviso(raiz, string.Format(Textos.AtualizadoPara, "0.2.2"), Textos.AtualizadoDetalhe));
             }
         }
 
