@@ -459,7 +459,7 @@ namespace FMKitSwitcher
             // Only images still attached to a panel fade in: opacity 0 to 1 and scale 0.92 to 1
             // over 0.3 s. Images from rebuilt panels are dropped, and the list is cleared.
             foreach (var img in m.Imgs)
-                if (img.panel != null) { var i = img; Pele.Animar(i, 0.3f, p => { i.style.opacity = p; Pele.Escala(i, Mathf.Lerp(0.92f, 1f, p)); }); }
+                if (img.panel != null) Pele.Animar(img, 0.3f, p => { img.style.opacity = p; Pele.Escala(img, Mathf.Lerp(0.92f, 1f, p)); });
             m.Imgs.Clear();
         }
 
