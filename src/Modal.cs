@@ -368,7 +368,7 @@ namespace FMKitSwitcher
                 // false leaves the flag set, so the draw is tried again next frame. The last
                 // argument is 0–1 on the outfield tab and 2–3 on the goalkeeper tab, so each side
                 // and tab passes its own value.
-                if (l.DesenhoSujo && Boneco3D.Desenhar(l.Desenho != null ? l.Desenho : (Texture)l.Textura, l.Angulo, Boneco3D.Alvos[l.N], false, l.N + (abaGoleiro ? 2 : 0)))
+                if (l.DesenhoSujo && Boneco3D.Desenhar(l.Desenho != null ? l.Desenho : l.Textura, l.Angulo, Boneco3D.Alvos[l.N], false, l.N + (abaGoleiro ? 2 : 0)))
                 {
                     // After each successful draw, Extra counts down first. Starting from 5, the
                     // figure is drawn six times in all before DesenhoSujo clears.
