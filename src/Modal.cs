@@ -214,12 +214,12 @@ namespace FMKitSwitcher
             if (aCompilar == null) return false;
             // Compila os metodos da janela, gastando no maximo ~4 ms por quadro para o jogo
             // nao travar. O tempo vai para o preaquecimento (antes do menu), nao para o clique.
-            var sw2 = System.Diagnostics.Stopwatch.StartNew(); tempoJit.Start();
+            var swQuadro = System.Diagnostics.Stopwatch.StartNew(); tempoJit.Start();
             // The budget is checked before each method, so one slow method can run past 4 ms. For
             // example, 400 queued methods at about 0.1 ms each give roughly 40 per frame, about
             // ten frames in all. RuntimeHelpers.PrepareMethod forces compilation now, and failures
             // are ignored and not counted.
-            while (aCompilar.Count > 0 && sw2.Elapsed.TotalMilliseconds < 4)
+            while (aCompilar.Count > 0 && swQuadro.Elapsed.TotalMilliseconds < 4)
             {
                 var m = aCompilar.Dequeue();
                 try { System.Runtime.CompilerServices.RuntimeHelpers.PrepareMethod(m.MethodHandle); compilados++; }
