@@ -747,9 +747,9 @@ namespace FMKitSwitcher
             direita.style.alignItems = Align.Center;
             // The close button calls Fechar directly, the same path as Esc, so queued picks are
             // still applied.
-            var x = Pele.BotaoIcone(Icones.Cruz, 36, 16f, Fechar);
-            Pele.Dica(x, () => Textos.Fechar + "  (Esc)");
-            direita.Add(x);
+            var botaoFechar = Pele.BotaoIcone(Icones.Cruz, 36, 16f, Fechar);
+            Pele.Dica(botaoFechar, () => Textos.Fechar + "  (Esc)");
+            direita.Add(botaoFechar);
             topo.Add(direita);
 
             return topo;
