@@ -1047,15 +1047,15 @@ namespace FMKitSwitcher
             var (mesh, tex) = Bolas.Previa();
             // Giro continuo, para a bola nao ficar chapada.
             bool ok = mesh != null && tex != null && Boneco3D.DesenharBola(mesh, tex, Time.unscaledTime * 30f % 360f, rtBola);
-            bool cone = !ok && Bolas.SoIcone;
-            if (cone != bolaIcone)
+            bool soIcone = !ok && Bolas.SoIcone;
+            if (soIcone != bolaIcone)
             {
-                bolaIcone = cone;
-                imgBola.image = cone ? Icones.Bola : rtBola;
-                imgBola.tintColor = cone ? Pele.Texto2 : Color.white;
-                if (cone) Plugin.Escrever("bola: sem malha de bola do jogo na memoria, a pilula mostra o icone");
+                bolaIcone = soIcone;
+                imgBola.image = soIcone ? Icones.Bola : rtBola;
+                imgBola.tintColor = soIcone ? Pele.Texto2 : Color.white;
+                if (soIcone) Plugin.Escrever("bola: sem malha de bola do jogo na memoria, a pilula mostra o icone");
             }
-            imgBola.style.opacity = ok || cone ? 1f : 0f;
+            imgBola.style.opacity = ok || soIcone ? 1f : 0f;
             // Com o cartao aberto, a bola grande gira junto.
             if (cartao != null && donoCartao == pilulaBola)
             {
