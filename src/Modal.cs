@@ -1091,8 +1091,8 @@ namespace FMKitSwitcher
         private static Cartao AbrirCartao(VisualElement pilula, string titulo, RenderTexture rt, float imgL, float imgA, string dica)
         {
             FecharCartao();
-            var modal = pilula?.panel?.visualTree; // o cartao fica na raiz do painel, por cima de tudo
-            if (modal == null) return null;
+            var raizPainel = pilula?.panel?.visualTree; // o cartao fica na raiz do painel, por cima de tudo
+            if (raizPainel == null) return null;
 
             var caixa = new VisualElement { name = "fmkitswitcher-cartao" };
             caixa.pickingMode = PickingMode.Ignore;
@@ -1133,9 +1133,9 @@ namespace FMKitSwitcher
             // edge 10 px above the pill. Example: panel 1080 and pill top 700 give bottom 390.
             var r = pilula.worldBound;
             caixa.style.left = r.center.x - 105f;
-            caixa.style.bottom = (modal.worldBound.height - r.yMin) + 10f;
+            caixa.style.bottom = (raizPainel.worldBound.height - r.yMin) + 10f;
             caixa.style.opacity = 0;
-            modal.Add(caixa);
+            raizPainel.Add(caixa);
             donoCartao = pilula;
             cartao = new Cartao { Raiz = caixa, Img = img, Nome = nome };
             Pele.Animar(caixa, 0.18f, p =>
