@@ -1234,8 +1234,8 @@ namespace FMKitSwitcher
         // Escudo e nome do time no palco
         private static VisualElement TimeNoPalco(long clube, string nome)
         {
-            var casa = new VisualElement { style = { width = 196, flexShrink = 0, alignItems = Align.Center } };
-            casa.Add(Escudo(clube));
+            var coluna = new VisualElement { style = { width = 196, flexShrink = 0, alignItems = Align.Center } };
+            coluna.Add(Escudo(clube));
 
             var n = (nome ?? "").ToUpperInvariant();
             // The name size shrinks with length to fit the 196 px column: 225 / (length × 0.68),
@@ -1245,8 +1245,8 @@ namespace FMKitSwitcher
             titulo.style.marginTop = 10;
             titulo.style.flexShrink = 0;
             titulo.style.unityTextAlign = TextAnchor.MiddleCenter;
-            casa.Add(titulo);
-            return casa;
+            coluna.Add(titulo);
+            return coluna;
         }
 
         /// <summary>
