@@ -1377,9 +1377,9 @@ namespace FMKitSwitcher
             img.style.width = 76; img.style.height = 76;
             // O escudo que o jogo mostra na tela; sem ele, o arquivo do catalogo.
             Texture2D tex = clube >= 0 ? EscudoTela.De(clube) : null;
-            string crua = tex == null && clube >= 0 ? Catalogo.CaminhoEscudo(clube) : null;
+            string caminho = tex == null && clube >= 0 ? Catalogo.CaminhoEscudo(clube) : null;
             if (tex != null) img.image = tex;
-            else if (crua != null) img.image = Memoria.Carregar(crua);
+            else if (caminho != null) img.image = Memoria.Carregar(caminho);
             return img;
         }
 
