@@ -1878,13 +1878,13 @@ namespace FMKitSwitcher
                 v.style.width = 6; v.style.marginLeft = 8;
                 v.style.backgroundColor = Pele.Alfa(0.06f); Pele.Raio(v, 3f);
                 v.lowButton.style.display = DisplayStyle.None; v.highButton.style.display = DisplayStyle.None;
-                var clara = new StyleFloat(0f);
+                var semBorda = new StyleFloat(0f);
                 var dragger = Menu.Achar(v, c => c.name == "unity-dragger");
                 if (dragger != null)
                 {
                     dragger.style.backgroundColor = Pele.Alfa(0.35f); Pele.Raio(dragger, 3f);
                     dragger.style.borderTopWidth = dragger.style.borderBottomWidth =
-                        dragger.style.borderLeftWidth = dragger.style.borderRightWidth = clara;
+                        dragger.style.borderLeftWidth = dragger.style.borderRightWidth = semBorda;
                     dragger.style.marginLeft = dragger.style.marginRight = 0;
                 }
                 var tracker = Menu.Achar(v, c => c.name == "unity-tracker");
@@ -1892,7 +1892,7 @@ namespace FMKitSwitcher
                 {
                     tracker.style.backgroundColor = Pele.Nada;
                     tracker.style.borderTopWidth = tracker.style.borderBottomWidth =
-                        tracker.style.borderLeftWidth = tracker.style.borderRightWidth = clara;
+                        tracker.style.borderLeftWidth = tracker.style.borderRightWidth = semBorda;
                 }
             }
             catch (Exception e) { Plugin.Escrever("barra de rolagem: " + e.Message); }
