@@ -1476,9 +1476,9 @@ namespace FMKitSwitcher
             bolinha.style.width = bolinha.style.height = 18; bolinha.style.marginRight = 7;
             Pele.Raio(bolinha, 9f); Pele.Borda(bolinha, 1.5f, Pele.Alfa(0.55f));
             bolinha.pickingMode = PickingMode.Ignore;
-            var n = Pele.Texto(Textos.CorDoNumero, 12, true, Pele.Texto1);
-            n.pickingMode = PickingMode.Ignore;
-            botao.Add(bolinha); botao.Add(n);
+            var rotulo = Pele.Texto(Textos.CorDoNumero, 12, true, Pele.Texto1);
+            rotulo.pickingMode = PickingMode.Ignore;
+            botao.Add(bolinha); botao.Add(rotulo);
             Pele.Clicavel(botao, () => AlternarPaleta(l));
             Pele.Dica(botao, () =>
             {
@@ -1486,7 +1486,7 @@ namespace FMKitSwitcher
                 var fonte = Numeros.TemEscolha(l.Clube, abaGoleiro) ? Textos.CorEscolhida : Textos.ArbitroAuto;
                 return Textos.CorDoNumeroDica + "  (" + fonte + ")" + (tom.Length > 0 ? "\n" + tom : "");
             });
-            l.BotaoCor = botao; l.BolinhaCor = bolinha; l.TextoCor = n;
+            l.BotaoCor = botao; l.BolinhaCor = bolinha; l.TextoCor = rotulo;
             wrap.Add(botao);
 
             AtualizarBotaoCor(l);
