@@ -1408,7 +1408,7 @@ namespace FMKitSwitcher
             Preencher(img);
             img.pickingMode = PickingMode.Ignore;
             // top −72, the header height, stretches the gradient 72 px above the column.
-            img.style.top = -72; l.Degrade = img; coluna.Add(img);
+            img.style.top = -AlturaTopo; l.Degrade = img; coluna.Add(img);
 
             var boneco = new Image { scaleMode = ScaleMode.ScaleToFit };
             boneco.style.width = Percentual(100f);
