@@ -479,7 +479,7 @@ namespace FMKitSwitcher
             cartao.style.width = Percentual(95f); cartao.style.height = Percentual(95f);
             cartao.style.maxWidth = 1600; cartao.style.maxHeight = 900;
             cartao.style.backgroundColor = Pele.Janela;
-            Pele.Raio(cartao, 16f); Pele.Borda(cartao, 2f, Pele.Alfa(0.35f));
+            Pele.Raio(cartao, Pele.RaioJanela); Pele.Borda(cartao, 2f, Pele.Alfa(0.35f));
             cartao.style.overflow = Overflow.Hidden;
 
             // Normally set by Preaquecer. It is loaded here when the window opens first, with the
@@ -1102,7 +1102,7 @@ namespace FMKitSwitcher
             caixa.style.paddingTop = 10; caixa.style.paddingBottom = 12;
             caixa.style.paddingLeft = caixa.style.paddingRight = 12;
             caixa.style.backgroundColor = Pele.Flutuante;
-            Pele.Raio(caixa, 12f); Pele.Borda(caixa, 1f, Pele.Alfa(0.20f));
+            Pele.Raio(caixa, Pele.RaioCartao); Pele.Borda(caixa, 1f, Pele.Alfa(0.20f));
 
             var label = Pele.Texto(titulo.ToUpperInvariant(), 10, true, Pele.Texto3);
             label.style.letterSpacing = 0.6f;
@@ -1909,7 +1909,7 @@ namespace FMKitSwitcher
             cartao.style.width = 110; cartao.style.height = 128;
             cartao.style.marginRight = 8; cartao.style.marginBottom = 8;
             cartao.style.alignItems = Align.Center; cartao.style.justifyContent = Justify.Center;
-            Pele.Raio(cartao, 12f);
+            Pele.Raio(cartao, Pele.RaioCartao);
             Pele.Borda(cartao, 2f, sel ? l.Cor : Pele.Alfa(0.14f));
             cartao.style.backgroundColor = sel ? Pele.Alfa(0.12f) : Pele.Alfa(0.05f);
 
