@@ -147,7 +147,7 @@ namespace FMKitSwitcher
             {
                 Atualizador.AcabouDeAtualizar = false;
                 Pele.Animar(new object(), 0.6f, _ => { }, () =>
-                    Pele.Aviso(raiz, string.Format(Textos.AtualizadoPara, "0.2.2"), Textos.AtualizadoDetalhe));
+                    Pele.Aviso(raiz, string.Format(Textos.AtualizadoPara, Plugin.Versao), Textos.AtualizadoDetalhe));
             }
         }
 
@@ -574,7 +574,7 @@ namespace FMKitSwitcher
             seloIcone.style.marginRight = 5;
             selo.Add(seloIcone);
 
-            seloTexto = Pele.Texto("v0.2.2", 10, true, Pele.Texto2);
+            seloTexto = Pele.Texto("v" + Plugin.Versao, 10, true, Pele.Texto2);
             seloTexto.style.letterSpacing = 0.5f;
             selo.Add(seloTexto);
 
@@ -622,7 +622,7 @@ namespace FMKitSwitcher
                     case Atualizador.Situacao.EmDia:
                         Cores(Pele.Verde, 0.14f, 0.40f, Pele.Texto1);
                         seloIcone.image = Icones.Tique;
-                        seloTexto.text = "v0.2.2";
+                        seloTexto.text = "v" + Plugin.Versao;
                         break;
                     case Atualizador.Situacao.Baixando:
                         Cores(Pele.Ambar, 0.14f, 0.45f, Pele.Texto1);
@@ -634,12 +634,12 @@ namespace FMKitSwitcher
                         Cores(Pele.Vermelho, 0.22f, 0.85f, Pele.Texto1);
                         seloIcone.image = Icones.Direita;
                         seloIcone.style.display = DisplayStyle.None;
-                        seloTexto.text = $"v0.2.2  →  v{Atualizador.Nova}";
+                        seloTexto.text = $"v{Plugin.Versao}  →  v{Atualizador.Nova}";
                         break;
                     default:                                    // verificando / sem conexao / desatualizada
                         Cores(Pele.Ar, 0.10f, 0.16f, Pele.Texto2);
                         seloIcone.style.display = DisplayStyle.None;
-                        seloTexto.text = "v0.2.2";
+                        seloTexto.text = "v" + Plugin.Versao;
                         break;
                 }
 
