@@ -556,12 +556,12 @@ internal static class Arbitros
         // Decodes through Unity, copies GetPixels32 into an RGBA byte buffer and crops it; rows
         // follow Unity's order, bottom row first. The temporary texture is destroyed in finally on
         // every path, the early null return included.
-        var px = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+        var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
         try
         {
-            if (!ImageConversion.LoadImage(px, File.ReadAllBytes(k.Arquivo))) return null;
-            var w = px.width; var h = px.height;
-            var p = px.GetPixels32();
+            if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(k.Arquivo))) return null;
+            var w = tex.width; var h = tex.height;
+            var p = tex.GetPixels32();
             var d = new byte[w * h * 4];
             for (int i = 0; i < p.Length; i++)
             { d[i * 4] = p[i].r; d[i * 4 + 1] = p[i].g; d[i * 4 + 2] = p[i].b; d[i * 4 + 3] = p[i].a; }
@@ -569,7 +569,7 @@ internal static class Arbitros
         }
         catch (Exception e)
         { Plugin.Escrever($"arbitros: frente da camisa de '{k.Arquivo}' falhou ({e.Message})"); return null; }
-        finally { UnityEngine.Object.Destroy(px); }
+        finally { UnityEngine.Object.Destroy(tex); }
     }
 
     // ----- competicoes (menu da caixa de cor) -------------------------------------------
@@ -993,15 +993,15 @@ internal static class Arbitros
         // tried again on the next call.
         if (texturas.TryGetValue(k.Arquivo, out var t) && t != null) return t;
         var bytes = File.ReadAllBytes(k.Arquivo); // lido antes de criar a textura: um erro aqui nao deixa textura para tras
-        var px = new Texture2D(2, 2, TextureFormat.RGBA32, true)
+        var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true)
         { name = "FMKitSwitcher arbitro " + k.Nome, hideFlags = HideFlags.DontUnloadUnusedAsset };
-        px.filterMode = FilterMode.Trilinear;
-        px.anisoLevel = 4;
-        if (!ImageConversion.LoadImage(px, bytes))
-        { UnityEngine.Object.Destroy(px); Plugin.Escrever($"arbitros: '{k.Arquivo}' ilegivel"); return null; }
-        px.Apply(true, true);   // com mipmaps
-        texturas[k.Arquivo] = px;
-        return px;
+        tex.filterMode = FilterMode.Trilinear;
+        tex.anisoLevel = 4;
+        if (!ImageConversion.LoadImage(tex, bytes))
+        { UnityEngine.Object.Destroy(tex); Plugin.Escrever($"arbitros: '{k.Arquivo}' ilegivel"); return null; }
+        tex.Apply(true, true);   // com mipmaps
+        texturas[k.Arquivo] = tex;
+        return tex;
     }
 
     // textura propria para materiais que ficam CONGELADOS (a galeria le a textura na hora da montagem):
@@ -1010,15 +1010,15 @@ internal static class Arbitros
     {
         // Not cached or tracked here, so only the caller can destroy the returned texture; on a
         // failed read the texture is destroyed and null is returned.
-        var px = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "FMKitSwitcher arbitro galeria" };
-        px.filterMode = FilterMode.Trilinear;
-        px.anisoLevel = 4;
+        var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "FMKitSwitcher arbitro galeria" };
+        tex.filterMode = FilterMode.Trilinear;
+        tex.anisoLevel = 4;
         try
         {
-            if (ImageConversion.LoadImage(px, File.ReadAllBytes(k.Arquivo))) { px.Apply(true, true); return px; }
+            if (ImageConversion.LoadImage(tex, File.ReadAllBytes(k.Arquivo))) { tex.Apply(true, true); return tex; }
         }
         catch (Exception e) { Plugin.Escrever($"arbitros: galeria nao leu '{k.Arquivo}' ({e.Message})"); }
-        UnityEngine.Object.Destroy(px);
+        UnityEngine.Object.Destroy(tex);
         return null;
     }
 
