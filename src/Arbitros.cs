@@ -782,8 +782,8 @@ internal static class Arbitros
         // goes in.
         try
         {
-            var falta = AccessTools.Method(typeof(KitMaterials), nameof(KitMaterials.ApplyGenericKitToTextureArray));
-            h.Patch(falta, prefix: new HarmonyMethod(typeof(Arbitros), nameof(KitDoJogo)));
+            var kit = AccessTools.Method(typeof(KitMaterials), nameof(KitMaterials.ApplyGenericKitToTextureArray));
+            h.Patch(kit, prefix: new HarmonyMethod(typeof(Arbitros), nameof(KitDoJogo)));
         }
         catch (Exception e) { Plugin.Registro.LogWarning($"[FMKitSwitcher] arbitros: gancho do kit nao instalado ({e.Message})"); }
         try
