@@ -831,7 +831,7 @@ internal static class Arbitros
 
     // ----- aplicacao (vigia) -------------------------------------------------------------
 
-    // chamado do CorpoDoPlugin a cada frame: dispara as vagas que o gancho registrou
+    // chamado do Monitor a cada frame: dispara as vagas que o gancho registrou
     internal static void Vigiar()
     {
         // A competition change while any slot holds a plugin file marks all slots pending at once,
