@@ -397,9 +397,9 @@ static class Memoria
         {
             // A generated kit stands in when the licensed copy cannot be made; either way the
             // result is cached.
-            var do_jogo = CopiaLicenciadaDe(caminho) ?? Padroes.Gerar(caminho);
-            if (do_jogo != null) carregadas[caminho] = do_jogo;
-            return do_jogo;
+            var doJogo = CopiaLicenciadaDe(caminho) ?? Padroes.Gerar(caminho);
+            if (doJogo != null) carregadas[caminho] = doJogo;
+            return doJogo;
         }
 
         // Removing the path from the queue stops Bombear from starting a read whose result this
@@ -422,17 +422,17 @@ static class Memoria
         // leitura falhou ou nao houve: le o arquivo aqui mesmo
         if (!File.Exists(caminho)) { Plugin.Escrever("arquivo nao existe: " + caminho); return null; }
         var bytes = File.ReadAllBytes(caminho);
-        var tex2 = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "FMKitSwitcher " + Path.GetFileName(caminho) };
+        var doArquivo = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "FMKitSwitcher " + Path.GetFileName(caminho) };
         // LoadImage resizes the 2x2 placeholder to the file's real size; on failure the
         // placeholder is destroyed so it is not left behind.
-        if (!ImageConversion.LoadImage(tex2, bytes))
+        if (!ImageConversion.LoadImage(doArquivo, bytes))
         {
-            UnityEngine.Object.Destroy(tex2);
+            UnityEngine.Object.Destroy(doArquivo);
             Plugin.Escrever("nao consegui ler " + caminho);
             return null;
         }
-        carregadas[caminho] = tex2;
-        return tex2;
+        carregadas[caminho] = doArquivo;
+        return doArquivo;
     }
 
     //  Poe o arquivo na fila de leitura em segundo plano
