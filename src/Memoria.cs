@@ -306,18 +306,18 @@ static class Memoria
                 int lw = (int)(320 * k), lh = (int)(290 * k);
                 var fatia = t.GetPixels(x0, y0, lw, lh);
                 // familias pela quantizacao em 8 tons por canal
-                var d = new Dictionary<int, (float, float, float, int)>();
+                var familias = new Dictionary<int, (float, float, float, int)>();
                 foreach (var p in fatia)
                 {
                     // Each channel becomes 0..7 and fills three bits, giving 512 families; pure
                     // red (1, 0, 0) goes to family 7 << 6 = 448.
                     int f = ((int)(p.r * 7.99f) << 6) | ((int)(p.g * 7.99f) << 3) | (int)(p.b * 7.99f);
-                    d.TryGetValue(f, out var acc);
+                    familias.TryGetValue(f, out var acc);
                     // Sums are kept alongside the count, so the result is the average real colour
                     // of the largest family, not its quantized centre.
-                    d[f] = (acc.Item1 + p.r, acc.Item2 + p.g, acc.Item3 + p.b, acc.Item4 + 1);
+                    familias[f] = (acc.Item1 + p.r, acc.Item2 + p.g, acc.Item3 + p.b, acc.Item4 + 1);
                 }
-                var top = d.Values.OrderByDescending(v => v.Item4).First();
+                var top = familias.Values.OrderByDescending(v => v.Item4).First();
                 cor = new Color(top.Item1 / top.Item4, top.Item2 / top.Item4, top.Item3 / top.Item4);
             }
         }
