@@ -360,12 +360,12 @@ static class Memoria
     {
         // so cola quando a resolucao das duas e igual
         if (origem.width != destino.width || origem.height != destino.height) return;
-        int H = destino.height;
+        int altura = destino.height;
         foreach (var r in regioes)
         {
             // The same top-down to bottom-up conversion as CopiarRegioes, used on the CPU at level
             // 0.
-            int yTex = H - r[1] - r[3];
+            int yTex = altura - r[1] - r[3];
             destino.SetPixels(r[0], yTex, r[2], r[3],
                 origem.GetPixels(r[0], yTex, r[2], r[3]));
         }
