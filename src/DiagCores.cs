@@ -35,7 +35,7 @@ internal static class DiagCores
     /// Rounds each channel to the 0 to 255 range and ignores alpha; Math.Round rounds halves to
     /// even, so r = 0.5 gives 127.5 and prints 128.
     /// </summary>
-    private static string C(Color c) => $"[{(int)Math.Round(c.r * 255)},{(int)Math.Round(c.g * 255)},{(int)Math.Round(c.b * 255)}]";
+    private static string Rgb(Color c) => $"[{(int)Math.Round(c.r * 255)},{(int)Math.Round(c.g * 255)},{(int)Math.Round(c.b * 255)}]";
 
     private static string Marca(Color c)
     {
@@ -62,7 +62,7 @@ internal static class DiagCores
         sb.AppendLine($"times da partida: {string.Join(", ", Partida.Times())} | cores conhecidas: {conhecidas.Count}");
         // Grouping by the rounded RGB text lists each reference colour once, with up to 3 names,
         // for at most 80 colours.
-        foreach (var g in conhecidas.GroupBy(k => C(k.Cor)).Take(80))
+        foreach (var g in conhecidas.GroupBy(k => Rgb(k.Cor)).Take(80))
         {
             sb.AppendLine($"  {g.Key} = {string.Join(" / ", g.Select(x => x.Nome).Take(3))}");
         }
@@ -137,10 +137,10 @@ internal static class DiagCores
                 // Indents two spaces per level, capped at 12 levels so deep lines stay readable.
                 var linha = new StringBuilder(new string(' ', Math.Min(rel, 12) * 2));
                 linha.Append(rel).Append(':').Append(nome).Append($" [{rs.width:0}x{rs.height:0}]");
-                if (bg.a > 0.02f) linha.Append($" | fundo={C(bg)}a{bg.a:0.##}{Marca(bg)}");
-                if (txt.Length > 0) linha.Append($" | texto='{txt}' cor={C(fg)}{Marca(fg)}");
-                if (temIcone) linha.Append($" | imagem tint={C(tint)}{Marca(tint)}");
-                if (border.a > 0.02f) linha.Append($" | borda={C(border)}{Marca(border)}");
+                if (bg.a > 0.02f) linha.Append($" | fundo={Rgb(bg)}a{bg.a:0.##}{Marca(bg)}");
+                if (txt.Length > 0) linha.Append($" | texto='{txt}' cor={Rgb(fg)}{Marca(fg)}");
+                if (temIcone) linha.Append($" | imagem tint={Rgb(tint)}{Marca(tint)}");
+                if (border.a > 0.02f) linha.Append($" | borda={Rgb(border)}{Marca(border)}");
                 sb.AppendLine(linha.ToString());
                 linhas++;
             }
