@@ -378,21 +378,21 @@ namespace FMKitSwitcher
             painel.style.overflow = Overflow.Hidden;
 
             // ---- cabeçalho: abas + título + fechar ----
-            var dono2 = Pele.Linha();
-            dono2.style.height = 64f;
-            dono2.style.flexShrink = 0f;
-            dono2.style.alignItems = Align.Center;
-            dono2.style.paddingLeft = 24f;
-            dono2.style.paddingRight = 16f;
-            dono2.style.backgroundColor = new Color(Pele.Ferramenta.r, Pele.Ferramenta.g, Pele.Ferramenta.b, 0.55f);
-            Pele.Borda(dono2, Pele.Alfa(0.12f), 0f, 1f, 0, 0);
+            var cabecalho = Pele.Linha();
+            cabecalho.style.height = 64f;
+            cabecalho.style.flexShrink = 0f;
+            cabecalho.style.alignItems = Align.Center;
+            cabecalho.style.paddingLeft = 24f;
+            cabecalho.style.paddingRight = 16f;
+            cabecalho.style.backgroundColor = new Color(Pele.Ferramenta.r, Pele.Ferramenta.g, Pele.Ferramenta.b, 0.55f);
+            Pele.Borda(cabecalho, Pele.Alfa(0.12f), 0f, 1f, 0, 0);
             titulo = Pele.Texto("", 19, true);
             titulo.style.marginRight = 22f;
-            dono2.Add(titulo);
+            cabecalho.Add(titulo);
             // The getter gives the control the current tab index. The setter clears both the field
             // and the cached query strings, so Atualizar sees no pending edit, then rebuilds the
             // grid for the new tab and gives the search field the keyboard.
-            dono2.Add(Pele.Segmentado(
+            cabecalho.Add(Pele.Segmentado(
                 new[] { Textos.Bola, Textos.Arbitro },
                 () => (int)aba,
                 i =>
@@ -407,11 +407,11 @@ namespace FMKitSwitcher
                 }, out atualizarAbas));
             var folga = new VisualElement();
             folga.style.flexGrow = 1f;
-            dono2.Add(folga);
+            cabecalho.Add(folga);
             var fechar = Pele.BotaoIcone(Icones.Cruz, 36f, 16f, Fechar);
             Pele.Dica(fechar, () => Textos.Fechar + "  (Esc)");
-            dono2.Add(fechar);
-            painel.Add(dono2);
+            cabecalho.Add(fechar);
+            painel.Add(cabecalho);
 
             // ---- corpo: grade com pesquisa + prévia ----
             var corpo = Pele.Linha();
