@@ -715,17 +715,17 @@ namespace FMKitSwitcher
         /// </summary>
         private static VisualElement Previa()
         {
-            var dono = new VisualElement();
-            dono.style.width = 330f;
-            dono.style.flexShrink = 0f;
-            dono.style.alignItems = Align.Center;
-            dono.style.paddingTop = dono.style.paddingLeft = dono.style.paddingRight = dono.style.paddingBottom = 14f;
-            dono.style.backgroundColor = new Color(Pele.Ferramenta.r, Pele.Ferramenta.g, Pele.Ferramenta.b, 0.55f);
-            Pele.Borda(dono, Pele.Alfa(0.12f), 0f, 0f, 1f, 0f);
+            var coluna = new VisualElement();
+            coluna.style.width = 330f;
+            coluna.style.flexShrink = 0f;
+            coluna.style.alignItems = Align.Center;
+            coluna.style.paddingTop = coluna.style.paddingLeft = coluna.style.paddingRight = coluna.style.paddingBottom = 14f;
+            coluna.style.backgroundColor = new Color(Pele.Ferramenta.r, Pele.Ferramenta.g, Pele.Ferramenta.b, 0.55f);
+            Pele.Borda(coluna, Pele.Alfa(0.12f), 0f, 0f, 1f, 0f);
 
             var cab = Pele.Texto(Textos.Previa.ToUpperInvariant(), 10, true, Pele.Texto3);
             cab.style.letterSpacing = 0.6f;
-            dono.Add(cab);
+            coluna.Add(cab);
 
             // Palco da prévia: a bola e o árbitro ficam um sobre o outro, só o da aba aparece.
             var palco = new VisualElement();
@@ -776,19 +776,19 @@ namespace FMKitSwitcher
             avisoFoco.style.display = DisplayStyle.None;
             palco.Add(avisoFoco);
 
-            dono.Add(palco);
+            coluna.Add(palco);
 
             nomeFoco = Pele.Texto("", 17, true);
             nomeFoco.style.marginTop = 6f;
             nomeFoco.style.whiteSpace = WhiteSpace.Normal;
             nomeFoco.style.unityTextAlign = TextAnchor.MiddleCenter;
-            dono.Add(nomeFoco);
+            coluna.Add(nomeFoco);
 
             subFoco = Pele.Texto("", 12, false, Pele.Texto3);
             subFoco.style.marginTop = 4f;
             subFoco.style.whiteSpace = WhiteSpace.Normal;
             subFoco.style.unityTextAlign = TextAnchor.MiddleCenter;
-            dono.Add(subFoco);
+            coluna.Add(subFoco);
 
             // Linha de cores do árbitro selecionado: "Automático" + um ponto por cor do kit.
             linhaCores = Pele.Linha();
@@ -796,7 +796,7 @@ namespace FMKitSwitcher
             linhaCores.style.justifyContent = Justify.Center;
             linhaCores.style.alignItems = Align.Center;
             linhaCores.style.marginTop = 12f;
-            dono.Add(linhaCores);
+            coluna.Add(linhaCores);
 
             var dica = Pele.Linha();
             dica.style.alignItems = Align.Center;
@@ -805,8 +805,8 @@ namespace FMKitSwitcher
             mao.style.marginRight = 6f;
             dica.Add(mao);
             dica.Add(Pele.Texto(Textos.Girar, 12, false, Pele.Texto3));
-            dono.Add(dica);
-            return dono;
+            coluna.Add(dica);
+            return coluna;
         }
 
         // ---------------- grade ----------------
