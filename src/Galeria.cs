@@ -327,22 +327,22 @@ namespace FMKitSwitcher
         /// </summary>
         private static void Montar(VisualElement pai)
         {
-            var r = new VisualElement { name = "fmkitswitcher-galeria" };
-            r.style.position = Position.Absolute;
-            r.style.left = r.style.right = r.style.top = r.style.bottom = 0;
-            r.style.alignItems = Align.Center;
-            r.style.justifyContent = Justify.Center;
-            r.style.backgroundColor = new Color(0.020f, 0.030f, 0.070f, 0.78f);
+            var raiz = new VisualElement { name = "fmkitswitcher-galeria" };
+            raiz.style.position = Position.Absolute;
+            raiz.style.left = raiz.style.right = raiz.style.top = raiz.style.bottom = 0;
+            raiz.style.alignItems = Align.Center;
+            raiz.style.justifyContent = Justify.Center;
+            raiz.style.backgroundColor = new Color(0.020f, 0.030f, 0.070f, 0.78f);
             // Pointer-down events from inside the panel also reach this handler as they bubble,
             // which is why the click position is checked against the panel bounds first.
-            r.RegisterCallback<PointerDownEvent>(e =>
+            raiz.RegisterCallback<PointerDownEvent>(e =>
             {
                 // O fundo escuro só fecha quando o clique cai FORA da janela.
                 if (painel != null && !painel.worldBound.Contains(new Vector2(e.position.x, e.position.y))) Fechar();
             });
             // Arrastar o polegar da barra de rolagem. Movimento e soltar ficam no fundo da
             // galeria e não no polegar, pra seguir o ponteiro mesmo fora dele.
-            r.RegisterCallback<PointerMoveEvent>(e =>
+            raiz.RegisterCallback<PointerMoveEvent>(e =>
             {
                 if (!arrastandoBarra) return;
                 // Bit 1 of pressedButtons is the primary button; if it was released where no
@@ -359,8 +359,8 @@ namespace FMKitSwitcher
                     Mathf.Clamp(offBarra0 + (e.position.y - yBarra0) * escala, 0f, Mathf.Max(0f, total - vista)));
             });
             // Releasing anywhere over the overlay ends the thumb drag.
-            r.RegisterCallback<PointerUpEvent>(_ => arrastandoBarra = false);
-            veu = r;
+            raiz.RegisterCallback<PointerUpEvent>(_ => arrastandoBarra = false);
+            veu = raiz;
 
             painel = new VisualElement();
             painel.style.flexDirection = FlexDirection.Column;
@@ -466,16 +466,16 @@ namespace FMKitSwitcher
             rodape.Add(Pele.Botao(Pele.Tipo.Primario, Textos.ConfirmarEscolha, Icones.Tique, Confirmar, "Enter"));
             painel.Add(rodape);
 
-            r.Add(painel);
-            pai.Add(r);
+            raiz.Add(painel);
+            pai.Add(raiz);
 
             // Starts fully transparent and animates over 0.22 s: opacity reaches 1 at p ≈ 0.67
             // because of the 1.5 factor, while the panel grows from 95.5% to full size and rises
             // from 18 px below.
-            r.style.opacity = 0f;
+            raiz.style.opacity = 0f;
             Pele.Animar(dono, 0.22f, p =>
             {
-                r.style.opacity = Mathf.Clamp01(p * 1.5f);
+                raiz.style.opacity = Mathf.Clamp01(p * 1.5f);
                 Pele.Escala(painel, Mathf.Lerp(0.955f, 1f, p));
                 Pele.Deslocar(painel, 0f, Mathf.Lerp(18f, 0f, p));
             });
