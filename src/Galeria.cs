@@ -514,10 +514,10 @@ namespace FMKitSwitcher
             halo.style.display = DisplayStyle.None;
             caixa.Add(halo);
 
-            var seta = Pele.Icone(Icones.Lupa, 16f, Pele.Texto3);
-            seta.style.marginRight = 8f;
-            caixa.Add(seta);
-            lupa = seta;
+            var icone = Pele.Icone(Icones.Lupa, 16f, Pele.Texto3);
+            icone.style.marginRight = 8f;
+            caixa.Add(icone);
+            lupa = icone;
 
             // O mouse por cima realça a caixa.
             Pele.Hover(caixa, dentro => { pesquisaHover = dentro; RealceBusca(TeclasLivres.Digitando); });
