@@ -864,7 +864,7 @@ namespace FMKitSwitcher
             // Builds the 120 px card body with a round backdrop and an invisible image, and
             // registers a Mini for it so Miniaturas fills the image later; this happens for every
             // card, including the two fixed ones.
-            void CartaoBola(Item it, Bolas.Bola i, int ordem)
+            void CartaoBola(Item it, Bolas.Bola bola, int ordem)
             {
                 var cartao = new VisualElement();
                 cartao.style.width = 120f;
@@ -890,7 +890,7 @@ namespace FMKitSwitcher
                 img.pickingMode = PickingMode.Ignore;
                 cartao.Add(img);
 
-                minis.Add(new Mini { It = it, B = i, Img = img });
+                minis.Add(new Mini { It = it, B = bola, Img = img });
 
                 NovoCartao(it, 150f, 176f, cartao, ordem);
                 c.Add(it.Raiz);
