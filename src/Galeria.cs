@@ -900,9 +900,9 @@ namespace FMKitSwitcher
             // When Bolas.TemMapa is true the mapped ball is used and nothing is drawn; otherwise a
             // drawn ball wins over the inherited one. The subtitle below follows the same
             // priority, falling back to the game's own ball text when no ball was found.
-            bool fora = Bolas.TemMapa;
-            Bolas.Bola sorteada = fora ? null : Bolas.Sorteada();
-            var autoBola = fora ? Bolas.DoMapa : sorteada ?? Bolas.Herdada();
+            bool temMapa = Bolas.TemMapa;
+            Bolas.Bola sorteada = temMapa ? null : Bolas.Sorteada();
+            var autoBola = temMapa ? Bolas.DoMapa : sorteada ?? Bolas.Herdada();
             // The automatic card's Bola is the folder index of the ball it resolves to, so
             // FocoBola can preview that ball; it is -1 when there is no ball or it is not in the
             // folder list.
@@ -910,7 +910,7 @@ namespace FMKitSwitcher
             {
                 Bola = autoBola != null ? pasta.IndexOf(autoBola) : -1,
                 Titulo = Textos.ArbitroAuto,
-                Sub = fora ? string.Format(Textos.BolaMapeada, autoBola?.Nome ?? Textos.BolaCompeticao)
+                Sub = temMapa ? string.Format(Textos.BolaMapeada, autoBola?.Nome ?? Textos.BolaCompeticao)
                     : sorteada != null ? string.Format(Textos.BolaSorteada, sorteada.Nome)
                     : autoBola != null ? string.Format(Textos.BolaHerdada, Arbitros.NomeDaCompeticao(Bolas.OrigemHerdada), autoBola.Nome)
                     : Textos.BolaAutoJogo,
