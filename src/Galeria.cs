@@ -1677,9 +1677,8 @@ namespace FMKitSwitcher
             Pele.Dica(auto, () => Textos.ArbitroAutoDica);
             linhaCores.Add(auto);
 
-            foreach (var u in sel.Pac.Kits)
+            foreach (var uni in sel.Pac.Kits)
             {
-                var uni = u;
                 var ponto = new VisualElement();
                 ponto.style.width = ponto.style.height = 22f;
                 ponto.style.marginRight = ponto.style.marginBottom = 6f;
