@@ -1721,8 +1721,8 @@ namespace FMKitSwitcher
                 // With an explicit colour only its recognised name is shown. In automatic mode the
                 // text is ArbitroAuto, followed by ": " and the representative kit's recognised
                 // colour when one is recognised, or ArbitroAuto alone otherwise.
-                string o = cor != "" ? Cor(cor) : Textos.ArbitroAuto + (quem != null && Cor(quem).Length > 0 ? ": " + Cor(quem) : "");
-                return (alvo.Titulo, o);
+                string sub = cor != "" ? Cor(cor) : Textos.ArbitroAuto + (quem != null && Cor(quem).Length > 0 ? ": " + Cor(quem) : "");
+                return (alvo.Titulo, sub);
             }
             return (alvo.Titulo, alvo.Uni != null ? Cor(alvo.Uni.Nome) : "");
         }
