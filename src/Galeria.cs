@@ -1739,11 +1739,11 @@ namespace FMKitSwitcher
 
             // Escolhido: a textura em uso. Ponto de cor ou outro cartão: uma textura temporária
             // do uniforme, montada depois de o ponteiro parar um instante. "Do jogo": sem prévia.
-            bool naAba = dotHover == null && alvo != null && alvo.Escolhido();
+            bool escolhido = dotHover == null && alvo != null && alvo.Escolhido();
             // A hovered dot takes priority; otherwise a non-chosen pack card previews its
             // representative kit, and the game card ends with no uniform.
-            var uni = dotHover ?? (alvo != null && !naAba && !alvo.Jogo ? alvo.Uni : null);
-            if (naAba)
+            var uni = dotHover ?? (alvo != null && !escolhido && !alvo.Jogo ? alvo.Uni : null);
+            if (escolhido)
             {
                 LimparFocoArb();
                 // The chosen card uses Arbitros.TexturaPrevia, which is not owned here, so any
@@ -1787,7 +1787,7 @@ namespace FMKitSwitcher
             avisoFoco.style.display = DisplayStyle.None;
 
             // Redesenha só quando mudou algo (ou sempre, para o escolhido), no máximo 30 vezes por segundo.
-            if (Time.unscaledTime < proxArb || !(faSujo || naAba)) return;
+            if (Time.unscaledTime < proxArb || !(faSujo || escolhido)) return;
             // Dirty previews redraw at up to 30 per second; the chosen card alone also redraws
             // every 0.25 s when nothing changed.
             proxArb = Time.unscaledTime + (faSujo ? 1f / 30f : 0.25f);
