@@ -183,23 +183,23 @@ internal class Menu
         // The opponent's name is the first visible TextElement found depth-first in TeamBlock,
         // which can be TeamBlock itself.
         var adversario = bloco == null ? "" : Texto(Achar(bloco, el => el.TryCast<TextElement>() != null));
-        var avisos = new List<string>();
+        var candidatos = new List<string>();
         // Trace: with home "Alpha", away "Beta" and opponent "Beta", only "Alpha" is looked up in
         // the catalogue. With no opponent text, both names are tried, home first.
         if (adversario.Length > 0)
         {
-            if (!Igual(casa, adversario)) avisos.Add(casa);
-            if (!Igual(fora, adversario)) avisos.Add(fora);
+            if (!Igual(casa, adversario)) candidatos.Add(casa);
+            if (!Igual(fora, adversario)) candidatos.Add(fora);
         }
         else
         {
-            avisos.Add(casa);
-            avisos.Add(fora);
+            candidatos.Add(casa);
+            candidatos.Add(fora);
         }
-        foreach (var aviso in avisos)
+        foreach (var nome in candidatos)
         {
-            var via = Catalogo.IdDoClube(aviso);
-            if (via != null) return via;
+            var id = Catalogo.IdDoClube(nome);
+            if (id != null) return id;
         }
         // If no name maps to a catalogue id, the ids from Partida.Times other than the rival's are
         // used; if exactly one is left, it is the answer.
