@@ -286,11 +286,11 @@ internal class Menu
         botao.style.marginTop = 0;
         botao.style.marginBottom = 0;
         //  cantos arredondados
-        var ferro = new StyleLength(10);
-        botao.style.borderTopLeftRadius = ferro;
-        botao.style.borderTopRightRadius = ferro;
-        botao.style.borderBottomLeftRadius = ferro;
-        botao.style.borderBottomRightRadius = ferro;
+        var raio = new StyleLength(10);
+        botao.style.borderTopLeftRadius = raio;
+        botao.style.borderTopRightRadius = raio;
+        botao.style.borderBottomLeftRadius = raio;
+        botao.style.borderBottomRightRadius = raio;
         //  borda de 1 px; a cor vem de pintar
         botao.style.borderTopWidth = 1;
         botao.style.borderBottomWidth = 1;
@@ -433,22 +433,22 @@ internal class Menu
         label.pickingMode = PickingMode.Ignore;
         botao.Add(label);
         //  espaco elastico entre o texto e o icone
-        var vara = new VisualElement { pickingMode = PickingMode.Ignore };
-        vara.style.flexGrow = 1;
-        botao.Add(vara);
+        var folga = new VisualElement { pickingMode = PickingMode.Ignore };
+        folga.style.flexGrow = 1;
+        botao.Add(folga);
         //  icone da camisa a direita, na cor do texto
         var lado = new VisualElement { pickingMode = PickingMode.Ignore };
         lado.style.width = 24;
         lado.style.height = 24;
         lado.style.flexShrink = 0;
-        var wearIcon = new Image { scaleMode = ScaleMode.ScaleToFit, pickingMode = PickingMode.Ignore };
-        wearIcon.image = (Texture)(Estadios.Embutida("icone_ks.png") ?? IconeCamisa());
+        var icone = new Image { scaleMode = ScaleMode.ScaleToFit, pickingMode = PickingMode.Ignore };
+        icone.image = (Texture)(Estadios.Embutida("icone_ks.png") ?? IconeCamisa());
         // The drawn shirt is white, so its colour comes entirely from this tint, which matches the
         // label.
-        wearIcon.tintColor = cor;
-        wearIcon.style.width = 24;
-        wearIcon.style.height = 24;
-        lado.Add(wearIcon);
+        icone.tintColor = cor;
+        icone.style.width = 24;
+        icone.style.height = 24;
+        lado.Add(icone);
         //  bolinha vermelha de aviso de nova versao (so aparece quando Atualizador.Desatualizado)
         bolinha = new VisualElement { pickingMode = PickingMode.Ignore };
         bolinha.style.position = Position.Absolute;
