@@ -615,14 +615,14 @@ internal class Menu
         // Cached in the same way as the background texture.
         if (iconeCamisa != null) return iconeCamisa;
         //  camisa branca com duas setas de troca no canto de baixo a direita
-        var gola = new[]
+        var camisa = new[]
         {
             (0.12f, 0.96f), (0.26f, 0.96f), (0.38f, 0.82f), (0.50f, 0.96f), (0.62f, 0.96f), (0.76f, 0.96f),
             (0.96f, 0.76f), (0.84f, 0.52f), (0.70f, 0.62f), (0.70f, 0.08f), (0.20f, 0.08f), (0.20f, 0.62f),
             (0.06f, 0.52f), (0.00f, 0.76f),
         };
-        var lateral = new[] { (0.52f, 0.46f), (0.80f, 0.46f), (0.80f, 0.55f), (1.00f, 0.38f), (0.80f, 0.21f), (0.80f, 0.30f), (0.52f, 0.30f) };
-        var faixa = new[] { (1.00f, 0.20f), (0.72f, 0.20f), (0.72f, 0.29f), (0.52f, 0.12f), (0.72f, -0.05f), (0.72f, 0.04f), (1.00f, 0.04f) };
+        var setaDireita = new[] { (0.52f, 0.46f), (0.80f, 0.46f), (0.80f, 0.55f), (1.00f, 0.38f), (0.80f, 0.21f), (0.80f, 0.30f), (0.52f, 0.30f) };
+        var setaEsquerda = new[] { (1.00f, 0.20f), (0.72f, 0.20f), (0.72f, 0.29f), (0.52f, 0.12f), (0.72f, -0.05f), (0.72f, 0.04f), (1.00f, 0.04f) };
         //  alfa pela cobertura de 3x3 amostras por pixel
         const int N = 64;
         var pixeis = new byte[N * N * 4];
@@ -639,8 +639,8 @@ internal class Menu
                         var py = (j + (dj + 0.5f) / 3f) / N;
                         // The arrow polygons are tested first; the shirt polygon is ignored inside
                         // a rectangle at the lower right, so only the arrows can draw there.
-                        if (Dentro(lateral, px, py) || Dentro(faixa, px, py)) cobertura += 1;
-                        else if (Dentro(gola, px, py) && !(px > 0.46f && py < 0.60f && py > -0.12f && px < 1.06f)) cobertura += 1;
+                        if (Dentro(setaDireita, px, py) || Dentro(setaEsquerda, px, py)) cobertura += 1;
+                        else if (Dentro(camisa, px, py) && !(px > 0.46f && py < 0.60f && py > -0.12f && px < 1.06f)) cobertura += 1;
                     }
                 var desenho = ((j * N) + i) * 4;
                 // Every pixel is white and only alpha carries the shape, so the Image tintColor
