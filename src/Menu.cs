@@ -642,11 +642,11 @@ internal class Menu
                         if (Dentro(setaDireita, px, py) || Dentro(setaEsquerda, px, py)) cobertura += 1;
                         else if (Dentro(camisa, px, py) && !(px > 0.46f && py < 0.60f && py > -0.12f && px < 1.06f)) cobertura += 1;
                     }
-                var desenho = ((j * N) + i) * 4;
+                var indice = ((j * N) + i) * 4;
                 // Every pixel is white and only alpha carries the shape, so the Image tintColor
                 // sets the visible colour.
-                pixeis[desenho] = pixeis[desenho + 1] = pixeis[desenho + 2] = 255;
-                pixeis[desenho + 3] = (byte)MathF.Round(cobertura * 255f / 9f);
+                pixeis[indice] = pixeis[indice + 1] = pixeis[indice + 2] = 255;
+                pixeis[indice + 3] = (byte)MathF.Round(cobertura * 255f / 9f);
             }
         var tex = new Texture2D(N, N, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp, name = "FMKitSwitcher icone", hideFlags = HideFlags.DontUnloadUnusedAsset };
         // The RGBA bytes are handed to Png.Subir together with the texture.
