@@ -333,7 +333,7 @@ internal class Menu
         var icone = new Image { scaleMode = ScaleMode.ScaleToFit };
         // An embedded icone_ks.png is preferred; the shirt icon is drawn only when
         // Estadios.Embutida returns null.
-        icone.image = (Texture)(Estadios.Embutida("icone_ks.png") ?? IconeCamisa());
+        icone.image = Estadios.Embutida("icone_ks.png") ?? IconeCamisa();
         icone.tintColor = new Color(0.97f, 0.97f, 0.97f);
         icone.style.width = 26;
         icone.style.height = 26;
@@ -442,7 +442,7 @@ internal class Menu
         lado.style.height = 24;
         lado.style.flexShrink = 0;
         var icone = new Image { scaleMode = ScaleMode.ScaleToFit, pickingMode = PickingMode.Ignore };
-        icone.image = (Texture)(Estadios.Embutida("icone_ks.png") ?? IconeCamisa());
+        icone.image = Estadios.Embutida("icone_ks.png") ?? IconeCamisa();
         // The drawn shirt is white, so its colour comes entirely from this tint, which matches the
         // label.
         icone.tintColor = cor;
