@@ -241,7 +241,7 @@ internal static class Textos
         var prefixo = PrefixosAssistente.FirstOrDefault(nome.StartsWith);
         // The translated word carries its trailing space so it can be concatenated straight onto
         // the colour name.
-        var com = prefixo is not null ? T("Assistant ", "Assistente ", "Asistente ", "Assistant ", "Assistent ", "Assistente ") : "";
+        var assistente = prefixo is not null ? T("Assistant ", "Assistente ", "Asistente ", "Assistant ", "Assistent ", "Assistente ") : "";
         // Strips the prefix and any leading spaces, hyphens or underscores: "Assistant - Yellow"
         // becomes "yellow", and in Portuguese the result is "Assistente Amarelo".
         if (prefixo is not null) nome = nome[prefixo.Length..].TrimStart(' ', '-', '_');
@@ -269,7 +269,7 @@ internal static class Textos
         };
         // A null colour discards the assistant prefix too, so NomeCor then shows the raw file name
         // rather than a half-translated one.
-        return cor is null ? null : com + cor;
+        return cor is null ? null : assistente + cor;
     }
 
     internal static string EmUso => T("In use", "Em uso", "En uso", "Utilisée", "Aktiv", "In uso");
