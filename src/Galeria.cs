@@ -981,16 +981,16 @@ namespace FMKitSwitcher
                 {
                     // Cartão "Do jogo": um círculo na cor do jogo (ou cinza), com a sigla por cima.
                     Color cor = Arbitros.CorDoJogo ?? new Color(0.45f, 0.47f, 0.55f);
-                    var f = new VisualElement();
-                    f.style.width = f.style.height = 64f;
-                    f.style.alignItems = Align.Center;
-                    f.style.justifyContent = Justify.Center;
-                    f.style.backgroundColor = cor;
-                    Pele.Raio(f, 32f);
-                    Pele.Borda(f, 2f, Pele.Alfa(0.35f));
-                    f.Add(Pele.Texto("FM", 17, true, Pele.TextoSobre(cor)));
-                    f.pickingMode = PickingMode.Ignore;
-                    miolo.Add(f);
+                    var circulo = new VisualElement();
+                    circulo.style.width = circulo.style.height = 64f;
+                    circulo.style.alignItems = Align.Center;
+                    circulo.style.justifyContent = Justify.Center;
+                    circulo.style.backgroundColor = cor;
+                    Pele.Raio(circulo, 32f);
+                    Pele.Borda(circulo, 2f, Pele.Alfa(0.35f));
+                    circulo.Add(Pele.Texto("FM", 17, true, Pele.TextoSobre(cor)));
+                    circulo.pickingMode = PickingMode.Ignore;
+                    miolo.Add(circulo);
                 }
                 else
                 {
