@@ -801,9 +801,9 @@ namespace FMKitSwitcher
             var dica = Pele.Linha();
             dica.style.alignItems = Align.Center;
             dica.style.marginTop = 10f;
-            var mao = Pele.Icone(Icones.Girar, 16f, Pele.Texto3);
-            mao.style.marginRight = 6f;
-            dica.Add(mao);
+            var icone = Pele.Icone(Icones.Girar, 16f, Pele.Texto3);
+            icone.style.marginRight = 6f;
+            dica.Add(icone);
             dica.Add(Pele.Texto(Textos.Girar, 12, false, Pele.Texto3));
             coluna.Add(dica);
             return coluna;
